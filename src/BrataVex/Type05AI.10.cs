@@ -228,7 +228,7 @@ public sealed partial class Type05AI : EnemyAI {
                 // ahead.
                 bool runOwnScan = ownScan && !ScanActive(clipNow);
                 string requestedScan = LidarReason(true, runOwnScan, ownScan, true);
-                StartInspect(SearchInspect.Arrived, AheadLook(), runOwnScan, true, end == null ? requestedScan : FormattableString.Invariant($"approach failed ({end}), {requestedScan}"), clipNow);
+                StartInspect(SearchInspect.Initial, AheadLook(), runOwnScan, true, end == null ? requestedScan : FormattableString.Invariant($"approach failed ({end}), {requestedScan}"), clipNow);
                 return;
             case SearchWalk.Watch:
                 // The watch plan is consulted only after a successful arrival. A failed watch walk
@@ -351,7 +351,7 @@ public sealed partial class Type05AI : EnemyAI {
         Type05State source = Type05ClipPlan.WithSearchScan(State, 0, 0f, 0.0);
         ShownPose(source, time, out Type05Clip clip, out float shownTime);
         WritePhase(Type05ClipPlan.BeginIdle(source, time, clip, shownTime));
-        if (_searchInspect != SearchInspect.Arrived) {
+        if (_searchInspect != SearchInspect.Initial) {
             LeadInspected(time);
             return;
         }
@@ -632,7 +632,7 @@ public sealed partial class Type05AI : EnemyAI {
         bool accepted = cancelSpecific ? _hunt.KeepClue(clue, ruleNow, _searchSeconds) : _hunt.SearchClue(clue, ruleNow, _searchSeconds);
         _senses.Searching = true;
         Plugin.Log.LogInfo(FormattableString.Invariant($"[Type05] search clue robot {NetworkObjectId} at {ruleNow:F3} slot {slot} client {(hasClient ? clientId.ToString(CultureInfo.InvariantCulture) : "none")}: source {source}, accepted {Flag(accepted)}{(cancelSpecific & accepted ? (Inspecting ? ", inspect kept" : ", walk kept") : "")}, point ({clue.X:F2}, {clue.Y:F2}, {clue.Z:F2}), until {until:F3} -> {_hunt.Until:F3}"));
-        if (accepted && _searchSource != Type05SearchSource.Routine) {
+        if (accepted && _searchSource != Type05SearchSource.Real) {
             // ulong.MaxValue stands for a clue with no client.
             PromoteOrder(hasClient ? clientId : ulong.MaxValue, source, ruleNow);
         }
@@ -690,7 +690,7 @@ public sealed partial class Type05AI : EnemyAI {
     }
     private void EndSearch(string reason, double clipNow) {
         // A cold trail is recorded only when a routine search runs out of time.
-        if (reason == "deadline" && _searchSource == Type05SearchSource.Routine) {
+        if (reason == "deadline" && _searchSource == Type05SearchSource.Real) {
             RecordColdTrail(RuleNow);
         }
         EndSearchAction(reason, clipNow, true);

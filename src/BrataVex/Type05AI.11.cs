@@ -542,7 +542,7 @@ public sealed partial class Type05AI : EnemyAI
                     // With Scan disabled, a scan skips verification and starts a hunt at once,
                     // always identifying.
                     SenseOutcome(Type05SightReaction.Hunt, slot, ToVector(_senses.Feet(slot)),
-                                 restoreVision: true, identify: true, "sight", clipNow);
+                                 sightResult: true, identify: true, "sight", clipNow);
                     HuntSighting(slot, ruleNow);
                 }
                 return;
@@ -552,7 +552,7 @@ public sealed partial class Type05AI : EnemyAI
                 LogSeen(slot, kind, identify, ruleNow);
                 SenseOutcome(kind == Type05SenseCue.Hunt ? Type05SightReaction.Hunt
                              : Type05SightReaction.Search,
-                             slot, ToVector(_senses.Feet(slot)), restoreVision: true, identify, "sight", clipNow);
+                             slot, ToVector(_senses.Feet(slot)), sightResult: true, identify, "sight", clipNow);
                 if (kind == Type05SenseCue.Hunt) HuntSighting(slot, ruleNow);
                 return;
         }
@@ -586,7 +586,7 @@ public sealed partial class Type05AI : EnemyAI
     {
         var offer = _senses.OfferGlimpse(slot, clue, ruleNow);
         PresentClue(offer, slot, clue, ruleNow);
-        StopForSense(SenseNext.Investigate, offer == Type05ClueOffer.Started ? "glimpse" : "glimpse replaced", clipNow);
+        StopForSense(SenseNext.Stand, offer == Type05ClueOffer.Started ? "glimpse" : "glimpse replaced", clipNow);
     }
 
     /// <summary>Faces the clue.</summary>
@@ -608,7 +608,7 @@ public sealed partial class Type05AI : EnemyAI
         if (action == Type05InvestigateAction.Search)
         {
             SenseOutcome(Type05SightReaction.Search, _senses.ClueSlot, ToVector(_senses.Clue),
-                         restoreVision: false, identify: false,
+                         sightResult: false, identify: false,
                          routeEnded ? "route ended" : "at the clue", clipNow);
             return;
         }

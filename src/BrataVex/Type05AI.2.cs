@@ -6,7 +6,6 @@ using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
-using ZENRIRIXCore;
 using ObnoTec.Shared;
 using BrataVex.World;
 using Random = UnityEngine.Random;

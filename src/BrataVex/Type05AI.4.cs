@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using ObnoTec.Shared;
-using ObnoTec.Shared.AI;
-using BrataVex.Fx;
-using BrataVex.Runtime;
 using BrataVex.World;
 using UnityEngine;
 
@@ -469,10 +466,10 @@ namespace BrataVex
                 switch (State.Phase)
                 {
                     case Type05Phase.Attacking:
-                    case Type05Phase.Observing:
-                    case Type05Phase.Dead: case Type05Phase.Buried:
-                    case Type05Phase.DeathSeek:
-                    case Type05Phase.HauntEasing:
+                    case Type05Phase.Inspecting:
+                    case Type05Phase.Dead: case Type05Phase.Shutdown:
+                    case Type05Phase.Dying:
+                    case Type05Phase.Waking:
                         return false;
                     default:
                         return true;

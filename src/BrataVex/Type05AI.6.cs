@@ -209,40 +209,40 @@ namespace BrataVex {
             }
             bool onPath = agent != null && agent.isOnNavMesh && agent.hasPath;
             // Invariant formatting keeps dots as decimal marks whatever the machine's culture.
-            Plugin.Log.LogInfo(FormattableString.Invariant(
-                $"[Type05] hunt cancel robot {NetworkObjectId} at {RuleNow:F3} {phase}: "
-                + $"reason {reason}, target cleared {Flag(_hunt.Active)}, "
-                + $"route held {Flag(onPath)}"));
+            Plugin.Log.LogInfo(
+                FormattableString.Invariant($"[Type05] hunt cancel robot {NetworkObjectId} at {RuleNow:F3} {phase}: ")
+                + FormattableString.Invariant($"reason {reason}, target cleared {Flag(_hunt.Active)}, ")
+                + FormattableString.Invariant($"route held {Flag(onPath)}"));
         }
 
         // One report per close-range entry and per release of the hold.
         void LogApproach(string what, float distance) {
-            Plugin.Log.LogInfo(FormattableString.Invariant(
-                $"[Type05] catch approach {what} robot {NetworkObjectId} "
-                + $"distance {distance:F2}"));
+            Plugin.Log.LogInfo(
+                FormattableString.Invariant($"[Type05] catch approach {what} robot {NetworkObjectId} ")
+                + FormattableString.Invariant($"distance {distance:F2}"));
         }
 
         // Hunt entry, with both the rule clock and the server clock.
         void LogHuntBegin(string source, double ruleNow, double clipNow) {
             Type05Point last = _hunt.LastKnown;
-            Plugin.Log.LogInfo(FormattableString.Invariant(
-                $"[Type05] hunt begin robot {NetworkObjectId} at {ruleNow:F3} "
-                + $"(server time {clipNow:F3}) slot {_hunt.Slot} client {_hunt.ClientId}: "
-                + $"source {source}, known ({last.X:F2}, {last.Y:F2}, {last.Z:F2}), "
-                + $"gait {Type05ClipPlan.StateName(_hunt.GaitClip)}, "
-                + $"chase start {(_chaseStartPending ? Type05ClipPlan.StateName(_chaseStartClip) : "none")}, "
-                + $"look {Flag(_huntLooks)}"));
+            Plugin.Log.LogInfo(
+                FormattableString.Invariant($"[Type05] hunt begin robot {NetworkObjectId} at {ruleNow:F3} ")
+                + FormattableString.Invariant($"(server time {clipNow:F3}) slot {_hunt.Slot} client {_hunt.ClientId}: ")
+                + FormattableString.Invariant($"source {source}, known ({last.X:F2}, {last.Y:F2}, {last.Z:F2}), ")
+                + FormattableString.Invariant($"gait {Type05ClipPlan.StateName(_hunt.GaitClip)}, ")
+                + FormattableString.Invariant($"chase start {(_chaseStartPending ? Type05ClipPlan.StateName(_chaseStartClip) : "none")}, ")
+                + FormattableString.Invariant($"look {Flag(_huntLooks)}"));
         }
 
         // The speed fact: what the hunt speed is and what the agent moves at.
         void LogHuntSpeed(string what, float speed, float factor, double ruleNow) {
-            Plugin.Log.LogInfo(FormattableString.Invariant(
-                $"[Type05] hunt speed robot {NetworkObjectId} at {ruleNow:F3} "
-                + $"slot {_hunt.Slot} {what}: aim dot {_hunt.AimDot:F3}, "
-                + $"away {Flag(_hunt.AimsAway)}, hunt speed {Plugin.ModConfig.HuntSpeed.Value:F3} m/s, "
-                + $"factor {factor:F2}, requested {speed:F3} m/s, "
-                + $"actual {Planar(agent.velocity):F2} m/s, "
-                + $"on NavMesh {Flag(agent.isOnNavMesh)}, on link {Flag(agent.isOnOffMeshLink)}"));
+            Plugin.Log.LogInfo(
+                FormattableString.Invariant($"[Type05] hunt speed robot {NetworkObjectId} at {ruleNow:F3} ")
+                + FormattableString.Invariant($"slot {_hunt.Slot} {what}: aim dot {_hunt.AimDot:F3}, ")
+                + FormattableString.Invariant($"away {Flag(_hunt.AimsAway)}, hunt speed {Plugin.ModConfig.HuntSpeed.Value:F3} m/s, ")
+                + FormattableString.Invariant($"factor {factor:F2}, requested {speed:F3} m/s, ")
+                + FormattableString.Invariant($"actual {Planar(agent.velocity):F2} m/s, ")
+                + FormattableString.Invariant($"on NavMesh {Flag(agent.isOnNavMesh)}, on link {Flag(agent.isOnOffMeshLink)}"));
         }
 
         // Every build of a hunt path: goal, distance, verdict.
@@ -250,10 +250,10 @@ namespace BrataVex {
                          NavMeshPathStatus status, double ruleNow) {
             string verdict = status switch { NavMeshPathStatus.PathComplete => "complete",
                 NavMeshPathStatus.PathPartial => "partial", _ => "none" };
-            Plugin.Log.LogInfo(FormattableString.Invariant(
-                $"[Type05] hunt path robot {NetworkObjectId} at {ruleNow:F3} "
-                + $"slot {_hunt.Slot} ({reason}): goal ({goal.x:F2}, {goal.y:F2}, {goal.z:F2}) "
-                + $"{distance:F2} m away, route {verdict}, next {_hunt.NextPathAt:F3}"));
+            Plugin.Log.LogInfo(
+                FormattableString.Invariant($"[Type05] hunt path robot {NetworkObjectId} at {ruleNow:F3} ")
+                + FormattableString.Invariant($"slot {_hunt.Slot} ({reason}): goal ({goal.x:F2}, {goal.y:F2}, {goal.z:F2}) ")
+                + FormattableString.Invariant($"{distance:F2} m away, route {verdict}, next {_hunt.NextPathAt:F3}"));
         }
 
         // The last-known point in the lifecycle log.
@@ -264,12 +264,12 @@ namespace BrataVex {
             string info = _hunt.FreshAt >= _hunt.SeenAt
                 ? FormattableString.Invariant($"fresh {ruleNow - _hunt.FreshAt:F2} s ago")
                 : "trail not started";
-            Plugin.Log.LogInfo(FormattableString.Invariant(
-                $"[Type05] hunt trail robot {NetworkObjectId} at {ruleNow:F3} slot {_hunt.Slot} "
-                + $"client {_hunt.ClientId} event {what} ({reason}): "
-                + $"seen {ruleNow - _hunt.SeenAt:F2} s ago, {info}, "
-                + $"points {_hunt.TrailCount}, pushes {_hunt.Pushes}, sounds {_hunt.Sounds}, "
-                + $"tracked {_hunt.Tracked}, known ({last.X:F2}, {last.Y:F2}, {last.Z:F2})"));
+            Plugin.Log.LogInfo(
+                FormattableString.Invariant($"[Type05] hunt trail robot {NetworkObjectId} at {ruleNow:F3} slot {_hunt.Slot} ")
+                + FormattableString.Invariant($"client {_hunt.ClientId} event {what} ({reason}): ")
+                + FormattableString.Invariant($"seen {ruleNow - _hunt.SeenAt:F2} s ago, {info}, ")
+                + FormattableString.Invariant($"points {_hunt.TrailCount}, pushes {_hunt.Pushes}, sounds {_hunt.Sounds}, ")
+                + FormattableString.Invariant($"tracked {_hunt.Tracked}, known ({last.X:F2}, {last.Y:F2}, {last.Z:F2})"));
         }
 
         void OnNetworkSpawnLamp() {
@@ -609,10 +609,10 @@ namespace BrataVex {
             double elapsedMs = (Stopwatch.GetTimestamp() - started) * 1000d / Stopwatch.Frequency;
             if (chosen < 0) {
                 if (!_noStopLogged) {
-                    Plugin.Log.LogInfo(FormattableString.Invariant(
-                        $"[Type05] pick found no stop in {elapsedMs:F2} ms: {_nodesInRange.Count} nodes in range, "
-                        + $"{_candidates.Count} tried, {reachable} reachable; loop {_loop.Done}/{_loop.Target} "
-                        + $"{(_loop.NoStopDelay <= 0f ? "ends early" : "idles and retries")}"));
+                    Plugin.Log.LogInfo(
+                        FormattableString.Invariant($"[Type05] pick found no stop in {elapsedMs:F2} ms: {_nodesInRange.Count} nodes in range, ")
+                        + FormattableString.Invariant($"{_candidates.Count} tried, {reachable} reachable; loop {_loop.Done}/{_loop.Target} ")
+                        + FormattableString.Invariant($"{(_loop.NoStopDelay <= 0f ? "ends early" : "idles and retries")}"));
                 }
                 return false;
             }
@@ -626,10 +626,10 @@ namespace BrataVex {
             // PathLength has just refilled the corner buffer with the last candidate tried, so the
             // chosen path's corners must be read again here.
             _cornerCount = ReadCorners(_path);
-            Plugin.Log.LogInfo(FormattableString.Invariant(
-                $"[Type05] pick stop {_loop.Done + 1}/{_loop.Target} in {elapsedMs:F2} ms: "
-                + $"{_nodesInRange.Count} nodes in range, {_candidates.Count} tried, {reachable} reachable, "
-                + $"chose ({_stop.x:F2}, {_stop.y:F2}, {_stop.z:F2}) path {_candidates[chosen].PathLength:F2} m"));
+            Plugin.Log.LogInfo(
+                FormattableString.Invariant($"[Type05] pick stop {_loop.Done + 1}/{_loop.Target} in {elapsedMs:F2} ms: ")
+                + FormattableString.Invariant($"{_nodesInRange.Count} nodes in range, {_candidates.Count} tried, {reachable} reachable, ")
+                + FormattableString.Invariant($"chose ({_stop.x:F2}, {_stop.y:F2}, {_stop.z:F2}) path {_candidates[chosen].PathLength:F2} m"));
             return true;
         }
 
@@ -737,9 +737,9 @@ namespace BrataVex {
                 Type05State state = State;
                 ShownPose(in state, start, out Type05Clip shownClip, out float shownStart);
                 WritePhase(Type05ClipPlan.BeginTurning(state, start, clip, yaw, step, shownClip, shownStart));
-                Plugin.Log.LogInfo(FormattableString.Invariant(
-                    $"[Type05] turn {Type05ClipPlan.StateName(clip)} {step:F1} deg from yaw {yaw:F1} "
-                    + $"toward {_wantedYaw:F1} (remaining {remaining:F1} deg)"));
+                Plugin.Log.LogInfo(
+                    FormattableString.Invariant($"[Type05] turn {Type05ClipPlan.StateName(clip)} {step:F1} deg from yaw {yaw:F1} ")
+                    + FormattableString.Invariant($"toward {_wantedYaw:F1} (remaining {remaining:F1} deg)"));
                 _step = MotionStep.Turn;
                 return;
             }

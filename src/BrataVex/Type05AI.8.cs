@@ -6,7 +6,6 @@ using Unity.Netcode;
 using UnityEngine;
 using W = UnityEngine.Rendering.HighDefinition;
 using System.Runtime.CompilerServices;
-using ZENRIRIXCore;
 using ObnoTec.Shared;
 using BrataVex.World;
 

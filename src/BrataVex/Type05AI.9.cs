@@ -729,7 +729,7 @@ public sealed partial class Type05AI : EnemyAI
     private void BeginSearch(int slot, ulong clientId, Vector3 point, string reason, bool afterHunt, double clipNow)
     {
         // With no source, the first stretch of the search lasts the configured search length.
-        BeginSearch(slot, clientId, point, reason, afterHunt, clipNow, Type05SearchSource.None, Plugin.ModConfig.SearchSeconds.Value);
+        BeginSearch(slot, clientId, point, reason, afterHunt, clipNow, Type05SearchSource.Real, Plugin.ModConfig.SearchSeconds.Value);
     }
 
     private void BeginSearch(int slot, ulong clientId, Vector3 point, string reason, bool afterHunt, double clipNow, Type05SearchSource source, float firstSeconds)
@@ -756,7 +756,7 @@ public sealed partial class Type05AI : EnemyAI
         _searchSource = source;
         // A search started from a source is marked for a later restart; one started with no source
         // is not.
-        _searchRestartDue = source != Type05SearchSource.None;
+        _searchRestartDue = source != Type05SearchSource.Real;
         _hunt.BeginSearch(ToPoint(point), ruleNow, firstSeconds, listenSeconds, afterHunt, tactics);
         _searchPause.Reset(Type05DoorRules.ClampWorkSeconds(config.DoorWorkSeconds.Value));
         ResetSearchAction();

@@ -252,7 +252,7 @@ namespace BrataVex
             state = Type05ClipPlan.EndCatch(state);
             _rebooting = false;
             _hurtSpeed = 0f;
-            DoorEvent(Type05DoorEvent.Exhausted, permanent ? "dying" : "shutdown");
+            DoorEvent(permanent ? Type05DoorEvent.FinalDeath : Type05DoorEvent.Shutdown, permanent ? "dying" : "shutdown");
             AbortStep(clipNow);
             CancelSense(permanent ? "dying" : "shutdown", clipNow);
             _hearing?.Clear();
@@ -279,7 +279,7 @@ namespace BrataVex
                     "[Type05] damage shutdown robot={0} cycle={1} start={2:F3} clipEnd={3:F3} "
                     + "recoverAt={4:F3} killCalls={5}",
                     NetworkObjectId, _cycle, clipNow,
-                    clipNow + Plugin.ClipLengths[(int)Type05Clip.ShutdownLoop],
+                    clipNow + Plugin.ClipLengths[(int)Type05Clip.Shutdown],
                     _recoverAt, _killCalls));
                 return;
             }

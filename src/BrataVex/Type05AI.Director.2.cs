@@ -210,7 +210,7 @@ public sealed partial class Type05AI : EnemyAI
         // while the robot is in those phases.
         bool working = phase == Type05Phase.Idle || phase == Type05Phase.Walking
             || phase == Type05Phase.Turning || phase == Type05Phase.Working;
-        if (!working || _step == MotionStep.None
+        if (!working || _step == MotionStep.Asleep
             || _step == MotionStep.SenseStand || state.SensePhase != Type05SensePhase.Quiet
             || CatchBusy || DoorBusy || EnemyStun.IsStunned(this) || _rebooting
             || _senseMove != 0 || _walkDropped != 0)

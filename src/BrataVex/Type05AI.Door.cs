@@ -503,7 +503,7 @@ public sealed partial class Type05AI : EnemyAI
         bool walking,
         double clipNow)
     {
-        if (status != NavMeshPathStatus.PartialPath || !RouteCutAllowed)
+        if (status != NavMeshPathStatus.PathPartial || !RouteCutAllowed)
         {
             return false;
         }

@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Text;
-using DusterStuff.Entities;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using BrataVex.World;
@@ -311,7 +310,7 @@ public sealed partial class Type05AI
         // Search intercept runs only for a reported search, and at most once every 0.5 s of rule
         // time.
         if (State.SensePhase != Type05SensePhase.Searching ||
-            _searchSource != Type05SearchSource.Reported ||
+            _searchSource != Type05SearchSource.Real ||
             ruleNow < _handoverCheckAt)
         {
             return false;
@@ -848,5 +847,40 @@ public sealed partial class Type05AI
                 HuntedNoiseHandover(noise, clipNow);
             }
         }
+    }
+
+    private bool TryHandover(Type05HandoverKind kind, int body, double ruleNow, double clipNow)
+    {
+        throw new NotImplementedException();
+    }
+
+    private bool CloserBodyHandover(Type05HandoverKind kind, Type05Point point, float radius, double ruleNow, double clipNow)
+    {
+        throw new NotImplementedException();
+    }
+
+    private bool ProximityHandover(double ruleNow, double clipNow)
+    {
+        throw new NotImplementedException();
+    }
+
+    private bool AmbushHandover(double ruleNow, double clipNow)
+    {
+        throw new NotImplementedException();
+    }
+
+    private void LogEligibleBodies(double clipNow)
+    {
+        throw new NotImplementedException();
+    }
+
+    private bool BodyHears(int body)
+    {
+        throw new NotImplementedException();
+    }
+
+    private bool BodyReaches(int body)
+    {
+        throw new NotImplementedException();
     }
 }

@@ -589,6 +589,20 @@ public sealed partial class Type05AI : EnemyAI
 		}
 	}
 
+	/// <summary>
+	/// Runs on every client, the host included: the packet goes to this peer's player.
+	/// </summary>
+	[ClientRpc]
+	private void PlayCueClientRpc(Type05CuePacket packet)
+	{
+		throw new NotImplementedException();
+	}
+
+	private void OnNetworkSpawnBlood()
+	{
+		throw new NotImplementedException();
+	}
+
 	private void OnNetworkSpawnAudio()
 	{
 		Type05CueCatalogue catalogue = Type05AudioAssets.Catalogue;

@@ -57,7 +57,7 @@ internal static class Type05LampRule
 	{
 		// The uint compare covers phase values 7 to 9 in one test, since values below 7 wrap to
 		// large numbers.
-		if (phase == Type05Phase.Spawning || (uint)(phase - 7) <= 2u)
+		if (phase == Type05Phase.Dormant || (uint)(phase - 7) <= 2u)
 		{
 			return Type05EyeVisualMode.Off;
 		}

@@ -161,10 +161,10 @@ public sealed partial class Type05AI : EnemyAI
     {
         var position = noise.Position;
         // Invariant formatting keeps '.' as the decimal separator on every system culture.
-        Plugin.Log.LogInfo(FormattableString.Invariant(
-            $"[Type05] sense noise robot {NetworkObjectId} at {ruleNow:F3} {noise.Source} slot {noise.Slot} " +
-            $"at ({position.X:F2}, {position.Y:F2}, {position.Z:F2}): loudness {noise.Loudness:F2}, " +
-            $"distance {distance:F2} m, range {range:F2} m, wall {LineText(!wall, wallTested)}: {outcome}"));
+        Plugin.Log.LogInfo(
+            FormattableString.Invariant($"[Type05] sense noise robot {NetworkObjectId} at {ruleNow:F3} {noise.Source} slot {noise.Slot} ") +
+            FormattableString.Invariant($"at ({position.X:F2}, {position.Y:F2}, {position.Z:F2}): loudness {noise.Loudness:F2}, ") +
+            FormattableString.Invariant($"distance {distance:F2} m, range {range:F2} m, wall {LineText(!wall, wallTested)}: {outcome}"));
     }
 
     /// <summary>
@@ -187,11 +187,11 @@ public sealed partial class Type05AI : EnemyAI
 
         var clue = Type05Hearing.ChooseClue(position, certain, found, snapped);
         var settled = certain ? (found ? FormattableString.Invariant($"found ({snapped.X:F2}, {snapped.Y:F2}, {snapped.Z:F2})") : "none") : "not asked";
-        Plugin.Log.LogInfo(FormattableString.Invariant(
-            $"[Type05] sense noise clue robot {NetworkObjectId} at {ruleNow:F3}: " +
-            $"true ({position.X:F2}, {position.Y:F2}, {position.Z:F2}), " +
-            $"raw ({raw.X:F2}, {raw.Y:F2}, {raw.Z:F2}) offset {Flag(certain)}, navmesh {settled}, " +
-            $"clue ({clue.X:F2}, {clue.Y:F2}, {clue.Z:F2})"));
+        Plugin.Log.LogInfo(
+            FormattableString.Invariant($"[Type05] sense noise clue robot {NetworkObjectId} at {ruleNow:F3}: ") +
+            FormattableString.Invariant($"true ({position.X:F2}, {position.Y:F2}, {position.Z:F2}), ") +
+            FormattableString.Invariant($"raw ({raw.X:F2}, {raw.Y:F2}, {raw.Z:F2}) offset {Flag(certain)}, navmesh {settled}, ") +
+            FormattableString.Invariant($"clue ({clue.X:F2}, {clue.Y:F2}, {clue.Z:F2})"));
         return clue;
     }
 
@@ -270,9 +270,9 @@ public sealed partial class Type05AI : EnemyAI
     private void LogRedirect(string what)
     {
         var clue = ToVector(_senses.Clue);
-        Plugin.Log.LogInfo(FormattableString.Invariant(
-            $"[Type05] sense investigate redirect robot {NetworkObjectId} at {RuleNow:F3}: " +
-            $"clue ({clue.x:F2}, {clue.y:F2}, {clue.z:F2}) {Vector3.Distance(transform.position, clue):F2} m away, step {_step}: {what}"));
+        Plugin.Log.LogInfo(
+            FormattableString.Invariant($"[Type05] sense investigate redirect robot {NetworkObjectId} at {RuleNow:F3}: ") +
+            FormattableString.Invariant($"clue ({clue.x:F2}, {clue.y:F2}, {clue.z:F2}) {Vector3.Distance(transform.position, clue):F2} m away, step {_step}: {what}"));
     }
 
     /// <summary>
@@ -309,7 +309,7 @@ public sealed partial class Type05AI : EnemyAI
     /// </summary>
     private void UpdateVoice()
     {
-        if (!IsSpawned || State.Phase == Type05Phase.Asleep)
+        if (!IsSpawned || State.Phase == Type05Phase.Dormant)
         {
             return;
         }
@@ -571,7 +571,7 @@ public sealed partial class Type05AI : EnemyAI
         }
 
         var read = ReadTarget(_hunt.Slot, _hunt.ClientId, out var target);
-        if (read == TargetRead.Gone)
+        if (read == TargetRead.Lost)
         {
             EndHunt(Type05HuntEnd.TargetLost, ruleNow, clipNow);
             return;
@@ -611,10 +611,10 @@ public sealed partial class Type05AI : EnemyAI
             if (!_huntLossLogged)
             {
                 _huntLossLogged = true;
-                Plugin.Log.LogInfo(FormattableString.Invariant(
-                    $"[Type05] hunt lost robot {NetworkObjectId} at {ruleNow:F3} slot {_hunt.Slot} client {_hunt.ClientId}: " +
-                    $"seen {_hunt.SeenAt:F3}, fresh {_hunt.FreshAt:F3}, momentum until {_hunt.SeenAt + momentum:F3}, " +
-                    $"{(read == TargetRead.Read ? "targetable" : "not targetable")}"));
+                Plugin.Log.LogInfo(
+                    FormattableString.Invariant($"[Type05] hunt lost robot {NetworkObjectId} at {ruleNow:F3} slot {_hunt.Slot} client {_hunt.ClientId}: ") +
+                    FormattableString.Invariant($"seen {_hunt.SeenAt:F3}, fresh {_hunt.FreshAt:F3}, momentum until {_hunt.SeenAt + momentum:F3}, ") +
+                    FormattableString.Invariant($"{(read == TargetRead.Read ? "targetable" : "not targetable")}"));
             }
 
             // These steps mean the momentum window has passed. That is logged once per loss.
@@ -807,9 +807,9 @@ public sealed partial class Type05AI : EnemyAI
         if (!_huntReady)
         {
             _huntReady = true;
-            Plugin.Log.LogInfo(FormattableString.Invariant(
-                $"[Type05] hunt ready robot {NetworkObjectId} at {ruleNow:F3} slot {_hunt.Slot} client {_hunt.ClientId}: " +
-                $"distance {distance:F2} m, visible true"));
+            Plugin.Log.LogInfo(
+                FormattableString.Invariant($"[Type05] hunt ready robot {NetworkObjectId} at {ruleNow:F3} slot {_hunt.Slot} client {_hunt.ClientId}: ") +
+                FormattableString.Invariant($"distance {distance:F2} m, visible true"));
         }
 
         TryAdmitCatch(visible, distance, clipNow);

@@ -667,9 +667,9 @@ namespace BrataVex.World
                 }
                 _impactLineAt = now;
             }
-            Plugin.Log.LogInfo(FormattableString.Invariant(
-                $"[Type05] body impact body {Index} at {now:F3}: sender {sender}, point ({point.x:F2}, {point.y:F2}, "
-                + $"{point.z:F2}), admitted {Type05AI.Flag(accepted)}, reason {Type05HandoverRules.ImpactText(impact)}"));
+            Plugin.Log.LogInfo(
+                FormattableString.Invariant($"[Type05] body impact body {Index} at {now:F3}: sender {sender}, point ({point.x:F2}, {point.y:F2}, ")
+                + FormattableString.Invariant($"{point.z:F2}), admitted {Type05AI.Flag(accepted)}, reason {Type05HandoverRules.ImpactText(impact)}"));
         }
 
         /// <summary>The live, controlled player script of a client id, or null.</summary>

@@ -12,14 +12,6 @@ namespace ObnoTec.Shared
         SessionEnding
     }
 
-    internal enum PluginDestroyAction
-    {
-        Nothing,
-        HostOwnsShutdown,
-        WarnHostAlive,
-        TearDown
-    }
-
     internal static class RoundResetPatches
     {
         static bool _installed;

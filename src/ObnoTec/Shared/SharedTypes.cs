@@ -15,11 +15,4 @@ namespace ObnoTec.Shared
         Started,
         Ended
     }
-
-    internal enum TeardownReason
-    {
-        ApplicationQuit,
-        HostDestroyedMidSession,
-        PluginDestroyedWithoutActiveHost
-    }
 }

@@ -1,0 +1,6 @@
+namespace BrataVex
+{
+    internal struct Type05Dwell
+    {
+    }
+}

@@ -1,0 +1,12 @@
+namespace BrataVex;
+
+internal enum Type05SenseCue
+{
+	None,
+	Glimpse,
+	GlimpseRefused,
+	Scan,
+	Verify,
+	Hunt,
+	Search
+}

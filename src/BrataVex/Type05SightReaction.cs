@@ -1,0 +1,8 @@
+namespace BrataVex;
+
+internal enum Type05SightReaction
+{
+	Verify,
+	Hunt,
+	Search
+}

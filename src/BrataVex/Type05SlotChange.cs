@@ -1,0 +1,9 @@
+namespace BrataVex;
+
+internal enum Type05SlotChange
+{
+	None,
+	Arrived,
+	Left,
+	Replaced
+}

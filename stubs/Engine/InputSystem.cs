@@ -1,0 +1,82 @@
+// Stand-in for Unity's Input System (UnityEngine.InputSystem): the action asset, actions and their bindings.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine.InputSystem.Utilities;
+
+namespace UnityEngine.InputSystem
+{
+	public enum InputActionChange
+	{
+		ActionEnabled = 0,
+		ActionDisabled = 1,
+		ActionMapEnabled = 2,
+		ActionMapDisabled = 3,
+		ActionStarted = 4,
+		ActionPerformed = 5,
+		ActionCanceled = 6,
+		BoundControlsAboutToChange = 7,
+		BoundControlsChanged = 8,
+	}
+
+	public struct InputBinding
+	{
+		public string name { get; set; }
+		public string path { get; set; }
+		public string overridePath { get; set; }
+		public bool isComposite { get; set; }
+		public bool isPartOfComposite { get; set; }
+		public string effectivePath => overridePath ?? path;
+	}
+
+	public sealed class InputAction
+	{
+		internal readonly List<InputBinding> _bindings = new List<InputBinding>();
+
+		public InputAction(string name = null) { this.name = name; }
+
+		public string name { get; }
+		public ReadOnlyArray<InputBinding> bindings => new ReadOnlyArray<InputBinding>(_bindings.ToArray());
+	}
+
+	public sealed class InputActionAsset : ScriptableObject
+	{
+		internal readonly List<InputAction> _actions = new List<InputAction>();
+
+		/// <summary>The action with this name (case-insensitive), or null.</summary>
+		public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
+		{
+			foreach (var a in _actions)
+				if (string.Equals(a.name, actionNameOrId, StringComparison.OrdinalIgnoreCase)) return a;
+			if (throwIfNotFound) throw new ArgumentException("No action '" + actionNameOrId + "'.", nameof(actionNameOrId));
+			return null;
+		}
+	}
+
+	public static class InputActionRebindingExtensions
+	{
+		public static string GetBindingDisplayString(this InputAction action, int bindingIndex) => throw new NotImplementedException();
+	}
+
+	public static class InputSystem
+	{
+		public static InputActionAsset actions { get; set; }
+
+		public static event Action<object, InputActionChange> onActionChange;
+	}
+}
+
+namespace UnityEngine.InputSystem.Utilities
+{
+	public struct ReadOnlyArray<TValue> : IReadOnlyList<TValue>
+	{
+		readonly TValue[] _array;
+
+		public ReadOnlyArray(TValue[] array) { _array = array; }
+
+		public int Count => _array?.Length ?? 0;
+		public TValue this[int index] => _array[index];
+		public IEnumerator<TValue> GetEnumerator() => ((IEnumerable<TValue>)(_array ?? new TValue[0])).GetEnumerator();
+		IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+	}
+}
