@@ -6,10 +6,14 @@ namespace BrataVex
     /// <summary>Places the round's dormant bodies and remembers their poses.</summary>
     internal static class Type05Bodies
     {
+        private static float _height;
+        private static float _diameter;
+
         /// <summary>Takes the shared body height and diameter measured at load.</summary>
         public static void Configure(float height, float diameter)
         {
-            throw new NotImplementedException();
+            _height = height;
+            _diameter = diameter;
         }
 
         public static void Place(RoundManager round)

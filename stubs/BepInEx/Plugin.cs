@@ -13,7 +13,10 @@ namespace BepInEx
         {
             var metadata = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
             string guid = metadata?.GUID ?? GetType().FullName;
-            Info = new PluginInfo { Metadata = metadata, Instance = this, TypeName = GetType().FullName, Location = GetType().Assembly.Location };
+            // The chainloader lists the plug-in before creating it; a plug-in made any other way gets its own info.
+            Info = Bootstrap.Chainloader.PluginInfos.TryGetValue(guid, out var listed) && listed.Instance == null ? listed
+                : new PluginInfo { Metadata = metadata, TypeName = GetType().FullName, Location = GetType().Assembly.Location };
+            Info.Instance = this;
             Logger = new ManualLogSource(metadata?.Name ?? guid);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, guid + ".cfg"), false);
         }

@@ -42,17 +42,25 @@ namespace Dawn
         public static readonly NamespacedKey Biped = NamespacedKey.From("dawn_lib", "biped");
     }
 
-    /// <summary>What a weight is asked for: the moon being played and the tags of its interior.</summary>
+    /// <summary>What a weight is asked for: the moon being played and the interior with its tags.</summary>
     public sealed class SpawnWeightContext
     {
-        public SpawnWeightContext(SelectableLevel level, string interiorName, IReadOnlyCollection<NamespacedKey> interiorTags)
+        public SpawnWeightContext(NamespacedKey moon, string moonName, int routePrice, string interiorName,
+            IReadOnlyCollection<NamespacedKey> interiorTags)
         {
-            Level = level;
+            Moon = moon;
+            MoonName = moonName;
+            RoutePrice = routePrice;
             InteriorName = interiorName;
             InteriorTags = interiorTags;
         }
 
-        public SelectableLevel Level { get; }
+        /// <summary>The moon's key, such as lethal_company:vow.</summary>
+        public NamespacedKey Moon { get; }
+        /// <summary>The moon as the terminal names it, such as "56 Vow".</summary>
+        public string MoonName { get; }
+        /// <summary>What the route there costs; 0 for a free moon.</summary>
+        public int RoutePrice { get; }
         public string InteriorName { get; }
         public IReadOnlyCollection<NamespacedKey> InteriorTags { get; }
     }

@@ -72,12 +72,14 @@ namespace UnityEngine
 			switch (obj)
 			{
 				case GameObject go:
+					go.SendOnDestroy();
 					go.transform.SetParent(null, true);
 					go.MarkDestroyed();
 					break;
 				case Transform _:
 					throw new InvalidOperationException("Destroying the transform component is not allowed.");
 				case Component c:
+					if (c is MonoBehaviour mb) mb.SendOnDestroy();
 					c.gameObject.RemoveComponent(c);
 					c.MarkDestroyed();
 					break;
@@ -265,7 +267,28 @@ namespace UnityEngine
 
 		public Transform transform => (Transform)_components[0];
 		public GameObject gameObject => this;
-		public Scene scene => _scene;
+
+		/// <summary>The root's scene: a loaded asset's hierarchy has none.</summary>
+		public Scene scene
+		{
+			get
+			{
+				var t = transform;
+				while (t.parent != null) t = t.parent;
+				return t.gameObject._scene;
+			}
+		}
+
+		/// <summary>For the asset loader: this hierarchy is an asset, so its scripts get no messages until instantiated.</summary>
+		internal void MarkAsAsset() => _scene = default;
+
+		internal void SendOnDestroy()
+		{
+			foreach (var c in _components.ToArray())
+				if (c is MonoBehaviour mb) mb.SendOnDestroy();
+			var t = transform;
+			for (int i = t.childCount - 1; i >= 0; i--) t.GetChild(i).gameObject.SendOnDestroy();
+		}
 		public int layer { get; set; }
 		public string tag { get => _tag; set => _tag = value; }
 		public bool activeSelf => _activeSelf;
@@ -317,6 +340,8 @@ namespace UnityEngine
 				if (GetComponent(require.m_Type0) == null) AddComponent(require.m_Type0);
 			var c = (Component)Activator.CreateInstance(componentType, true);
 			AttachComponent(c);
+			// As in Unity, a script added to an active object in a scene wakes at once.
+			if (c is MonoBehaviour mb && activeInHierarchy && scene.IsValid()) mb.SendAwake();
 			return c;
 		}
 
@@ -465,6 +490,34 @@ namespace UnityEngine
 
 	public class MonoBehaviour : Behaviour
 	{
+		bool _awoken;
+
+		internal void SendAwake()
+		{
+			_awoken = true;
+			Send("Awake");
+		}
+
+		// OnDestroy only reaches a script that woke.
+		internal void SendOnDestroy()
+		{
+			if (!_awoken) return;
+			_awoken = false;
+			Send("OnDestroy");
+		}
+
+		// Unity's messages: the script's parameterless method of that name, whatever its access.
+		void Send(string message)
+		{
+			for (Type t = GetType(); t != typeof(MonoBehaviour); t = t.BaseType)
+			{
+				var m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+				if (m == null) continue;
+				try { m.Invoke(this, null); }
+				catch (TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
+				return;
+			}
+		}
 	}
 
 	[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]

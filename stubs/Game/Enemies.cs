@@ -12,6 +12,7 @@ public class EnemyAI : NetworkBehaviour
 	public Animator creatureAnimator;
 	public AudioSource creatureSFX;
 	public AudioSource creatureVoice;
+	public AudioClip dieSFX;
 	public Transform eye;
 	public GameObject[] allAINodes;
 	public bool isEnemyDead;
@@ -122,6 +123,8 @@ public class EnemyType : ScriptableObject
 	public EnemySize EnemySize;
 	public bool disableAnimatorWhenFar;
 	public NavSizeLimit SizeLimit;
+	public AudioClip hitBodySFX;
+	public AudioClip stunSFX;
 }
 
 public enum EnemySize

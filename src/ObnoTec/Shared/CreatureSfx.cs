@@ -1,4 +1,3 @@
-using System;
 using UnityEngine;
 
 namespace ObnoTec.Shared;
@@ -9,6 +8,8 @@ internal static class CreatureSfx
     /// <summary>A null clip leaves that slot without a sound.</summary>
     internal static void Apply(EnemyType type, EnemyAI ai, AudioClip hitSfx, AudioClip deathSfx, AudioClip stunSfx)
     {
-        throw new NotImplementedException();
+        type.hitBodySFX = hitSfx;
+        type.stunSFX = stunSfx;
+        ai.dieSFX = deathSfx;
     }
 }
