@@ -60,7 +60,7 @@ namespace HostRun
                 }
             }
             Console.WriteLine($"network prefabs: {string.Join(", ", DawnLib.NetworkPrefabs.Select(p => p.name))}");
-            var patched = Harmony.GetAllPatchedMethods().ToList();
+            var patched = Harmony.GetAllPatchedMethods().Where(m => Harmony.GetPatchInfo(m).Owners.Contains(PluginGuid)).ToList();
             Console.WriteLine($"patched methods ({patched.Count}): " +
                               string.Join(", ", patched.Select(m => m.DeclaringType.Name + "." + m.Name)));
             return DawnLib.Enemies.Count > 0;

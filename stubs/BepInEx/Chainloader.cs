@@ -16,10 +16,10 @@ namespace BepInEx.Bootstrap
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
 
         /// <summary>Loads the plug-in assemblies at these paths, as BepInEx does from its plugins folder.</summary>
-        public static List<PluginInfo> Load(params string[] paths) => Load(paths.Select(Assembly.LoadFrom));
+        public static List<PluginInfo> Load(params string[] paths) => Load(paths.Select(Assembly.LoadFrom).ToArray());
 
         /// <summary>Loads every plug-in these assemblies declare; returns the ones that woke.</summary>
-        public static List<PluginInfo> Load(IEnumerable<Assembly> assemblies)
+        public static List<PluginInfo> Load(params Assembly[] assemblies)
         {
             var found = assemblies
                 .SelectMany(a => a.GetTypes())
