@@ -187,9 +187,11 @@ namespace BrataVex
             throw new NotImplementedException();
         }
 
+        /// <summary>Clips shown in the walking phase, their phase moved by distance: the gaits and the chase starts.</summary>
         public static bool IsWalk(Type05Clip clip)
         {
-            throw new NotImplementedException();
+            return clip >= Type05Clip.Walk && clip <= Type05Clip.WalkRight
+                || clip == Type05Clip.ChaseStart1 || clip == Type05Clip.ChaseStart2;
         }
 
         public static bool IsChaseStart(Type05Clip clip)
@@ -200,7 +202,8 @@ namespace BrataVex
         /// <summary>The animator state name of a clip.</summary>
         public static string StateName(Type05Clip clip)
         {
-            throw new NotImplementedException();
+            // The controller's states and clips carry the enum's names.
+            return clip.ToString();
         }
     }
 }

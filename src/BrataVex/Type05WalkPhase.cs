@@ -35,7 +35,20 @@ namespace BrataVex
         /// <summary>The stride length in metres from foot samples taken across one clip.</summary>
         public static float MeasureStride(IReadOnlyList<Type05FootSample> samples)
         {
-            throw new NotImplementedException();
+            // The lower foot is planted, and under an in-place clip it slides back as far as the
+            // body walks. Each step between samples counts the planar travel of the foot lower
+            // over that step (its heights at both samples summed), so a cycle adds up to the
+            // ground covered.
+            float stride = 0f;
+            for (int i = 1; i < samples.Count; i++)
+            {
+                Type05FootSample a = samples[i - 1], b = samples[i];
+                bool left = a.Left.Y + b.Left.Y <= a.Right.Y + b.Right.Y;
+                stride += left
+                    ? Type05Point.PlanarDistance(a.Left, b.Left)
+                    : Type05Point.PlanarDistance(a.Right, b.Right);
+            }
+            return stride;
         }
     }
 }

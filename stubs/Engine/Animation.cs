@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine's animation types: Keyframe and AnimationCurve (evaluated as Unity does), Animator, clips, controllers.
 using System;
+using System.Collections.Generic;
 using System.Text;
 
 namespace UnityEngine
@@ -64,6 +65,10 @@ namespace UnityEngine
 	public sealed class AnimationClip : Object
 	{
 		public float length { get; internal set; }
+
+		internal bool Loop;
+		// Transform curves: the path below the Animator, the bound property (m_LocalPosition.x .. m_LocalRotation.w), the curve.
+		internal readonly List<(string path, string property, AnimationCurve curve)> Curves = new List<(string, string, AnimationCurve)>();
 	}
 
 	public class RuntimeAnimatorController : Object
@@ -86,8 +91,12 @@ namespace UnityEngine
 	{
 		internal int _tagHash;
 
+		public int shortNameHash { get; internal set; }
+		public int fullPathHash { get; internal set; }
+		/// <summary>Whole cycles done plus the fraction of the current one.</summary>
 		public float normalizedTime { get; internal set; }
 		public float length { get; internal set; }
+		public bool loop { get; internal set; }
 
 		public bool IsTag(string tag) => Animator.StringToHash(tag) == _tagHash;
 	}
@@ -114,11 +123,148 @@ namespace UnityEngine
 		}
 
 		public void SetBool(string name, bool value) => throw new NotImplementedException();
-		public void PlayInFixedTime(int stateNameHash, int layer, float fixedTime) => throw new NotImplementedException();
+
+		// One layer. A Play or CrossFade takes effect at the next Update, as in Unity. Kept in one
+		// readonly holder so an Instantiate copy starts without the original's playback.
+		sealed class Playing
+		{
+			public AnimationClip Clip;
+			public float Time;
+		}
+
+		sealed class Playback
+		{
+			public (int hash, float time, float fade, float progress)? Request;
+			public Playing Current, From;
+			public float Fade, Faded;
+			public RuntimeAnimatorController BoundTo;
+			// Every transform a clip of the controller animates, with its pose from before the first evaluation.
+			public readonly Dictionary<string, (Transform transform, Vector3 position, Quaternion rotation)> Bound =
+				new Dictionary<string, (Transform, Vector3, Quaternion)>();
+		}
+
+		readonly Playback _play = new Playback();
+
+		public void PlayInFixedTime(int stateNameHash, int layer, float fixedTime) => _play.Request = (stateNameHash, fixedTime, 0f, 0f);
+
 		public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer, float fixedTimeOffset, float normalizedTransitionTime) =>
-			throw new NotImplementedException();
-		public void Update(float deltaTime) => throw new NotImplementedException();
-		public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => throw new NotImplementedException();
-		public bool IsInTransition(int layerIndex) => throw new NotImplementedException();
+			_play.Request = (stateHashName, fixedTimeOffset, fixedTransitionDuration, normalizedTransitionTime);
+
+		/// <summary>Applies a pending Play or CrossFade, advances by deltaTime times speed and poses the bones.</summary>
+		public void Update(float deltaTime)
+		{
+			var p = _play;
+			if (p.Request is var (hash, time, fade, progress))
+			{
+				p.Request = null;
+				var clip = ClipOf(hash);
+				if (clip != null)
+				{
+					p.From = fade > 0f && p.Current != null ? p.Current : null;
+					p.Fade = fade;
+					p.Faded = progress * fade;
+					p.Current = new Playing { Clip = clip, Time = time };
+				}
+			}
+			if (p.Current == null) return;
+			float step = deltaTime * speed;
+			p.Current.Time += step;
+			if (p.From != null)
+			{
+				p.From.Time += step;
+				p.Faded += step;
+				if (p.Faded >= p.Fade) p.From = null;
+			}
+			Pose();
+		}
+
+		AnimationClip ClipOf(int hash)
+		{
+			foreach (var clip in runtimeAnimatorController?.animationClips ?? new AnimationClip[0])
+				if (clip != null && (StringToHash(clip.name) == hash || StringToHash("Base Layer." + clip.name) == hash)) return clip;
+			return null;
+		}
+
+		// Bones the clip leaves alone go back to their bound pose (write defaults); a cross-fade
+		// blends the two clips' poses by its progress.
+		void Pose()
+		{
+			var p = _play;
+			if (p.BoundTo != runtimeAnimatorController)
+			{
+				p.BoundTo = runtimeAnimatorController;
+				p.Bound.Clear();
+				foreach (var clip in runtimeAnimatorController.animationClips)
+					foreach (var curve in clip.Curves)
+						if (!p.Bound.ContainsKey(curve.path) && transform.Find(curve.path) is Transform t)
+							p.Bound[curve.path] = (t, t.localPosition, t.localRotation);
+			}
+			float weight = p.From != null ? p.Faded / p.Fade : 1f;
+			foreach (var pair in p.Bound)
+			{
+				Sample(p.Current, pair.Key, pair.Value.position, pair.Value.rotation, out var position, out var rotation);
+				if (p.From != null)
+				{
+					Sample(p.From, pair.Key, pair.Value.position, pair.Value.rotation, out var fromPosition, out var fromRotation);
+					position = fromPosition + (position - fromPosition) * weight;
+					float sign = Quaternion.Dot(fromRotation, rotation) < 0f ? -1f : 1f;
+					rotation = new Quaternion(
+						fromRotation.x + (sign * rotation.x - fromRotation.x) * weight, fromRotation.y + (sign * rotation.y - fromRotation.y) * weight,
+						fromRotation.z + (sign * rotation.z - fromRotation.z) * weight, fromRotation.w + (sign * rotation.w - fromRotation.w) * weight);
+				}
+				pair.Value.transform.localPosition = position;
+				pair.Value.transform.localRotation = rotation;
+			}
+		}
+
+		static void Sample(Playing playing, string path, Vector3 position, Quaternion rotation, out Vector3 posed, out Quaternion turned)
+		{
+			float t = ClipTime(playing);
+			foreach (var curve in playing.Clip.Curves)
+			{
+				if (curve.path != path) continue;
+				float v = curve.curve.Evaluate(t);
+				switch (curve.property)
+				{
+					case "m_LocalPosition.x": position.x = v; break;
+					case "m_LocalPosition.y": position.y = v; break;
+					case "m_LocalPosition.z": position.z = v; break;
+					case "m_LocalRotation.x": rotation.x = v; break;
+					case "m_LocalRotation.y": rotation.y = v; break;
+					case "m_LocalRotation.z": rotation.z = v; break;
+					case "m_LocalRotation.w": rotation.w = v; break;
+				}
+			}
+			posed = position;
+			turned = rotation;
+		}
+
+		// A looping clip wraps, another holds its last frame.
+		static float ClipTime(Playing playing)
+		{
+			float length = playing.Clip.length;
+			if (length <= 0f) return 0f;
+			if (!playing.Clip.Loop) return Mathf.Clamp(playing.Time, 0f, length);
+			float t = playing.Time % length;
+			return t < 0f ? t + length : t;
+		}
+
+		/// <summary>The state playing; during a cross-fade the one faded from, as in Unity.</summary>
+		public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
+		{
+			var playing = _play.From ?? _play.Current;
+			if (playing == null) return default;
+			var clip = playing.Clip;
+			return new AnimatorStateInfo
+			{
+				shortNameHash = StringToHash(clip.name),
+				fullPathHash = StringToHash("Base Layer." + clip.name),
+				normalizedTime = clip.length > 0f ? playing.Time / clip.length : 0f,
+				length = clip.length,
+				loop = clip.Loop,
+			};
+		}
+
+		public bool IsInTransition(int layerIndex) => _play.From != null;
 	}
 }

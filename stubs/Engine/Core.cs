@@ -98,7 +98,7 @@ namespace UnityEngine
 		public static T FindObjectOfType<T>() where T : Object
 		{
 			foreach (var o in _live)
-				if (o is T t && (!(o is Component c) || c.gameObject.activeInHierarchy) && (!(o is GameObject g) || g.activeInHierarchy))
+				if (o is T t && InScene(o))
 					return t;
 			return null;
 		}
@@ -107,9 +107,16 @@ namespace UnityEngine
 		{
 			var list = new List<T>();
 			foreach (var o in _live)
-				if (o is T t && (!(o is Component c) || c.gameObject.activeInHierarchy) && (!(o is GameObject g) || g.activeInHierarchy))
+				if (o is T t && InScene(o))
 					list.Add(t);
 			return list.ToArray();
+		}
+
+		// Active scene objects; prefab assets and inactive objects are not found.
+		static bool InScene(Object o)
+		{
+			var go = o is Component c ? c.gameObject : o as GameObject;
+			return go == null || go.activeInHierarchy && go.scene.IsValid();
 		}
 
 		internal static T[] FindAll<T>() where T : Object
@@ -265,7 +272,21 @@ namespace UnityEngine
 
 		public Transform transform => (Transform)_components[0];
 		public GameObject gameObject => this;
-		public Scene scene => _scene;
+
+		/// <summary>The root's scene: a loaded asset's hierarchy has none.</summary>
+		public Scene scene
+		{
+			get
+			{
+				var t = transform;
+				while (t.parent != null) t = t.parent;
+				return t.gameObject._scene;
+			}
+		}
+
+		/// <summary>For the asset loader: this hierarchy is an asset, so its scripts get no messages until instantiated.</summary>
+		internal void MarkAsAsset() => _scene = default;
+
 		public int layer { get; set; }
 		public string tag { get => _tag; set => _tag = value; }
 		public bool activeSelf => _activeSelf;
