@@ -501,7 +501,7 @@ namespace BrataVex
             }
             var reaction = Type05Verify.Decide(distance, _senses.IsIdentified(slot), _senses.RecentHunt, true,
                 out bool identify);
-            React(reaction == Type05SightReaction.Verify ? Type05SenseCue.Verify : Type05SenseCue.Hunt,
+            React(reaction == Type05SightReaction.Verify ? Type05SenseCue.Scan : Type05SenseCue.Hunt,
                 slot, identify, clipNow, ruleNow);
         }
 

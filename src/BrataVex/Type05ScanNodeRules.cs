@@ -12,9 +12,31 @@ namespace BrataVex
 
     internal static class Type05ScanNodeRules
     {
+        /// <summary>
+        /// The node names what the robot does, as an enemy (node type 1); a wreck is a plain point
+        /// of interest (0), and a robot not yet woken shows no node.
+        /// </summary>
         public static Type05ScanNodeStatus ForRobot(Type05Phase phase, Type05SensePhase sense)
         {
-            throw new NotImplementedException();
+            string text = phase switch
+            {
+                Type05Phase.Dormant => string.Empty,
+                Type05Phase.Dying or Type05Phase.Dead => "Destroyed",
+                Type05Phase.Shutdown => "Shut down",
+                Type05Phase.Waking => "Waking",
+                Type05Phase.Attacking => "Attacking",
+                Type05Phase.Welding => "Welding",
+                _ => sense switch
+                {
+                    Type05SensePhase.Investigating => "Investigating",
+                    Type05SensePhase.Verifying => "Scanning",
+                    Type05SensePhase.Hunting => "Hunting",
+                    Type05SensePhase.Searching => "Searching",
+                    _ => phase == Type05Phase.Working ? "Working" : "Patrolling",
+                },
+            };
+            bool wreck = phase == Type05Phase.Dying || phase == Type05Phase.Dead;
+            return new Type05ScanNodeStatus { SubText = text, NodeType = wreck ? 0 : 1, Scannable = phase != Type05Phase.Dormant };
         }
 
         public static Type05ScanNodeStatus ForBody(Type05BodyMode mode, bool visible)

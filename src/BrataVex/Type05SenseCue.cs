@@ -6,7 +6,6 @@ internal enum Type05SenseCue
 	Glimpse,
 	GlimpseRefused,
 	Scan,
-	Verify,
 	Hunt,
 	Search
 }
