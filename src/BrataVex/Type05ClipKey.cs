@@ -18,7 +18,7 @@ namespace BrataVex
 
         public static Type05ClipKey Of(in Type05State state)
         {
-            throw new NotImplementedException();
+            return new Type05ClipKey((Type05Clip)state.Clip, state.Phase, state.ClipStartTime);
         }
 
         public bool Equals(Type05ClipKey other)

@@ -7,14 +7,23 @@ namespace BrataVex
     internal struct Type05State
     {
         /// <summary>
-        /// Dormant on the Sleep clip, naming no body (BodyIndex -1) and no target (TargetSlot -1).
+        /// Dormant on the Sleep clip, naming no body (BodyIndex -1), no target (TargetSlot -1), no
+        /// catch victim and no clip to blend from.
         /// </summary>
-        public static readonly Type05State Initial = new Type05State { BodyIndex = -1, TargetSlot = -1 };
+        public static readonly Type05State Initial = new Type05State
+        {
+            BodyIndex = -1, TargetSlot = -1, CatchSlot = -1, BlendClip = -1
+        };
 
         public Type05Phase Phase;
         /// <summary>A Type05Clip value, kept as an int so it indexes the per-clip tables.</summary>
         public int Clip;
         public double ClipStartTime;
+        /// <summary>The clip shown when this one started (-1 for none), crossfaded out over BlendSeconds.</summary>
+        public int BlendClip;
+        /// <summary>BlendClip's time at ClipStartTime.</summary>
+        public float BlendTime;
+        public float BlendSeconds;
 
         public float WalkPhase;
         public double WalkAnchorTime;
@@ -40,10 +49,14 @@ namespace BrataVex
         public float HeadLampBeamWidth;
 
         public Type05CatchStage CatchStage;
+        public int CatchSerial;
+        public int CatchSlot;
+        public ulong CatchClientId;
 
         public Type05DoorMode DoorOpMode;
         /// <summary>The door group's id; 0 is no door.</summary>
         public ulong DoorOpDoor;
+        public int DoorOpEpoch;
         public double DoorOpStartTime;
         public float DoorOpDuration;
 
