@@ -140,6 +140,7 @@ namespace BrataVex
                 {
                     return;
                 }
+                CatchTimelines = Type05CatchTimeline.Build(ClipLengths);
 
                 float blockerTop;
                 float bodyDiameter;

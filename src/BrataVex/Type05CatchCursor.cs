@@ -1,22 +1,31 @@
-using System;
-
 namespace BrataVex;
 
 /// <summary>Walks a catch timeline, handing out each effect once as its time comes.</summary>
 internal struct Type05CatchCursor
 {
+    private Type05CatchTimeline _timeline;
+    private int _next;
+
     internal void Begin(Type05CatchTimeline timeline)
     {
-        throw new NotImplementedException();
+        _timeline = timeline;
+        _next = 0;
     }
 
     internal bool TryNext(float elapsed, out Type05CatchEffect effect)
     {
-        throw new NotImplementedException();
+        effect = Type05CatchEffect.None;
+        if (_timeline == null || _next >= _timeline.Order.Length
+            || _timeline.TimeOf(_timeline.Order[_next]) > elapsed)
+        {
+            return false;
+        }
+        effect = _timeline.Order[_next++];
+        return true;
     }
 
     internal void Cancel()
     {
-        throw new NotImplementedException();
+        _timeline = null;
     }
 }

@@ -5,25 +5,32 @@ namespace BrataVex;
 /// <summary>Which player, per slot, has survived a catch.</summary>
 internal sealed class Type05CatchHistory
 {
-    private readonly int _slots;
+    private readonly bool[] _survived;
+    private readonly ulong[] _clients;
 
     internal Type05CatchHistory(int slots)
     {
-        _slots = slots;
+        _survived = new bool[slots];
+        _clients = new ulong[slots];
     }
 
     internal void MarkSurvived(int slot, ulong clientId)
     {
-        throw new NotImplementedException();
+        if ((uint)slot < (uint)_survived.Length)
+        {
+            _survived[slot] = true;
+            _clients[slot] = clientId;
+        }
     }
 
+    /// <summary>False once another client took the slot.</summary>
     internal bool Survived(int slot, ulong clientId)
     {
-        throw new NotImplementedException();
+        return (uint)slot < (uint)_survived.Length && _survived[slot] && _clients[slot] == clientId;
     }
 
     internal void Clear()
     {
-        throw new NotImplementedException();
+        Array.Clear(_survived, 0, _survived.Length);
     }
 }

@@ -54,7 +54,31 @@ namespace GameNetcodeStuff
 
 		public void TeleportPlayer(Vector3 pos)
 		{
-			throw new NotImplementedException();
+			transform.position = pos;
+		}
+
+		public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true)
+		{
+			if (isPlayerDead)
+			{
+				return;
+			}
+			health = Math.Max(0, health - damageNumber);
+			if (health == 0)
+			{
+				KillPlayer(Vector3.zero);
+			}
+		}
+
+		public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true)
+		{
+			if (isPlayerDead)
+			{
+				return;
+			}
+			health = 0;
+			isPlayerDead = true;
+			isPlayerControlled = false;
 		}
 
 		public void PlayFootstepSound()

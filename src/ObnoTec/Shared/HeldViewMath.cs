@@ -1,5 +1,3 @@
-using System;
-
 namespace ObnoTec.Shared
 {
     /// <summary>
@@ -7,13 +5,19 @@ namespace ObnoTec.Shared
     /// </summary>
     internal static class HeldViewMath
     {
+        /// <summary>A camera moved less than this (1 cm) is taken to be where the holder left it.</summary>
+        private const float MovedDistance = 0.01f;
+
+        /// <summary>How far the stale value sits from the current look, in degrees.</summary>
+        private const float StaleMargin = 10f;
+
         /// <summary>
         /// Whether the camera's local offset from its sampled position shows it was moved by
         /// something other than the holder.
         /// </summary>
         internal static bool CameraMovedByAnotherOwner(float dx, float dy, float dz)
         {
-            throw new NotImplementedException();
+            return dx * dx + dy * dy + dz * dz > MovedDistance * MovedDistance;
         }
 
         /// <summary>
@@ -22,7 +26,9 @@ namespace ObnoTec.Shared
         /// </summary>
         internal static float StaleSentCameraUp(float sentYaw, float cameraUp, float bodyYaw)
         {
-            throw new NotImplementedException();
+            // The sent look (oldCameraUp with the sent yaw) is set StaleMargin off the current
+            // look (cameraUp with the body's yaw), whichever way the two are compared.
+            return cameraUp + (bodyYaw - sentYaw) + StaleMargin;
         }
     }
 }
