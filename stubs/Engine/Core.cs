@@ -100,7 +100,7 @@ namespace UnityEngine
 		public static T FindObjectOfType<T>() where T : Object
 		{
 			foreach (var o in _live)
-				if (o is T t && (!(o is Component c) || c.gameObject.activeInHierarchy) && (!(o is GameObject g) || g.activeInHierarchy))
+				if (o is T t && InScene(o))
 					return t;
 			return null;
 		}
@@ -109,9 +109,16 @@ namespace UnityEngine
 		{
 			var list = new List<T>();
 			foreach (var o in _live)
-				if (o is T t && (!(o is Component c) || c.gameObject.activeInHierarchy) && (!(o is GameObject g) || g.activeInHierarchy))
+				if (o is T t && InScene(o))
 					list.Add(t);
 			return list.ToArray();
+		}
+
+		// Active scene objects; prefab assets and inactive objects are not found.
+		static bool InScene(Object o)
+		{
+			var go = o is Component c ? c.gameObject : o as GameObject;
+			return go == null || go.activeInHierarchy && go.scene.IsValid();
 		}
 
 		internal static T[] FindAll<T>() where T : Object
