@@ -513,7 +513,8 @@ namespace UnityEngine
 			Send("OnDestroy");
 		}
 
-		// Unity's messages: the script's parameterless method of that name, whatever its access.
+		// Unity's messages: the script's parameterless method of that name, whatever its access. As in
+		// Unity, an exception in a message goes to the log (here stderr) and the caller carries on.
 		void Send(string message)
 		{
 			for (Type t = GetType(); t != typeof(MonoBehaviour); t = t.BaseType)
@@ -521,7 +522,7 @@ namespace UnityEngine
 				var m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
 				if (m == null) continue;
 				try { m.Invoke(this, null); }
-				catch (TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
+				catch (TargetInvocationException e) { Console.Error.WriteLine($"{message} of {GetType().Name}: {e.InnerException}"); }
 				return;
 			}
 		}

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.Loader;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
@@ -71,6 +70,7 @@ public sealed class LoadTests : IDisposable, ILogListener
         // The weight reads the config on every ask: disabled, the enemy stays defined with weight 0.
         Plugin.ModConfig.Enabled.Value = false;
         Assert.Equal(0, enemy.InsideWeight.GetWeight(vow));
+        // Every target of the [HarmonyPatch] classes (23) and RoundResetPatches' three.
         Assert.Equal(26, PatchedBy(Guid).Count);
         Assert.Contains("StartOfRound.ReviveDeadPlayers", PatchedBy(Guid));
 
@@ -95,22 +95,31 @@ public sealed class LoadTests : IDisposable, ILogListener
     }
 
     [Theory]
-    [InlineData(null, "")]
+    [InlineData(null, "Missing asset bundle: ")]
     [InlineData("Type05Plate", "required part missing: Type05Plate with a Renderer under VisualRoot")]
     public void ABrokenBundleIsNamedAndNothingRegistered(string removedPart, string failure)
     {
-        // A copy of the plug-in in its own folder, loaded beside the shared stand-ins as BepInEx would.
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "BrataVex.dll"), Path.Combine(_dir, "BrataVex.dll"));
-        if (removedPart != null)
+        // The bundle beside the plug-in is broken for this load only; the collection runs alone.
+        string path = Path.Combine(AppContext.BaseDirectory, Plugin.BundleFilename);
+        string bundle = File.ReadAllText(path);
+        try
         {
-            string bundle = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, Plugin.BundleFilename));
-            File.WriteAllText(Path.Combine(_dir, Plugin.BundleFilename), bundle.Replace($"\"{removedPart}\"", "\"Removed\""));
+            if (removedPart == null)
+            {
+                File.Delete(path);
+            }
+            else
+            {
+                File.WriteAllText(path, bundle.Replace($"\"{removedPart}\"", "\"Removed\""));
+            }
+            Chainloader.Load(PluginFiles.Select(f => Path.Combine(AppContext.BaseDirectory, f)).ToArray());
         }
-        var context = new AssemblyLoadContext("broken-bundle", true);
-        Chainloader.Load(typeof(DawnLib).Assembly, typeof(ZENRIRIXCompany.ZENRIRIXCorePlugin).Assembly,
-            context.LoadFromAssemblyPath(Path.Combine(_dir, "BrataVex.dll")));
+        finally
+        {
+            File.WriteAllText(path, bundle);
+        }
 
-        Assert.Contains(_log, l => l.Contains(removedPart == null ? "Missing asset bundle: " + _dir : failure));
+        Assert.Contains(_log, l => l.Contains(failure));
         Assert.Empty(DawnLib.Enemies);
         Assert.Empty(DawnLib.NetworkPrefabs);
         Assert.Empty(PatchedBy(Guid));
