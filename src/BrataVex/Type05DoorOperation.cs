@@ -1,10 +1,11 @@
-using System;
-
 namespace BrataVex;
 
 /// <summary>The robot's current seal or cut of one door, stage by stage.</summary>
 internal struct Type05DoorOperation
 {
+    private double _stageStart;
+    private double _deadline;
+
     internal bool Active { get; private set; }
 
     internal Type05DoorMode Mode { get; private set; }
@@ -32,42 +33,76 @@ internal struct Type05DoorOperation
         float workSeconds,
         double now)
     {
-        throw new NotImplementedException();
+        Active = true;
+        Mode = mode;
+        Cause = cause;
+        Door = door;
+        Epoch = epoch;
+        Duration = Type05DoorRules.ClampWorkSeconds(workSeconds);
+        CueSent = false;
+        Enter(Type05DoorStage.Approach, now);
     }
 
+    /// <summary>Each stage gets its own deadline; work runs its duration plus a margin.</summary>
     internal void Enter(Type05DoorStage stage, double now)
     {
-        throw new NotImplementedException();
+        Stage = stage;
+        _stageStart = now;
+        _deadline = now + stage switch
+        {
+            Type05DoorStage.Approach => Type05DoorTuning.ApproachLimit,
+            Type05DoorStage.Close => Type05DoorTuning.CloseLimit,
+            Type05DoorStage.Position => Type05DoorTuning.PositionLimit,
+            Type05DoorStage.Work => Duration + Type05DoorTuning.WorkMargin,
+            Type05DoorStage.Retreat => Type05DoorTuning.RetreatLimit,
+            _ => 0
+        };
     }
 
     /// <summary>Lets the approach stage run for the walk's own deadline.</summary>
     internal void AllowApproachWalk(double seconds, double now)
     {
-        throw new NotImplementedException();
+        if (Stage == Type05DoorStage.Approach && now + seconds > _deadline)
+        {
+            _deadline = now + seconds;
+        }
     }
 
+    /// <summary>
+    /// True once per operation, when the cue has <see cref="Type05DoorTuning.CueLead"/> seconds
+    /// of work left to play over (at once for shorter work).
+    /// </summary>
     internal bool CueDue(double now)
     {
-        throw new NotImplementedException();
+        if (CueSent || Stage != Type05DoorStage.Work
+            || now < _stageStart + Duration - Type05DoorTuning.CueLead)
+        {
+            return false;
+        }
+
+        CueSent = true;
+        return true;
     }
 
     internal bool WorkDone(double now)
     {
-        throw new NotImplementedException();
+        return Stage == Type05DoorStage.Work && now >= _stageStart + Duration;
     }
 
     internal bool Expired(double now)
     {
-        throw new NotImplementedException();
+        return now >= _deadline;
     }
 
+    /// <summary>Ends the operation; its door, epoch, mode and cause stay readable for the logs.</summary>
     internal void Complete()
     {
-        throw new NotImplementedException();
+        Active = false;
+        Stage = Type05DoorStage.None;
     }
 
     internal void Cancel()
     {
-        throw new NotImplementedException();
+        Complete();
     }
 }

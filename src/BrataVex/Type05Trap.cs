@@ -1,5 +1,3 @@
-using System;
-
 namespace BrataVex;
 
 /// <summary>
@@ -21,20 +19,30 @@ internal struct Type05Trap
 
     internal void Begin(ulong door, int slot, ulong client, double now)
     {
-        throw new NotImplementedException();
+        Active = true;
+        Door = door;
+        Slot = slot;
+        Client = client;
+        Expires = now + Type05DoorTuning.TrapHold;
     }
 
     /// <summary>
     /// True once the trap should be cut. A sighting of the target can move
     /// <see cref="Expires"/>.
     /// </summary>
+    /// <remarks>A sighting keeps the trap at least <see cref="Type05DoorTuning.TrapSightRefresh"/> seconds past it.</remarks>
     internal bool Due(double now, bool targetValid, bool sighting, double sightTime)
     {
-        throw new NotImplementedException();
+        if (sighting && sightTime + Type05DoorTuning.TrapSightRefresh > Expires)
+        {
+            Expires = sightTime + Type05DoorTuning.TrapSightRefresh;
+        }
+
+        return !targetValid || now >= Expires;
     }
 
     internal void Clear()
     {
-        throw new NotImplementedException();
+        Active = false;
     }
 }

@@ -3,6 +3,7 @@ using System;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.AI;
 using UnityEngine.Events;
 
 public class DoorLock : NetworkBehaviour
@@ -15,44 +16,55 @@ public class DoorLock : NetworkBehaviour
 	// Private in the game; the plug-in reaches it by name.
 	private bool isDoorOpened;
 
+	// The door's own carving obstacle: it shuts the NavMesh through the doorway while locked.
+	private NavMeshObstacle navMeshObstacle;
+
 	private void Awake()
 	{
-		throw new NotImplementedException();
+		navMeshObstacle = GetComponent<NavMeshObstacle>();
+		if (navMeshObstacle != null)
+		{
+			navMeshObstacle.carving = true;
+			navMeshObstacle.enabled = isLocked;
+		}
 	}
 
 	public void SetDoorAsOpen(bool isOpen)
 	{
-		throw new NotImplementedException();
+		isDoorOpened = isOpen;
 	}
 
 	public void OpenDoorAsEnemy(bool setOpen)
 	{
-		throw new NotImplementedException();
+		isDoorOpened = setOpen;
 	}
 
+	// RPC bodies run directly: the one process holds every peer's door.
 	[ServerRpc(RequireOwnership = false)]
 	public void OpenDoorAsEnemyServerRpc()
 	{
-		throw new NotImplementedException();
+		OpenDoorAsEnemy(true);
 	}
 
 	[ServerRpc(RequireOwnership = false)]
 	public void CloseDoorNonPlayerServerRpc()
 	{
-		throw new NotImplementedException();
+		isDoorOpened = false;
 	}
 
 	public void UnlockDoor()
 	{
-		throw new NotImplementedException();
+		isLocked = false;
+		if (navMeshObstacle != null) navMeshObstacle.enabled = false;
 	}
 
 	public void UnlockDoorSyncWithServer()
 	{
-		throw new NotImplementedException();
+		if (isLocked) UnlockDoor();
 	}
 }
 
+/// <summary>The animated picture of a door: its bool drives the leaf's animators.</summary>
 public class AnimatedObjectTrigger : NetworkBehaviour
 {
 	public Animator triggerAnimator;
@@ -61,25 +73,37 @@ public class AnimatedObjectTrigger : NetworkBehaviour
 	public bool isBool;
 	public bool boolValue;
 
+	/// <summary>A player toggles the picture here and has the server pass it on.</summary>
 	public void TriggerAnimation(PlayerControllerB playerWhoTriggered)
 	{
-		throw new NotImplementedException();
+		if (!isBool) return;
+		SetBool(!boolValue);
+		UpdateAnimServerRpc(boolValue);
 	}
 
+	/// <summary>Toggles the picture, or with <paramref name="overrideBool"/> sets it open unless <paramref name="setBoolFalse"/>.</summary>
 	public void TriggerAnimationNonPlayer(bool playSecondaryAudio = false, bool overrideBool = false, bool setBoolFalse = false)
 	{
-		throw new NotImplementedException();
+		if (!isBool) return;
+		SetBool(overrideBool ? !setBoolFalse : !boolValue);
 	}
 
 	public void SetBoolOnClientOnly(bool setTo)
 	{
-		throw new NotImplementedException();
+		SetBool(setTo);
 	}
 
 	[ServerRpc(RequireOwnership = false)]
 	public void UpdateAnimServerRpc(bool setBool)
 	{
-		throw new NotImplementedException();
+		SetBool(setBool);
+	}
+
+	private void SetBool(bool value)
+	{
+		boolValue = value;
+		if (triggerAnimator != null) triggerAnimator.SetBool(animationString, value);
+		if (triggerAnimatorB != null) triggerAnimatorB.SetBool("on", value);
 	}
 }
 
@@ -100,6 +124,13 @@ public class InteractTrigger : NetworkBehaviour
 	public InteractEvent onInteractEarlyOtherClients;
 	public InteractEvent onStopInteract;
 	public InteractEvent onCancelAnimation;
+
+	/// <summary>A player pressing the trigger: only an interactable one answers.</summary>
+	public void Interact(Transform playerTransform)
+	{
+		if (!interactable || onInteract == null) return;
+		onInteract.Invoke(playerTransform.GetComponent<PlayerControllerB>());
+	}
 }
 
 [Serializable]
