@@ -849,38 +849,333 @@ public sealed partial class Type05AI
         }
     }
 
+    /// <summary>
+    /// Moves the mind into body: the body left stays where the robot stood (resting, shut down or
+    /// destroyed), the robot stands at the new body's pose with its pools and blood and plays the
+    /// wake, and the target it was after goes along.
+    /// </summary>
     private bool TryHandover(Type05HandoverKind kind, int body, double ruleNow, double clipNow)
     {
-        throw new NotImplementedException();
+        if (Refused(kind, ruleNow, clipNow))
+        {
+            return false;
+        }
+        // Only a destroyed robot may enter a body that is still cooling.
+        bool open = Type05HandoverRules.Eligible(_ledger, body, clipNow) ||
+            kind == Type05HandoverKind.Destroyed && Type05HandoverRules.Cooling(_ledger, body, clipNow);
+        if (!open || !Type05Body.TryGet(body, out Type05Body next))
+        {
+            Reject(kind, HandoverReject.Ineligible, ruleNow);
+            return false;
+        }
+        Type05State state = State;
+        // Read before CancelBodyWork closes the verify.
+        if (state.SensePhase == Type05SensePhase.Hunting && _hunt.Active)
+        {
+            Carry(_hunt.Slot, _hunt.ClientId, ToVector(_hunt.LastKnown));
+        }
+        else if (state.SensePhase == Type05SensePhase.Verifying)
+        {
+            Carry(_senses.VerifySlot, _senses.VerifyClientId, ToVector(_senses.VerifyFeet));
+        }
+        else if (!Type05HandoverRules.IsVoluntary(kind) && _depletedByPlayer)
+        {
+            Carry(_depletedBySlot, _depletedByClient, _depletedByPoint);
+        }
+        CancelBodyWork(ruleNow, clipNow);
+        Type05BodyMode left = kind == Type05HandoverKind.Depleted ? Type05BodyMode.Shutdown
+            : kind == Type05HandoverKind.Destroyed ? Type05BodyMode.Destroyed : Type05BodyMode.Resting;
+        // A resting body may take the mind again once its reverse wake is over, a shut-down one once
+        // it would have rebooted.
+        double recoverAt = left == Type05BodyMode.Resting
+            ? clipNow + Plugin.ClipLengths[(int)Type05Clip.WakeReverse]
+            : left == Type05BodyMode.Shutdown
+                ? Type05DamageRules.RecoverAt(clipNow, Plugin.ModConfig.RecoverySeconds.Value)
+                : double.PositiveInfinity;
+        int from = _ledger.Current;
+        Vector3 here = transform.position;
+        int generation = _ledger.Transfer(body, ToPoint(here), transform.eulerAngles.y, left, clipNow,
+            recoverAt, state.PlateHealth, state.ReactorHealth, state.BloodLevel);
+        if (Type05Body.TryGet(from, out Type05Body shell))
+        {
+            shell.WriteState(_ledger[from].Shown);
+        }
+        next.WriteState(_ledger[body].Shown);
+
+        ref readonly Type05BodyRecord record = ref _ledger[body];
+        Vector3 pose = ToVector(_ledger.Position(body));
+        float yaw = record.Shown.Yaw;
+        transform.SetPositionAndRotation(pose, Quaternion.Euler(0f, yaw, 0f));
+        if (agent.enabled)
+        {
+            agent.Warp(pose);
+        }
+        // Depletion had shut the doors to the robot; the new body opens them again.
+        openDoorSpeedMultiplier = enemyType.doorSpeedMultiplier;
+        state = Type05ClipPlan.WithPools(Type05ClipPlan.EndSense(state), record.Shown.Plate, record.Reactor);
+        state.BloodLevel = record.Shown.BloodLevel;
+        state.BloodKillAt = 0d;
+        state.TransferGeneration++;
+        state.TransferX = pose.x;
+        state.TransferY = pose.y;
+        state.TransferZ = pose.z;
+        state.TransferYaw = yaw;
+        WritePhase(Type05ClipPlan.BeginWaking(state, clipNow, body));
+        _lastTransferAt = ruleNow;
+        _handoverWake = true;
+        _handoverWakeEnd = clipNow + Plugin.ClipLengths[(int)Type05Clip.Wake];
+        Plugin.Log.LogInfo(FormattableString.Invariant(
+            $"[Type05] handover transfer robot {NetworkObjectId} at {ruleNow:F3} gen {generation} ({HandoverKindText(kind)}): body {from} -> {body}, left {left} at ({here.x:F2}, {here.y:F2}, {here.z:F2}), pose ({pose.x:F2}, {pose.y:F2}, {pose.z:F2}) yaw {yaw:F1}, target {(_hasCarriedTarget ? FormattableString.Invariant($"{_carriedTargetSlot}/{_carriedTargetClient}") : "none")}, wake until {_handoverWakeEnd:F3}"));
+        return true;
     }
 
+    private void Carry(int slot, ulong clientId, Vector3 point)
+    {
+        _hasCarriedTarget = true;
+        _carriedTargetSlot = slot;
+        _carriedTargetClient = clientId;
+        _carriedTargetPoint = point;
+    }
+
+    /// <summary>
+    /// Hands over to the eligible body nearest the point when it stands within radius of it and
+    /// its route there is clearly shorter than the robot's.
+    /// </summary>
     private bool CloserBodyHandover(Type05HandoverKind kind, Type05Point point, float radius, double ruleNow, double clipNow)
     {
-        throw new NotImplementedException();
+        int body = Type05HandoverRules.NearestEligible(_ledger, point, clipNow);
+        HandoverReject reason = HandoverReject.None;
+        Type05Point from = body < 0 ? point : _ledger.Position(body);
+        float distance = Type05Point.Distance(from, point);
+        float bodyPath = 0f;
+        float robotPath = float.PositiveInfinity;
+        if (body < 0)
+        {
+            reason = HandoverReject.NoCandidate;
+        }
+        else if (distance > radius)
+        {
+            reason = HandoverReject.OutsideRadius;
+        }
+        else if (!_world.PathLength(from, point, out bodyPath))
+        {
+            reason = HandoverReject.NoCompletePath;
+        }
+        // Without a route of its own the robot loses to any body that has one.
+        else if (_world.PathLength(ToPoint(transform.position), point, out robotPath)
+            && bodyPath >= robotPath * Type05HandoverTuning.Advantage)
+        {
+            reason = HandoverReject.EqualOrLonger;
+        }
+        if (reason != HandoverReject.None)
+        {
+            Reject(kind, reason, ruleNow);
+            return false;
+        }
+        LogChoose(kind, body, ruleNow, FormattableString.Invariant(
+            $"point ({point.X:F2}, {point.Y:F2}, {point.Z:F2}), radius {radius:F2}, body distance {distance:F2}, body path {bodyPath:F2}, robot path {robotPath:F2}"));
+        return TryHandover(kind, body, ruleNow, clipNow);
     }
 
+    /// <summary>
+    /// While the robot goes about its work, a sleeping body that notices a player takes the mind:
+    /// any player within NoticeClose, or one it sees moving at NoticeSpeed within the proximity
+    /// wake range, both nearer the body than the robot, held for the dwell time.
+    /// </summary>
     private bool ProximityHandover(double ruleNow, double clipNow)
     {
-        throw new NotImplementedException();
+        if (ruleNow < _proximityCheckAt)
+        {
+            return false;
+        }
+        _proximityCheckAt = ruleNow + Type05HandoverTuning.ProximityTick;
+        StartOfRound round = StartOfRound.Instance;
+        if (!SleepersSense || round == null || State.SensePhase != Type05SensePhase.Quiet
+            || !WorkPhase(State.Phase) || !Type05HandoverRules.GapOver(_lastTransferAt, ruleNow))
+        {
+            _proximityDwell.Clear();
+            return false;
+        }
+        float wake = Plugin.ModConfig.ProximityWake.Value;
+        Vector3 offset = EyeOffset();
+        PlayerControllerB[] players = round.allPlayerScripts;
+        int best = -1;
+        int bestSlot = -1;
+        float bestDistance = float.PositiveInfinity;
+        float bestSpeed = 0f;
+        for (int slot = 0; slot < players.Length && slot < _proximityTracks.Length; slot++)
+        {
+            PlayerControllerB player = players[slot];
+            if (player == null || !player.isPlayerControlled || player.isPlayerDead || !player.isInsideFactory
+                || !PlayerIsTargetable(player, false, false, true))
+            {
+                continue;
+            }
+            Vector3 feet = player.transform.position;
+            float speed = ProximitySpeed(slot, player.actualClientId, feet, ruleNow);
+            Vector3 eyes = player.gameplayCamera != null ? player.gameplayCamera.transform.position : feet + Vector3.up * 1.5f;
+            float robotDistance = Vector3.Distance(transform.position, feet);
+            for (int body = 0; body < _ledger.Count; body++)
+            {
+                ref readonly Type05BodyState shown = ref _ledger[body].Shown;
+                float distance = Vector3.Distance(new Vector3(shown.X, shown.Y, shown.Z), feet);
+                if (!Type05HandoverRules.Eligible(_ledger, body, clipNow) || distance > wake
+                    || distance >= robotDistance || distance >= bestDistance)
+                {
+                    continue;
+                }
+                Vector3 eye = BodyEye(shown, offset);
+                if (distance > Type05HandoverTuning.NoticeClose && (speed < Type05HandoverTuning.NoticeSpeed
+                    || !BodySees(eye, shown.Yaw, feet, eyes, BodyLineClear(body, eye, eyes, round.collidersAndRoomMask))))
+                {
+                    continue;
+                }
+                best = body;
+                bestSlot = slot;
+                bestDistance = distance;
+                bestSpeed = speed;
+            }
+        }
+        if (best < 0)
+        {
+            _proximityDwell.Clear();
+            return false;
+        }
+        if (!_proximityDwell.Hold(best, ruleNow, Type05HandoverTuning.Dwell))
+        {
+            return false;
+        }
+        _proximityDwell.Clear();
+        PlayerControllerB noticed = players[bestSlot];
+        LogChoose(Type05HandoverKind.Proximity, best, ruleNow, FormattableString.Invariant(
+            $"slot {bestSlot} client {noticed.actualClientId}, distance {bestDistance:F2}, speed {bestSpeed:F2}"));
+        if (!TryHandover(Type05HandoverKind.Proximity, best, ruleNow, clipNow))
+        {
+            return false;
+        }
+        Carry(bestSlot, noticed.actualClientId, noticed.transform.position);
+        return true;
     }
 
+    /// <summary>
+    /// During a reported search for a player seen lately and still on the move, a body standing
+    /// ahead on their path takes the mind and waits for them, facing the point they are heading to.
+    /// </summary>
     private bool AmbushHandover(double ruleNow, double clipNow)
     {
-        throw new NotImplementedException();
+        Type05Config config = Plugin.ModConfig;
+        int slot = _memory.ObservedSlot;
+        ulong client = _searchClientId;
+        if (!config.Ambush.Value || !config.SearchTactics.Value || _ambushLive || ruleNow < _nextAmbushAt
+            || ruleNow - _lastTransferAt < Type05HandoverTuning.AmbushMinSinceTransfer
+            || !_memory.HasObservation || _memory.ObservedClient != client
+            || ruleNow - _memory.ObservationTime > Type05HandoverTuning.AmbushObservationAge
+            || !HoldsSlot(slot, client) || slot >= _proximityTracks.Length)
+        {
+            return false;
+        }
+        Vector3 feet = StartOfRound.Instance.allPlayerScripts[slot].transform.position;
+        Vector3 heading = feet - ToVector(_proximityTracks[slot].Feet);
+        heading.y = 0f;
+        float speed = ProximitySpeed(slot, client, feet, ruleNow);
+        if (speed < Type05HandoverTuning.AmbushMinSpeed || heading.sqrMagnitude <= 0f)
+        {
+            return false;
+        }
+        heading.Normalize();
+        Vector3 watch = feet + heading * Mathf.Min(speed * Type05HandoverTuning.AmbushLeadSeconds,
+            Type05HandoverTuning.AmbushLeadCap);
+        float robotDistance = Vector3.Distance(transform.position, watch);
+        // The nearest bodies ahead of the player are tried in turn, each needing a route to the
+        // watch point.
+        int tried = 0;
+        for (int attempt = 0; attempt < Type05HandoverTuning.AmbushCandidates; attempt++)
+        {
+            int best = -1;
+            float bestDistance = float.PositiveInfinity;
+            for (int body = 0; body < _ledger.Count; body++)
+            {
+                Vector3 at = ToVector(_ledger.Position(body));
+                Vector3 flat = at - watch;
+                flat.y = 0f;
+                float distance = flat.magnitude;
+                if ((tried & (1 << body)) == 0 && Type05HandoverRules.Eligible(_ledger, body, clipNow)
+                    && distance <= Type05HandoverTuning.AmbushRadius
+                    && Mathf.Abs(at.y - watch.y) <= Type05HandoverTuning.AmbushHeight
+                    && Vector3.Dot(at - feet, heading) >= Type05HandoverTuning.AmbushAhead
+                    && distance + Type05HandoverTuning.AmbushSaving <= robotDistance && distance < bestDistance)
+                {
+                    best = body;
+                    bestDistance = distance;
+                }
+            }
+            if (best < 0)
+            {
+                return false;
+            }
+            tried |= 1 << best;
+            if (!_world.PathLength(_ledger.Position(best), ToPoint(watch), out _))
+            {
+                continue;
+            }
+            LogChoose(Type05HandoverKind.Ambush, best, ruleNow, FormattableString.Invariant(
+                $"slot {slot} client {client}, watch ({watch.x:F2}, {watch.y:F2}, {watch.z:F2}), speed {speed:F2}, body distance {bestDistance:F2}, robot distance {robotDistance:F2}"));
+            if (!TryHandover(Type05HandoverKind.Ambush, best, ruleNow, clipNow))
+            {
+                return false;
+            }
+            _ambushLive = true;
+            _ambushUntil = ruleNow + Type05HandoverTuning.AmbushWait;
+            _ambushWatch = watch;
+            _nextAmbushAt = ruleNow + Type05HandoverTuning.AmbushCooldown;
+            Carry(slot, client, feet);
+            return true;
+        }
+        return false;
     }
 
+    /// <summary>Logs each body whose eligibility changed, at most every EligibleCheckSeconds.</summary>
     private void LogEligibleBodies(double clipNow)
     {
-        throw new NotImplementedException();
+        double ruleNow = RuleNow;
+        if (ruleNow < _eligibleCheckAt)
+        {
+            return;
+        }
+        _eligibleCheckAt = ruleNow + EligibleCheckSeconds;
+        for (int body = 0; body < _ledger.Count; body++)
+        {
+            bool eligible = Type05HandoverRules.Eligible(_ledger, body, clipNow);
+            if (eligible == _eligibleLogged[body])
+            {
+                continue;
+            }
+            _eligibleLogged[body] = eligible;
+            ref readonly Type05BodyRecord record = ref _ledger[body];
+            Plugin.Log.LogInfo(FormattableString.Invariant(
+                $"[Type05] handover eligible robot {NetworkObjectId} at {ruleNow:F3} gen {_ledger.Generation}: body {body} {(eligible ? "eligible" : "ineligible")}, mode {record.Shown.Mode}, removed {Flag(record.Removed)}, recover at {record.RecoverAt:F3}"));
+        }
     }
 
+    /// <summary>
+    /// Whether the body hears _heardNoise from where it stands, through a wall when the line from
+    /// its eye to just above the noise is blocked. Leaves the distance and wall for the log.
+    /// </summary>
     private bool BodyHears(int body)
     {
-        throw new NotImplementedException();
+        ref readonly Type05BodyState shown = ref _ledger[body].Shown;
+        Vector3 point = ToVector(_heardNoise.Position);
+        Vector3 eye = BodyEye(shown, EyeOffset());
+        _heardDistance = Vector3.Distance(new Vector3(shown.X, shown.Y, shown.Z), point);
+        _heardWall = !BodyLineClear(body, eye, point + Vector3.up * SettleSeconds,
+            StartOfRound.Instance.collidersAndRoomMask);
+        return Type05Hearing.CanHear(_heardNoise.Loudness, _heardNoise.Kind, _heardNoise.Extra,
+            _heardDistance, _heardWall, _heardSettings);
     }
 
+    /// <summary>Whether the body has a complete route to _heardNoise.</summary>
     private bool BodyReaches(int body)
     {
-        throw new NotImplementedException();
+        return _world.PathLength(_ledger.Position(body), _heardNoise.Position, out _);
     }
 }
