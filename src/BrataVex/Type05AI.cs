@@ -595,7 +595,19 @@ public sealed partial class Type05AI : EnemyAI
 	[ClientRpc]
 	private void PlayCueClientRpc(Type05CuePacket packet)
 	{
-		throw new NotImplementedException();
+		// A peer without a player, because it has no catalogue or has despawned, ignores the cue.
+		if (_audio == null)
+		{
+			return;
+		}
+		if (!_audio.Accept(packet.EventId, packet.Cue, packet.StartedAt, packet.Volume, packet.Pitch, (Type05CueGroup)packet.Group, packet.Leaves, packet.Count, out string denial))
+		{
+			Plugin.Log.LogWarning($"[Type05] cue-refused robot={NetworkObjectId} event={packet.EventId} cue={_audioCatalogue.CueName(packet.Cue)}: {denial}");
+		}
+		else if (VerboseLog)
+		{
+			Plugin.Log.LogInfo(FormattableString.Invariant($"[Type05] cue-accept robot={NetworkObjectId} event={packet.EventId} cue={_audioCatalogue.CueName(packet.Cue)} start={packet.StartedAt:F3} leaves={packet.Count}"));
+		}
 	}
 
 	private void OnNetworkSpawnBlood()

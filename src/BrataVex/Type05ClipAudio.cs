@@ -8,7 +8,10 @@ internal static class Type05ClipAudio
 	/// <summary>Whether the clip shown in this phase loops, so its events repeat every cycle.</summary>
 	public static bool Loops(Type05Phase phase)
 	{
-		throw new NotImplementedException();
+		// As the pose: Sleep (dormant), Idle and Unweld (welding) loop; a walk cycles with its
+		// phase, and a chase start's phase stops at its end, so its later cycles are never reached.
+		return phase == Type05Phase.Dormant || phase == Type05Phase.Idle || phase == Type05Phase.Welding
+			|| phase == Type05Phase.Walking;
 	}
 }
 
@@ -35,6 +38,10 @@ internal struct Type05ClipCrossing
 /// </summary>
 internal sealed class Type05ClipAudioCursor
 {
+	private Type05ClipSoundEvent[] _events = Array.Empty<Type05ClipSoundEvent>();
+	private float _length;
+	private bool _loops;
+
 	public bool Active { get; private set; }
 
 	public Type05ClipKey Key { get; private set; }
@@ -44,22 +51,50 @@ internal sealed class Type05ClipAudioCursor
 
 	public void Begin(Type05ClipKey key, Type05ClipSoundEvent[] events, float length, bool loops, double start)
 	{
-		throw new NotImplementedException();
+		Key = key;
+		_events = events;
+		_length = length;
+		// A clip without length cannot cycle; its events play once.
+		_loops = loops && length > 0f;
+		Progress = start;
+		Active = true;
 	}
 
 	/// <summary>Moves to the given progress and appends the events crossed on the way.</summary>
 	public void Advance(double to, List<Type05ClipCrossing> crossings)
 	{
-		throw new NotImplementedException();
+		// An event at progress p is crossed by a move from `from` to `to` when from <= p < to, so
+		// an event at the start is heard and one on a boundary only once. Going back moves nothing.
+		double from = Progress;
+		if (!Active || to <= from)
+		{
+			return;
+		}
+		int last = _loops ? (int)Math.Floor(to / _length) : 0;
+		for (int cycle = _loops ? (int)Math.Floor(from / _length) : 0; cycle <= last; cycle++)
+		{
+			for (int i = 0; i < _events.Length; i++)
+			{
+				double at = cycle * (double)_length + _events[i].Time;
+				if (at >= from && at < to)
+				{
+					crossings.Add(new Type05ClipCrossing { Event = i, Cycle = cycle, Progress = at });
+				}
+			}
+		}
+		Progress = to;
 	}
 
 	public Type05ClipSoundEvent Event(int index)
 	{
-		throw new NotImplementedException();
+		return _events[index];
 	}
 
 	public void Clear()
 	{
-		throw new NotImplementedException();
+		Active = false;
+		Key = default;
+		Progress = 0d;
+		_events = Array.Empty<Type05ClipSoundEvent>();
 	}
 }
