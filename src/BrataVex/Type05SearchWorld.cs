@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace BrataVex
 {
     internal interface IType05SearchWorld
@@ -16,13 +14,12 @@ namespace BrataVex
         /// </summary>
         Type05LeadReject Admit(Type05Point wanted, float radius, float maxShift, float maxRise, out Type05Point snapped);
         bool PathLength(Type05Point from, Type05Point to, out float metres);
+        /// <summary>
+        /// Bit 0 is set when a ray up from the point is blocked; bits 1 to 8 when the side rays,
+        /// 45 degrees apart clockwise from +z, are blocked.
+        /// </summary>
         int HideRays(Type05Point point, float upStart, float upLength, float sideHeight, float sideLength);
         int Covers(Type05Point origin, float radius, Type05Cover[] into);
         bool Clear(Type05Point from, Type05Point to);
-    }
-
-    internal interface IType05SpotSource
-    {
-        bool TryFindSpot(Type05PlacementRule rule, IReadOnlyCollection<int> excludedRooms, out Type05Spot spot);
     }
 }
