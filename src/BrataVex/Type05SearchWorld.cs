@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace BrataVex
 {
     internal interface IType05SearchWorld
@@ -21,5 +23,10 @@ namespace BrataVex
         int HideRays(Type05Point point, float upStart, float upLength, float sideHeight, float sideLength);
         int Covers(Type05Point origin, float radius, Type05Cover[] into);
         bool Clear(Type05Point from, Type05Point to);
+    }
+
+    internal interface IType05SpotSource
+    {
+        bool TryFindSpot(Type05PlacementRule rule, IReadOnlyCollection<int> excludedRooms, out Type05Spot spot);
     }
 }
