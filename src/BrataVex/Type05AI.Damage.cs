@@ -712,8 +712,7 @@ namespace BrataVex
             MeshRenderer cloneRenderer = loose.AddComponent<MeshRenderer>();
             cloneRenderer.sharedMaterials = _plateRenderer.sharedMaterials;
 
-            Texture release;
-            RenderTexture coat = _bloodCoat?.AcquirePlate(State.BloodLevel, out release);
+            RenderTexture coat = _bloodCoat?.AcquirePlate(State.BloodLevel);
             // Any coat left in the slot is released before the new one is stored.
             ReleaseLoosePlateCoat(slot);
             if (coat != null)

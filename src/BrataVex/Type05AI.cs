@@ -595,12 +595,21 @@ public sealed partial class Type05AI : EnemyAI
 	[ClientRpc]
 	private void PlayCueClientRpc(Type05CuePacket packet)
 	{
+		// Every peer lays its own bloody prints on the robot's footsteps.
+		if (_audioCatalogue != null && packet.Cue == _audioCatalogue.FootstepCue) OnBloodStep(packet.Side);
 		throw new NotImplementedException();
 	}
 
 	private void OnNetworkSpawnBlood()
 	{
-		throw new NotImplementedException();
+		Transform Bone(string name) => ObnoTec.Shared.PrefabPrep.FindChildRecursive(transform, name);
+		_bloodCoat = new Type05BloodCoat(GetComponentsInChildren<Renderer>(true));
+		_bloodFeet[0] = Bone(BloodFootLeftName);
+		_bloodFeet[1] = Bone(BloodFootRightName);
+		_bloodHand = Bone(BloodHandName);
+		_bloodHandRing = Bone(BloodHandRingName);
+		// The ring only moves where drops leave; without the hand there is nothing to drip from.
+		_bloodCanDrip = _bloodHand != null;
 	}
 
 	private void OnNetworkSpawnAudio()

@@ -49,7 +49,14 @@ namespace UnityEngine
 	{
 		public Mesh sharedMesh { get; set; }
 
-		public void BakeMesh(Mesh mesh) => throw new NotImplementedException();
+		// The stand-in skins nothing, so the current pose is the bind pose.
+		public void BakeMesh(Mesh mesh)
+		{
+			if (sharedMesh == null) return;
+			mesh.vertices = (Vector3[])sharedMesh.vertices.Clone();
+			mesh.uv = (Vector2[])sharedMesh.uv.Clone();
+			mesh.triangles = (int[])sharedMesh.triangles.Clone();
+		}
 	}
 
 	public class MeshFilter : Component
@@ -60,6 +67,8 @@ namespace UnityEngine
 	public sealed class Mesh : Object
 	{
 		public Vector3[] vertices { get; set; } = new Vector3[0];
+		public Vector2[] uv { get; set; } = new Vector2[0];
+		public int[] triangles { get; set; } = new int[0];
 		public Bounds bounds { get; set; }
 
 		public void RecalculateBounds()
@@ -139,6 +148,7 @@ namespace UnityEngine
 		public void SetFloat(int nameID, float value) => _props.Values[nameID] = value;
 		public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
 		public void SetTexture(int nameID, Texture value) => _props.Values[nameID] = value;
+		public Texture GetTexture(int nameID) => _props.Get<Texture>(nameID);
 	}
 
 	public sealed class MaterialPropertyBlock
@@ -160,6 +170,13 @@ namespace UnityEngine
 		public void SetFloat(int nameID, float value) => _props.Values[nameID] = value;
 		public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
 		public void SetTexture(int nameID, Texture value) => _props.Values[nameID] = value;
+	}
+
+	public static class Graphics
+	{
+		// The stand-in draws no pixels.
+		public static void Blit(Texture source, RenderTexture dest) { }
+		public static void Blit(Texture source, RenderTexture dest, Material mat) { }
 	}
 
 	public enum TextureWrapMode
@@ -364,6 +381,15 @@ namespace UnityEngine
 			// Particles already emitted live on until cleared; the stand-in has none, so both behaviours stop play.
 			_playing = false;
 			if (withChildren) foreach (var c in ChildSystems()) c.Stop(false, stopBehavior);
+		}
+
+		// The stand-in simulates no particles, so there is nothing to add them to.
+		public void Emit(EmitParams emitParams, int count) { }
+
+		public struct EmitParams
+		{
+			public Vector3 position { get; set; }
+			public Vector3 velocity { get; set; }
 		}
 
 		IEnumerable<ParticleSystem> ChildSystems()
