@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Video: VideoClip and VideoPlayer (settings stored; playback and its events not yet driven).
+// Stand-in for UnityEngine.Video: VideoClip and VideoPlayer, whose playback follows the external reference time and raises its events.
 using System;
 
 namespace UnityEngine.Video
@@ -71,7 +71,6 @@ namespace UnityEngine.Video
 		public VideoAspectRatio aspectRatio { get; set; } = VideoAspectRatio.FitHorizontally;
 		public VideoAudioOutputMode audioOutputMode { get; set; } = VideoAudioOutputMode.Direct;
 		public VideoTimeReference timeReference { get; set; }
-		public double externalReferenceTime { get; set; }
 		public bool isLooping { get; set; }
 		public bool playOnAwake { get; set; } = true;
 		public bool waitForFirstFrame { get; set; } = true;
@@ -79,10 +78,74 @@ namespace UnityEngine.Video
 		public bool sendFrameReadyEvents { get; set; }
 		public bool canSetTime => true;
 
-		public double time { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
+		bool _prepared, _playing;
+		double _time, _external;
+		long _frame = -1;
 
-		public void Prepare() => throw new NotImplementedException();
-		public void Play() => throw new NotImplementedException();
-		public void Stop() => throw new NotImplementedException();
+		// A seek: the decoder lands on the frame at that time and shows it.
+		public double time
+		{
+			get => _time;
+			set
+			{
+				_time = ClipTime(value);
+				seekCompleted?.Invoke(this);
+				ShowFrame();
+			}
+		}
+
+		// While playing on external time, the player keeps to this clock.
+		public double externalReferenceTime
+		{
+			get => _external;
+			set
+			{
+				_external = value;
+				if (_playing && timeReference == VideoTimeReference.ExternalTime)
+				{
+					_time = ClipTime(value);
+					ShowFrame();
+				}
+			}
+		}
+
+		public void Prepare()
+		{
+			if (_prepared) return;
+			_prepared = true;
+			prepareCompleted?.Invoke(this);
+		}
+
+		// The stand-in has no clock of its own: only playback on external time is followed.
+		public void Play()
+		{
+			if (timeReference != VideoTimeReference.ExternalTime) throw new NotImplementedException();
+			Prepare();
+			_playing = true;
+			ShowFrame();
+		}
+
+		public void Stop()
+		{
+			_prepared = _playing = false;
+			_time = 0;
+			_frame = -1;
+		}
+
+		// A time past the end loops or holds the end.
+		double ClipTime(double t)
+		{
+			double length = clip.length;
+			return isLooping && length > 0 ? (t % length + length) % length : Math.Max(0, Math.Min(t, length));
+		}
+
+		// Frames skipped over are dropped: only the frame now due is reported, once.
+		void ShowFrame()
+		{
+			long frame = Math.Min((long)clip.frameCount - 1, (long)Math.Floor(_time * clip.frameRate));
+			if (frame == _frame) return;
+			_frame = frame;
+			if (sendFrameReadyEvents) frameReady?.Invoke(this, frame);
+		}
 	}
 }

@@ -1,5 +1,4 @@
 // Stand-in for the game's items and scan nodes: GrabbableObject, Item and the item kinds the plug-in listens to, ScanNodeProperties.
-using System;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -13,9 +12,9 @@ public class GrabbableObject : NetworkBehaviour
 	public bool isBeingUsed;
 	public bool isHeldByEnemy;
 
+	// The plain item does nothing on use; the kinds that act override this.
 	public virtual void ItemActivate(bool used, bool buttonDown = true)
 	{
-		throw new NotImplementedException();
 	}
 }
 
@@ -27,26 +26,44 @@ public class Item : ScriptableObject
 
 public class FlashlightItem : GrabbableObject
 {
+	public Light flashlightBulb;
+
+	// Use switches the torch: used is its new state.
 	public override void ItemActivate(bool used, bool buttonDown = true)
 	{
-		throw new NotImplementedException();
+		isBeingUsed = used;
+		flashlightBulb.enabled = used;
 	}
 }
 
 public class ShotgunItem : GrabbableObject
 {
+	public int shellsLoaded;
+
+	// A shot spends a loaded shell.
 	public void ShootGun()
 	{
-		throw new NotImplementedException();
+		if (shellsLoaded > 0) shellsLoaded--;
 	}
 }
 
 public class Shovel : GrabbableObject
 {
+	// The game's RPC pattern: a call outside the execute stage is sent to the server, which runs
+	// the body at the execute stage. The stand-in's server is this process, so the send arrives at once.
 	[ServerRpc]
 	public void HitShovelServerRpc()
 	{
-		throw new NotImplementedException();
+		var manager = NetworkManager;
+		if (manager == null || !manager.IsListening) return;
+		if (__rpc_exec_stage != __RpcExecStage.Execute)
+		{
+			__rpc_exec_stage = __RpcExecStage.Execute;
+			HitShovelServerRpc();
+			__rpc_exec_stage = __RpcExecStage.None;
+			return;
+		}
+		// Executed: the server would pass the hit on to the clients' hit sound, which the stand-in does not model.
 	}
 }
 
@@ -57,9 +74,9 @@ public class LungProp : GrabbableObject
 
 public class Landmine : NetworkBehaviour
 {
+	// The stand-in draws no blast: effects, damage and force are not modelled.
 	public static void SpawnExplosion(Vector3 explosionPosition, float damageRange)
 	{
-		throw new NotImplementedException();
 	}
 }
 

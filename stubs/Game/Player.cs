@@ -35,6 +35,7 @@ namespace GameNetcodeStuff
 		public Light[] allHelmetLights;
 		public GrabbableObject currentlyHeldObjectServer;
 		public GrabbableObject pocketedFlashlight;
+		public float fearLevel;
 		public InteractTrigger hoveringOverTrigger;
 
 		// The plug-in reads and writes these look fields by name.
@@ -42,14 +43,30 @@ namespace GameNetcodeStuff
 		private float oldCameraUp;
 		private float previousYRot;
 
+		// Seen from the gameplay camera: nearer than range, within width degrees of where it looks (or nearer
+		// than proximityAwareness), and no wall between. A mask of -1 stands for the game's walls.
 		public bool HasLineOfSightToPosition(Vector3 pos, float width = 45f, int range = 60, float proximityAwareness = -1f, int layerMask = -1)
 		{
-			throw new NotImplementedException();
+			Transform view = gameplayCamera.transform;
+			float distance = Vector3.Distance(view.position, pos);
+			if (distance >= range || distance >= proximityAwareness && Vector3.Angle(view.forward, pos - view.position) >= width)
+			{
+				return false;
+			}
+			if (layerMask == -1)
+			{
+				layerMask = StartOfRound.Instance.collidersAndRoomMaskAndDefault;
+			}
+			return !Physics.Linecast(view.position, pos, layerMask, QueryTriggerInteraction.Ignore);
 		}
 
+		// Called each frame something frightens the player: fear rises with the frame's time, up to cap.
 		public void IncreaseFearLevelOverTime(float amountMultiplier = 1f, float cap = 1f)
 		{
-			throw new NotImplementedException();
+			if (fearLevel < cap)
+			{
+				fearLevel = Mathf.Min(cap, fearLevel + Time.deltaTime * amountMultiplier);
+			}
 		}
 
 		public void TeleportPlayer(Vector3 pos)
@@ -81,19 +98,25 @@ namespace GameNetcodeStuff
 			isPlayerControlled = false;
 		}
 
+		// The stand-in plays no footstep or landing audio; the plug-in only watches these calls.
 		public void PlayFootstepSound()
 		{
-			throw new NotImplementedException();
 		}
 
 		public void PlayHitGroundAudio(bool hitHard)
 		{
-			throw new NotImplementedException();
 		}
 
+		// The item leaves the player's hands and lands at its targetFloorPosition (local to its parent).
 		public void SetObjectAsNoLongerHeld(GrabbableObject dropObject)
 		{
-			throw new NotImplementedException();
+			if (currentlyHeldObjectServer == dropObject)
+			{
+				currentlyHeldObjectServer = null;
+			}
+			dropObject.playerHeldBy = null;
+			dropObject.isPocketed = false;
+			dropObject.transform.localPosition = dropObject.targetFloorPosition;
 		}
 	}
 }
