@@ -9,12 +9,11 @@ namespace BrataVex;
 internal sealed class Type05CueCatalogue
 {
 	/// <summary>
-	/// The bundle's cue data, a TextAsset read with JsonUtility. Files: the clip file names; a
-	/// leaf's File indexes them, and Type05AudioAssets.Clips alike. Footstep: the footstep cue's
-	/// name. Cues: Name, MaxDistance and Nodes, node 0 the root; Kind 0 is a leaf playing File
-	/// after Delay at Volume and Pitch, 1 plays all Children, 2 is a random container playing one
-	/// of Children by Weights. ClipEvents: Clip (a state name), Time, Cue (a name), Volume, Pitch,
-	/// Side (a Type05FootSide).
+	/// The bundle's cue data (a TextAsset read with JsonUtility). Files: the clip file names, which a
+	/// leaf's File and Type05AudioAssets.Clips index alike. Footstep: the footstep cue's name. Each
+	/// cue's Nodes form a tree from node 0: a WavePlayer is a leaf playing File after Delay at Volume
+	/// and Pitch, each drawn from value to value + its Range; a Random plays one of its Children by
+	/// Weights; any other kind plays all its Children. ClipEvents: the cue named, at Time into Clip.
 	/// </summary>
 	[Serializable]
 	internal sealed class Data
@@ -36,24 +35,22 @@ internal sealed class Type05CueCatalogue
 	[Serializable]
 	internal sealed class Node
 	{
-		public int Kind;
+		public Type05NodeKind Kind;
 		public int[] Children;
 		public float[] Weights;
 		public int File;
-		public float Delay;
-		public float Volume;
-		public float Pitch;
+		public float Delay, DelayRange, Volume, VolumeRange, Pitch, PitchRange;
 	}
 
 	[Serializable]
 	internal sealed class ClipEvent
 	{
-		public string Clip;
+		public Type05Clip Clip;
 		public float Time;
 		public string Cue;
 		public float Volume;
 		public float Pitch;
-		public int Side;
+		public Type05FootSide Side;
 	}
 
 	private readonly Data _data;
