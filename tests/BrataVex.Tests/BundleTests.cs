@@ -7,6 +7,13 @@ using Object = UnityEngine.Object;
 
 namespace BrataVex.Tests
 {
+    /// <summary>The engine stand-in's object registry is not thread-safe, so these run alone.</summary>
+    [CollectionDefinition("Bundle", DisableParallelization = true)]
+    public sealed class BundleCollection
+    {
+    }
+
+    [Collection("Bundle")]
     public sealed class BundleTests
     {
         private static AssetBundle Bundle() => AssetBundle.LoadFromFile(
