@@ -42,7 +42,44 @@ namespace BrataVex
 
         public static void Release(RenderTexture coat)
         {
-            throw new NotImplementedException();
+            // A composite destroyed with its scene is still counted until released here.
+            CompositeCount--;
+            if (coat != null)
+            {
+                coat.Release();
+                UnityEngine.Object.Destroy(coat);
+            }
+        }
+
+        private static readonly int OverlayColorId = Shader.PropertyToID("_Color");
+
+        // Alpha-blends the coat over what a composite already holds; UI/Default is always included in a player.
+        private static Material _overlay;
+
+        /// <summary>
+        /// Paints a base map with the coat at a strength of 0 to 1 into a composite, a new one when
+        /// none is given; null without the coat or the overlay shader.
+        /// </summary>
+        public static RenderTexture Composite(Texture baseMap, float strength, RenderTexture into)
+        {
+            if (_overlay == null && Shader.Find("UI/Default") is Shader shader)
+            {
+                _overlay = new Material(shader) { name = "Type05BloodOverlay" };
+            }
+            if (Coat == null || _overlay == null)
+            {
+                return null;
+            }
+            if (into == null)
+            {
+                into = new RenderTexture(baseMap.width, baseMap.height, 0, RenderTextureFormat.ARGB32) { name = "Type05BloodComposite" };
+                into.Create();
+                CompositeCount++;
+            }
+            Graphics.Blit(baseMap, into);
+            _overlay.SetColor(OverlayColorId, new Color(1f, 1f, 1f, strength));
+            Graphics.Blit(Coat, into, _overlay);
+            return into;
         }
     }
 }

@@ -16,6 +16,10 @@ namespace BrataVex
         /// </summary>
         Type05LeadReject Admit(Type05Point wanted, float radius, float maxShift, float maxRise, out Type05Point snapped);
         bool PathLength(Type05Point from, Type05Point to, out float metres);
+        /// <summary>
+        /// Bit 0 is set when a ray up from the point is blocked; bits 1 to 8 when the side rays,
+        /// 45 degrees apart clockwise from +z, are blocked.
+        /// </summary>
         int HideRays(Type05Point point, float upStart, float upLength, float sideHeight, float sideLength);
         int Covers(Type05Point origin, float radius, Type05Cover[] into);
         bool Clear(Type05Point from, Type05Point to);
