@@ -56,19 +56,17 @@ namespace UnityEngine
 		public static bool operator !=(Object a, Object b) => !(a == b);
 		public static implicit operator bool(Object o) => Alive(o);
 
-		public static void Destroy(Object obj) => DestroyImmediate(obj);
+		/// <summary>At the end of the frame (EngineLoop.Step), as in Unity.</summary>
+		public static void Destroy(Object obj) => EngineLoop.Defer(obj, 0f);
 
-		public static void Destroy(Object obj, float t)
-		{
-			if (t <= 0f) { Destroy(obj); return; }
-			throw new NotImplementedException();
-		}
+		public static void Destroy(Object obj, float t) => EngineLoop.Defer(obj, t);
 
 		public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
 
 		public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
 		{
 			if (!Alive(obj)) return;
+			EngineLoop.Destroying(obj);
 			switch (obj)
 			{
 				case GameObject go:
@@ -167,6 +165,7 @@ namespace UnityEngine
 				t.SetParent(parent, false);
 				if (worldPositionStays) t.SetPositionAndRotation(p, r);
 			}
+			EngineLoop.Refresh(cloneRoot);
 			return (T)map[original];
 		}
 
@@ -280,7 +279,12 @@ namespace UnityEngine
 			}
 		}
 
-		public void SetActive(bool value) => _activeSelf = value;
+		public void SetActive(bool value)
+		{
+			if (_activeSelf == value) return;
+			_activeSelf = value;
+			EngineLoop.Refresh(this);
+		}
 
 		public bool CompareTag(string tag) => _tag == tag;
 
@@ -296,6 +300,7 @@ namespace UnityEngine
 		{
 			c.Attach(this);
 			_components.Add(c);
+			EngineLoop.Attached(c);
 		}
 
 		internal void RemoveComponent(Component c) => _components.Remove(c);
@@ -317,6 +322,7 @@ namespace UnityEngine
 				if (GetComponent(require.m_Type0) == null) AddComponent(require.m_Type0);
 			var c = (Component)Activator.CreateInstance(componentType, true);
 			AttachComponent(c);
+			if (c is MonoBehaviour mb) EngineLoop.Refresh(mb);
 			return c;
 		}
 
@@ -459,7 +465,19 @@ namespace UnityEngine
 
 	public class Behaviour : Component
 	{
-		public bool enabled { get; set; } = true;
+		bool _enabled = true;
+
+		public bool enabled
+		{
+			get => _enabled;
+			set
+			{
+				if (_enabled == value) return;
+				_enabled = value;
+				if (this is MonoBehaviour mb) EngineLoop.Refresh(mb);
+			}
+		}
+
 		public bool isActiveAndEnabled => enabled && gameObject != null && gameObject.activeInHierarchy;
 	}
 

@@ -1,5 +1,6 @@
-// Stand-in for UnityEngine's physics: colliders (bounds and ClosestPoint computed), Rigidbody, CharacterController, LayerMask, Physics queries.
+// Stand-in for UnityEngine's physics: colliders (bounds, ClosestPoint, ray entry computed), Rigidbody, CharacterController, LayerMask, Physics queries against the scene's colliders.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -75,9 +76,49 @@ namespace UnityEngine
 		public LayerMask includeLayers { get; set; }
 		public LayerMask excludeLayers { get; set; }
 
-		public virtual Bounds bounds => throw new NotImplementedException();
+		// A collider is either a local box or a world capsule (a sphere is one with a = b).
+		internal virtual bool Box(out Vector3 center, out Vector3 size)
+		{
+			center = size = default;
+			return false;
+		}
 
-		public virtual Vector3 ClosestPoint(Vector3 position) => throw new NotImplementedException();
+		internal virtual bool Capsule(out Vector3 a, out Vector3 b, out float r)
+		{
+			a = b = default;
+			r = 0f;
+			return false;
+		}
+
+		internal bool HasShape => Box(out _, out _) || Capsule(out _, out _, out _);
+
+		public Bounds bounds
+		{
+			get
+			{
+				if (Box(out var center, out var size)) return WorldBounds(center, size);
+				if (!Capsule(out var a, out var b, out float r)) throw new NotImplementedException();
+				var box = new Bounds(a, Vector3.zero);
+				box.Encapsulate(b);
+				box.Expand(2f * r);
+				return box;
+			}
+		}
+
+		public Vector3 ClosestPoint(Vector3 position)
+		{
+			if (Box(out var center, out var size))
+			{
+				Vector3 local = transform.InverseTransformPoint(position) - center;
+				Vector3 e = size * 0.5f;
+				local = new Vector3(Mathf.Clamp(local.x, -e.x, e.x), Mathf.Clamp(local.y, -e.y, e.y), Mathf.Clamp(local.z, -e.z, e.z));
+				return transform.TransformPoint(center + local);
+			}
+			if (!Capsule(out var a, out var b, out float r)) throw new NotImplementedException();
+			Vector3 onAxis = Physics.OnSegment(a, b, position);
+			Vector3 d = position - onAxis;
+			return d.sqrMagnitude <= r * r ? position : onAxis + d.normalized * r;
+		}
 
 		// The world AABB of a local box.
 		internal Bounds WorldBounds(Vector3 localCenter, Vector3 localSize)
@@ -88,6 +129,82 @@ namespace UnityEngine
 				b.Encapsulate(transform.TransformPoint(localCenter + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z)));
 			return b;
 		}
+
+		// The world segment between the two sphere centres of a capsule along local axis 0 = X, 1 = Y, 2 = Z.
+		internal bool Capsule(Vector3 center, float radius, float height, int direction, out Vector3 a, out Vector3 b, out float r)
+		{
+			Vector3 s = transform.lossyScale;
+			r = radius * Mathf.Max(Mathf.Abs(s[(direction + 1) % 3]), Mathf.Abs(s[(direction + 2) % 3]));
+			float half = Mathf.Max(0f, height * Mathf.Abs(s[direction]) * 0.5f - r);
+			Vector3 axis = Vector3.zero;
+			axis[direction] = 1f;
+			Vector3 c = transform.TransformPoint(center);
+			Vector3 worldAxis = transform.TransformDirection(axis);
+			a = c - worldAxis * half;
+			b = c + worldAxis * half;
+			return true;
+		}
+
+		// The distance along the unit ray to where it enters the collider; no hit when it starts inside, as in Unity.
+		internal bool Ray(Vector3 origin, Vector3 direction, out float distance, out Vector3 normal)
+		{
+			distance = float.PositiveInfinity;
+			normal = default;
+			if (Box(out var center, out var size))
+			{
+				Vector3 o = transform.InverseTransformPoint(origin) - center, d = transform.InverseTransformVector(direction), e = size * 0.5f;
+				float near = float.NegativeInfinity, far = float.PositiveInfinity;
+				int axis = 0;
+				for (int i = 0; i < 3; i++)
+				{
+					if (Mathf.Abs(d[i]) < 1e-12f)
+					{
+						if (Mathf.Abs(o[i]) > e[i]) return false;
+						continue;
+					}
+					float t1 = (-e[i] - o[i]) / d[i], t2 = (e[i] - o[i]) / d[i];
+					if (t1 > t2) (t1, t2) = (t2, t1);
+					if (t1 > near) { near = t1; axis = i; }
+					far = Mathf.Min(far, t2);
+				}
+				if (near > far || near < 0f) return false;
+				Vector3 n = Vector3.zero, scale = transform.lossyScale;
+				n[axis] = -Mathf.Sign(d[axis]) / scale[axis];
+				distance = near;
+				normal = (transform.rotation * n).normalized;
+				return true;
+			}
+			if (!Capsule(out var a, out var b, out float r) || (Physics.OnSegment(a, b, origin) - origin).sqrMagnitude <= r * r) return false;
+			Sphere(origin, direction, a, r, ref distance);
+			Sphere(origin, direction, b, r, ref distance);
+			Vector3 ab = b - a;
+			float length = ab.magnitude;
+			if (length > 1e-6f)
+			{
+				Vector3 u = ab / length, oa = origin - a;
+				float dAlong = Vector3.Dot(direction, u), oAlong = Vector3.Dot(oa, u);
+				Vector3 dAcross = direction - u * dAlong, oAcross = oa - u * oAlong;
+				float qa = dAcross.sqrMagnitude, qb = Vector3.Dot(oAcross, dAcross), h = qb * qb - qa * (oAcross.sqrMagnitude - r * r);
+				if (qa > 1e-12f && h >= 0f)
+				{
+					float t = (-qb - Mathf.Sqrt(h)) / qa, y = oAlong + t * dAlong;
+					if (t >= 0f && y >= 0f && y <= length && t < distance) distance = t;
+				}
+			}
+			if (float.IsPositiveInfinity(distance)) return false;
+			Vector3 point = origin + direction * distance;
+			normal = (point - Physics.OnSegment(a, b, point)).normalized;
+			return true;
+		}
+
+		static void Sphere(Vector3 origin, Vector3 direction, Vector3 center, float r, ref float distance)
+		{
+			Vector3 oc = origin - center;
+			float b = Vector3.Dot(oc, direction), h = b * b - (oc.sqrMagnitude - r * r);
+			if (h < 0f) return;
+			float t = -b - Mathf.Sqrt(h);
+			if (t >= 0f && t < distance) distance = t;
+		}
 	}
 
 	public class BoxCollider : Collider
@@ -95,14 +212,11 @@ namespace UnityEngine
 		public Vector3 center { get; set; }
 		public Vector3 size { get; set; } = Vector3.one;
 
-		public override Bounds bounds => WorldBounds(center, size);
-
-		public override Vector3 ClosestPoint(Vector3 position)
+		internal override bool Box(out Vector3 center, out Vector3 size)
 		{
-			Vector3 local = transform.InverseTransformPoint(position) - center;
-			Vector3 e = size * 0.5f;
-			local = new Vector3(Mathf.Clamp(local.x, -e.x, e.x), Mathf.Clamp(local.y, -e.y, e.y), Mathf.Clamp(local.z, -e.z, e.z));
-			return transform.TransformPoint(center + local);
+			center = this.center;
+			size = this.size;
+			return true;
 		}
 	}
 
@@ -111,19 +225,12 @@ namespace UnityEngine
 		public Vector3 center { get; set; }
 		public float radius { get; set; } = 0.5f;
 
-		float WorldRadius
+		internal override bool Capsule(out Vector3 a, out Vector3 b, out float r)
 		{
-			get { Vector3 s = transform.lossyScale; return radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z))); }
-		}
-
-		public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.one * (2f * WorldRadius));
-
-		public override Vector3 ClosestPoint(Vector3 position)
-		{
-			Vector3 c = transform.TransformPoint(center);
-			Vector3 d = position - c;
-			float r = WorldRadius;
-			return d.sqrMagnitude <= r * r ? position : c + d.normalized * r;
+			Vector3 s = transform.lossyScale;
+			r = radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z)));
+			a = b = transform.TransformPoint(center);
+			return true;
 		}
 	}
 
@@ -135,43 +242,7 @@ namespace UnityEngine
 		/// <summary>0 = X, 1 = Y, 2 = Z.</summary>
 		public int direction { get; set; } = 1;
 
-		// The world segment between the two sphere centres and the world radius.
-		void Segment(out Vector3 a, out Vector3 b, out float r)
-		{
-			Vector3 s = transform.lossyScale;
-			float axisScale = Mathf.Abs(s[direction]);
-			float radiusScale = Mathf.Max(Mathf.Abs(s[(direction + 1) % 3]), Mathf.Abs(s[(direction + 2) % 3]));
-			r = radius * radiusScale;
-			float half = Mathf.Max(0f, height * axisScale * 0.5f - r);
-			Vector3 axis = Vector3.zero;
-			axis[direction] = 1f;
-			Vector3 c = transform.TransformPoint(center);
-			Vector3 worldAxis = transform.TransformDirection(axis);
-			a = c - worldAxis * half;
-			b = c + worldAxis * half;
-		}
-
-		public override Bounds bounds
-		{
-			get
-			{
-				Segment(out var a, out var b, out float r);
-				var box = new Bounds(a, Vector3.zero);
-				box.Encapsulate(b);
-				box.Expand(2f * r);
-				return box;
-			}
-		}
-
-		public override Vector3 ClosestPoint(Vector3 position)
-		{
-			Segment(out var a, out var b, out float r);
-			Vector3 ab = b - a;
-			float t = ab.sqrMagnitude > 0f ? Mathf.Clamp01(Vector3.Dot(position - a, ab) / ab.sqrMagnitude) : 0f;
-			Vector3 onAxis = a + ab * t;
-			Vector3 d = position - onAxis;
-			return d.sqrMagnitude <= r * r ? position : onAxis + d.normalized * r;
-		}
+		internal override bool Capsule(out Vector3 a, out Vector3 b, out float r) => Capsule(center, radius, height, direction, out a, out b, out r);
 	}
 
 	public class MeshCollider : Collider
@@ -190,32 +261,127 @@ namespace UnityEngine
 		public RigidbodyInterpolation interpolation { get; set; }
 	}
 
+	/// <summary>A Y-axis capsule to the queries.</summary>
 	public class CharacterController : Collider
 	{
 		public float height { get; set; } = 2f;
 		public float radius { get; set; } = 0.5f;
 		public float skinWidth { get; set; } = 0.08f;
 		public Vector3 center { get; set; }
+
+		internal override bool Capsule(out Vector3 a, out Vector3 b, out float r) => Capsule(center, radius, height, 1, out a, out b, out r);
 	}
 
+	/// <summary>Queries against the enabled colliders of active scene objects: boxes, spheres, capsules and CharacterControllers.</summary>
 	public static class Physics
 	{
-		public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
-			throw new NotImplementedException();
+		public const int DefaultRaycastLayers = -5;
 
-		public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
+		/// <summary>What QueryTriggerInteraction.UseGlobal means; true as Unity's default.</summary>
+		public static bool queriesHitTriggers { get; set; } = true;
+
+		public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
+			QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+		{
+			hitInfo = default;
+			bool any = false;
+			foreach (var hit in Hits(origin, direction, maxDistance, layerMask, queryTriggerInteraction))
+				if (!any || hit.distance < hitInfo.distance)
+				{
+					hitInfo = hit;
+					any = true;
+				}
+			return any;
+		}
+
+		public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
+			QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
 			Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
 
-		public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
-			throw new NotImplementedException();
+		/// <summary>Every collider on the ray, in no particular order, as many as fit.</summary>
+		public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
+			QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+		{
+			int count = 0;
+			foreach (var hit in Hits(origin, direction, maxDistance, layerMask, queryTriggerInteraction))
+				if (count < results.Length) results[count++] = hit;
+			return count;
+		}
 
-		public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
-			throw new NotImplementedException();
+		public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+			Raycast(start, end - start, (end - start).magnitude, layerMask, queryTriggerInteraction);
 
-		public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
-			throw new NotImplementedException();
+		public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = DefaultRaycastLayers,
+			QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+			Overlaps(c => (c.ClosestPoint(position) - position).sqrMagnitude <= radius * radius, results, layerMask, queryTriggerInteraction);
 
-		public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
-			throw new NotImplementedException();
+		public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = DefaultRaycastLayers,
+			QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+			Overlaps(c => SegmentDistance(c, point0, point1) <= radius, results, layerMask, queryTriggerInteraction);
+
+		static IEnumerable<RaycastHit> Hits(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction query)
+		{
+			float length = direction.magnitude;
+			if (length == 0f) yield break;
+			direction /= length;
+			foreach (var c in EngineLoop.Colliders.ToArray())
+				if (Hittable(c, layerMask, query) && c.Ray(origin, direction, out float distance, out var normal) && distance <= maxDistance)
+					yield return new RaycastHit { point = origin + direction * distance, normal = normal, distance = distance, _collider = c };
+		}
+
+		static int Overlaps(Func<Collider, bool> touches, Collider[] results, int layerMask, QueryTriggerInteraction query)
+		{
+			int count = 0;
+			foreach (var c in EngineLoop.Colliders.ToArray())
+				if (count < results.Length && Hittable(c, layerMask, query) && touches(c)) results[count++] = c;
+			return count;
+		}
+
+		static bool Hittable(Collider c, int layerMask, QueryTriggerInteraction query) =>
+			!c.IsDestroyed && c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0
+			&& (!c.isTrigger || query == QueryTriggerInteraction.Collide || query == QueryTriggerInteraction.UseGlobal && queriesHitTriggers)
+			&& c.gameObject.activeInHierarchy && EngineLoop.InScene(c.gameObject) && c.HasShape;
+
+		internal static Vector3 OnSegment(Vector3 a, Vector3 b, Vector3 p)
+		{
+			Vector3 ab = b - a;
+			return ab.sqrMagnitude > 0f ? a + ab * Mathf.Clamp01(Vector3.Dot(p - a, ab) / ab.sqrMagnitude) : a;
+		}
+
+		// The distance from a collider is convex along a segment, so a ternary search finds its least.
+		static float SegmentDistance(Collider c, Vector3 p0, Vector3 p1)
+		{
+			float Distance(float t)
+			{
+				Vector3 p = p0 + (p1 - p0) * t;
+				return (c.ClosestPoint(p) - p).magnitude;
+			}
+			float lo = 0f, hi = 1f;
+			for (int i = 0; i < 40; i++)
+			{
+				float m1 = lo + (hi - lo) / 3f, m2 = hi - (hi - lo) / 3f;
+				if (Distance(m1) <= Distance(m2)) hi = m2;
+				else lo = m1;
+			}
+			return Distance((lo + hi) * 0.5f);
+		}
+
+		/// <summary>Whether two colliders share a point (for trigger enter/exit).</summary>
+		internal static bool Overlap(Collider a, Collider b)
+		{
+			Bounds ab = a.bounds, bb = b.bounds;
+			if (ab.min.x > bb.max.x || bb.min.x > ab.max.x || ab.min.y > bb.max.y || bb.min.y > ab.max.y || ab.min.z > bb.max.z || bb.min.z > ab.max.z) return false;
+			if (a.Capsule(out var p, out var q, out float r)) return SegmentDistance(b, p, q) <= r;
+			if (b.Capsule(out p, out q, out r)) return SegmentDistance(a, p, q) <= r;
+			// Two boxes: alternating projections meet when the convex shapes share a point.
+			Vector3 x = ab.center;
+			for (int i = 0; i < 32; i++)
+			{
+				Vector3 y = b.ClosestPoint(x);
+				x = a.ClosestPoint(y);
+				if ((x - y).sqrMagnitude < 1e-8f) return true;
+			}
+			return false;
+		}
 	}
 }
