@@ -100,7 +100,7 @@ namespace UnityEngine
 		/// <summary>Sends Awake the first time the script's object is active in a scene, then OnEnable/OnDisable as it turns on or off.</summary>
 		internal static void Refresh(MonoBehaviour b)
 		{
-			if (b.IsDestroyed) return;
+			if (b.IsDestroyed || b.gameObject == null) return;
 			bool live = b.gameObject.activeInHierarchy && InScene(b.gameObject);
 			if (!_scripts.TryGetValue(b, out var s))
 			{
