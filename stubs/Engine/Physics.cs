@@ -317,7 +317,52 @@ namespace UnityEngine
 
 		public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = DefaultRaycastLayers,
 			QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-			Overlaps(c => SegmentDistance(c, point0, point1) <= radius, results, layerMask, queryTriggerInteraction);
+			Overlaps(c => SegmentDistance(c, point0, point1, out _) <= radius, results, layerMask, queryTriggerInteraction);
+
+		/// <summary>The first collider the capsule touches moving along direction; those it overlaps at the start are not hit, as in Unity.</summary>
+		public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
+			int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+		{
+			hitInfo = default;
+			bool any = false;
+			if (direction.sqrMagnitude == 0f) return false;
+			direction = direction.normalized;
+			foreach (var c in EngineLoop.Colliders.ToArray())
+			{
+				if (!Hittable(c, layerMask, queryTriggerInteraction)) continue;
+				Bounds bounds = c.bounds;
+				float reach = Mathf.Min(maxDistance, (bounds.center - point1).magnitude + bounds.extents.magnitude + (point2 - point1).magnitude + radius);
+				var swept = new Bounds(point1, Vector3.zero);
+				foreach (var p in new[] { point2, point1 + direction * reach, point2 + direction * reach }) swept.Encapsulate(p);
+				swept.Expand(2f * radius);
+				float Gap(float t) => SegmentDistance(c, point1 + direction * t, point2 + direction * t, out _) - radius;
+				if (!Touch(swept, bounds) || Gap(0f) <= 0f) continue;
+				// The gap is convex in the distance moved: find its least, then the first distance where it closes.
+				float lo = 0f, hi = reach;
+				for (int i = 0; i < 30; i++)
+				{
+					float m1 = lo + (hi - lo) / 3f, m2 = hi - (hi - lo) / 3f;
+					if (Gap(m1) <= Gap(m2)) hi = m2;
+					else lo = m1;
+				}
+				float least = (lo + hi) * 0.5f;
+				if (Gap(least) > 0f) continue;
+				lo = 0f;
+				hi = least;
+				for (int i = 0; i < 30; i++)
+				{
+					float mid = (lo + hi) * 0.5f;
+					if (Gap(mid) <= 0f) hi = mid;
+					else lo = mid;
+				}
+				if (any && hi >= hitInfo.distance) continue;
+				SegmentDistance(c, point1 + direction * hi, point2 + direction * hi, out var nearest);
+				Vector3 contact = c.ClosestPoint(nearest);
+				hitInfo = new RaycastHit { point = contact, normal = (nearest - contact).sqrMagnitude > 0f ? (nearest - contact).normalized : -direction, distance = hi, _collider = c };
+				any = true;
+			}
+			return any;
+		}
 
 		static IEnumerable<RaycastHit> Hits(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction query)
 		{
@@ -348,8 +393,8 @@ namespace UnityEngine
 			return ab.sqrMagnitude > 0f ? a + ab * Mathf.Clamp01(Vector3.Dot(p - a, ab) / ab.sqrMagnitude) : a;
 		}
 
-		// The distance from a collider is convex along a segment, so a ternary search finds its least.
-		static float SegmentDistance(Collider c, Vector3 p0, Vector3 p1)
+		// The distance from a collider is convex along a segment, so a ternary search finds its least (and the segment's point there).
+		static float SegmentDistance(Collider c, Vector3 p0, Vector3 p1, out Vector3 nearest)
 		{
 			float Distance(float t)
 			{
@@ -363,16 +408,20 @@ namespace UnityEngine
 				if (Distance(m1) <= Distance(m2)) hi = m2;
 				else lo = m1;
 			}
+			nearest = p0 + (p1 - p0) * ((lo + hi) * 0.5f);
 			return Distance((lo + hi) * 0.5f);
 		}
+
+		static bool Touch(Bounds a, Bounds b) =>
+			a.min.x <= b.max.x && b.min.x <= a.max.x && a.min.y <= b.max.y && b.min.y <= a.max.y && a.min.z <= b.max.z && b.min.z <= a.max.z;
 
 		/// <summary>Whether two colliders share a point (for trigger enter/exit).</summary>
 		internal static bool Overlap(Collider a, Collider b)
 		{
 			Bounds ab = a.bounds, bb = b.bounds;
-			if (ab.min.x > bb.max.x || bb.min.x > ab.max.x || ab.min.y > bb.max.y || bb.min.y > ab.max.y || ab.min.z > bb.max.z || bb.min.z > ab.max.z) return false;
-			if (a.Capsule(out var p, out var q, out float r)) return SegmentDistance(b, p, q) <= r;
-			if (b.Capsule(out p, out q, out r)) return SegmentDistance(a, p, q) <= r;
+			if (!Touch(ab, bb)) return false;
+			if (a.Capsule(out var p, out var q, out float r)) return SegmentDistance(b, p, q, out _) <= r;
+			if (b.Capsule(out p, out q, out r)) return SegmentDistance(a, p, q, out _) <= r;
 			// Two boxes: alternating projections meet when the convex shapes share a point.
 			Vector3 x = ab.center;
 			for (int i = 0; i < 32; i++)

@@ -6,11 +6,15 @@ using UnityEngine.AI;
 using Xunit;
 using Object = UnityEngine.Object;
 
-// The stand-in engine is one world, as Unity's is: tests that build scenes, step frames or query it must not overlap.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace BrataVex.Tests;
 
+/// <summary>The stand-in engine is one world, as Unity's is: a frame steps every live script, so these run alone.</summary>
+[CollectionDefinition("Engine", DisableParallelization = true)]
+public sealed class EngineCollection
+{
+}
+
+[Collection("Engine")]
 public class EngineLoopTests
 {
     private sealed class Probe : MonoBehaviour
