@@ -16,15 +16,9 @@ using Object = UnityEngine.Object;
 namespace BrataVex.Tests;
 
 /// <summary>
-/// The load shares static state (chainloader, Dawn registry, Harmony patches, Plugin statics), and
-/// its patches reach the game stand-ins other tests use, so it runs alone.
+/// Each test undoes the load it makes: the chainloader, Dawn registry, Harmony patches and Plugin
+/// statics are process-wide.
 /// </summary>
-[CollectionDefinition("Load", DisableParallelization = true)]
-public sealed class LoadCollection
-{
-}
-
-[Collection("Load")]
 public sealed class LoadTests : IDisposable, ILogListener
 {
     private const string Guid = "zenririx.lethalcompany.type05";
@@ -75,10 +69,10 @@ public sealed class LoadTests : IDisposable, ILogListener
         Assert.Contains("StartOfRound.ReviveDeadPlayers", PatchedBy(Guid));
 
         // After a full load the plug-in's own destroy only warns; the host object's destroy tears down.
-        Object.Destroy(Chainloader.PluginInfos[Guid].Instance.gameObject);
+        Object.DestroyImmediate(Chainloader.PluginInfos[Guid].Instance.gameObject);
         Assert.Contains(_log, l => l.Contains("destroyed mid-session"));
         Assert.Equal(26, PatchedBy(Guid).Count);
-        Object.Destroy(Object.FindObjectOfType<PluginHost>().gameObject);
+        Object.DestroyImmediate(Object.FindObjectOfType<PluginHost>().gameObject);
         Assert.Empty(PatchedBy(Guid));
     }
 
@@ -99,7 +93,7 @@ public sealed class LoadTests : IDisposable, ILogListener
     [InlineData("Type05Plate", "required part missing: Type05Plate with a Renderer under VisualRoot")]
     public void ABrokenBundleIsNamedAndNothingRegistered(string removedPart, string failure)
     {
-        // The bundle beside the plug-in is broken for this load only; the collection runs alone.
+        // The bundle beside the plug-in is broken for this load only (test classes run one at a time).
         string path = Path.Combine(AppContext.BaseDirectory, Plugin.BundleFilename);
         string bundle = File.ReadAllText(path);
         try
@@ -174,11 +168,11 @@ public sealed class LoadTests : IDisposable, ILogListener
     {
         foreach (PluginHost host in Object.FindObjectsOfType<PluginHost>())
         {
-            Object.Destroy(host.gameObject);
+            Object.DestroyImmediate(host.gameObject);
         }
         foreach (BepInEx.PluginInfo info in Chainloader.PluginInfos.Values)
         {
-            Object.Destroy(info.Instance.gameObject);
+            Object.DestroyImmediate(info.Instance.gameObject);
         }
         Chainloader.PluginInfos.Clear();
         DawnLib.Enemies.Clear();
