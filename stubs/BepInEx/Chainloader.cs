@@ -72,7 +72,7 @@ namespace BepInEx.Bootstrap
             var visiting = new HashSet<string>();
             void Visit(string guid)
             {
-                if (!found.TryGetValue(guid, out var type) || ordered.Contains(type) || !visiting.Add(guid))
+                if (!found.TryGetValue(guid, out var type) || !visiting.Add(guid))
                 {
                     return;
                 }
