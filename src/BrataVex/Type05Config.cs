@@ -46,6 +46,20 @@ namespace BrataVex
                 MoonWeightOverrides = Bind(Spawning, "MoonWeightOverrides", "",
                     "Moon weights (0-100) replacing the table, e.g. \"Vow:30; lethal_company:titan=0\".");
                 PowerLevel = Bind(Spawning, "PowerLevel", 3f, "Power level counted against the moon's enemy power.", 1f, 10f);
+                BodiesLowRisk = Bind(Spawning, "BodiesLowRisk", Type05DormantTuning.DefaultBodiesLowRisk,
+                    "Dormant bodies placed on a low-risk moon (below B).", Type05DormantTuning.MinBodies, Type05DormantTuning.MaxBodies);
+                BodiesMediumRisk = Bind(Spawning, "BodiesMediumRisk", Type05DormantTuning.DefaultBodiesMediumRisk,
+                    "Dormant bodies placed on a B moon.", Type05DormantTuning.MinBodies, Type05DormantTuning.MaxBodies);
+                BodiesHighRisk = Bind(Spawning, "BodiesHighRisk", Type05DormantTuning.DefaultBodiesHighRisk,
+                    "Dormant bodies placed on an A or S moon.", Type05DormantTuning.MinBodies, Type05DormantTuning.MaxBodies);
+                WakeDelayMinMinutes = Bind(Spawning, "WakeDelayMinMinutes", Type05DormantTuning.DefaultWakeDelayMinMinutes,
+                    "Fewest minutes after landing before a body may wake.",
+                    Type05DormantTuning.WakeDelayFloorMinutes, Type05DormantTuning.WakeDelayCeilingMinutes);
+                WakeDelayMaxMinutes = Bind(Spawning, "WakeDelayMaxMinutes", Type05DormantTuning.DefaultWakeDelayMaxMinutes,
+                    "Most minutes after landing before a body may wake.",
+                    Type05DormantTuning.WakeDelayFloorMinutes, Type05DormantTuning.WakeDelayCeilingMinutes);
+                NoBodyRoll = Bind(Spawning, "NoBodyRoll", Type05NoBodyRoll.KeepOutOfRoll,
+                    "A spawn with no dormant body left: KeepOutOfRoll spawns nothing, RiseWhereSpawned rises at the vent.");
 
                 PlateHealth = Bind(CoreStats, "PlateHealth", 6f, "Chest plate health.", 1f, 100f);
                 ReactorHealth = Bind(CoreStats, "ReactorHealth", 10f, "Reactor health; at 0 the robot shuts down.", 1f, 200f);
@@ -160,6 +174,12 @@ namespace BrataVex
         public ConfigEntry<float> SpawnWeightMultiplier { get; }
         public ConfigEntry<string> MoonWeightOverrides { get; }
         public ConfigEntry<float> PowerLevel { get; }
+        public ConfigEntry<int> BodiesLowRisk { get; }
+        public ConfigEntry<int> BodiesMediumRisk { get; }
+        public ConfigEntry<int> BodiesHighRisk { get; }
+        public ConfigEntry<float> WakeDelayMinMinutes { get; }
+        public ConfigEntry<float> WakeDelayMaxMinutes { get; }
+        public ConfigEntry<Type05NoBodyRoll> NoBodyRoll { get; }
 
         // Movement
         public ConfigEntry<float> WalkSpeed { get; }

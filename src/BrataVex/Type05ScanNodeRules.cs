@@ -1,5 +1,3 @@
-using System;
-
 namespace BrataVex
 {
     /// <summary>What a scan node shows: its sub text, node type and whether it can be scanned.</summary>
@@ -39,9 +37,23 @@ namespace BrataVex
             return new Type05ScanNodeStatus { SubText = text, NodeType = wreck ? 0 : 1, Scannable = phase != Type05Phase.Dormant };
         }
 
+        /// <summary>
+        /// A body shows only while visible: asleep or rested it reads as a dormant enemy, a wreck as a
+        /// plain point of interest.
+        /// </summary>
         public static Type05ScanNodeStatus ForBody(Type05BodyMode mode, bool visible)
         {
-            throw new NotImplementedException();
+            if (!visible)
+            {
+                return new Type05ScanNodeStatus { SubText = string.Empty, NodeType = 1, Scannable = false };
+            }
+            string text = mode switch
+            {
+                Type05BodyMode.Destroyed => "Destroyed",
+                Type05BodyMode.Shutdown => "Shut down",
+                _ => "Dormant",
+            };
+            return new Type05ScanNodeStatus { SubText = text, NodeType = mode == Type05BodyMode.Destroyed ? 0 : 1, Scannable = true };
         }
     }
 }

@@ -161,6 +161,28 @@ namespace Dawn
             }
         }
 
+        /// <summary>
+        /// What Dawn does to a level as it loads: each enemy defined inside joins the level's list, at the
+        /// weight its provider gives for this moon and interior.
+        /// </summary>
+        public static void AddInsideEnemies(SelectableLevel level, SpawnWeightContext context)
+        {
+            foreach (DawnEnemyInfo info in Enemies.Values)
+            {
+                if (info.InsideWeight == null)
+                {
+                    continue;
+                }
+                SpawnableEnemyWithRarity entry = level.Enemies.Find(e => e.enemyType == info.EnemyType);
+                if (entry == null)
+                {
+                    entry = new SpawnableEnemyWithRarity { enemyType = info.EnemyType };
+                    level.Enemies.Add(entry);
+                }
+                entry.rarity = info.InsideWeight.GetWeight(context);
+            }
+        }
+
         public static DawnEnemyInfo DefineEnemy(NamespacedKey<DawnEnemyInfo> key, EnemyType enemy, Action<EnemyInfoBuilder> callback)
         {
             var builder = new EnemyInfoBuilder(new DawnEnemyInfo(key, enemy));

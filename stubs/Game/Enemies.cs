@@ -1,5 +1,6 @@
-// Stand-in for the game's enemy types: EnemyAI (fields the plug-in reads, the virtuals it overrides), EnemyType, vents and collision detectors.
+// Stand-in for the game's enemy types: EnemyAI (its plain base behaviour, the fields the plug-in reads, the virtuals it overrides), EnemyType, vents and collision detectors.
 using System;
+using System.Collections.Generic;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -26,11 +27,14 @@ public class EnemyAI : NetworkBehaviour
 	public float openDoorSpeedMultiplier;
 	public bool moveTowardsDestination;
 	public bool movingTowardsTargetPlayer;
+	public Vector3 destination;
+	public NavMeshPath path1;
 	public Vector3 serverPosition;
 	public bool inSpecialAnimation;
 	public PlayerControllerB inSpecialAnimationWithPlayer;
 	public float stunNormalizedTimer;
 	public int stunnedIndefinitely;
+	public PlayerControllerB stunnedByPlayer;
 
 	// Private in the game; the plug-in reaches them by name.
 	private float targetYRotation;
@@ -38,60 +42,140 @@ public class EnemyAI : NetworkBehaviour
 	private Vector3 tempVelocity;
 	private float updateDestinationInterval;
 
+	// The owner sends its yaw again once it has turned this far.
+	const float RotationSendDegrees = 6f;
+
 	public virtual void Awake()
 	{
-		throw new NotImplementedException();
 	}
 
 	public virtual void Start()
 	{
-		throw new NotImplementedException();
+		agent = GetComponentInChildren<NavMeshAgent>();
+		path1 = new NavMeshPath();
+		var nodes = new List<GameObject>();
+		foreach (GameObject node in FindObjectsOfType<GameObject>())
+			if (node.CompareTag("AINode")) nodes.Add(node);
+		allAINodes = nodes.ToArray();
+		serverPosition = transform.position;
+		previousYRotation = targetYRotation = transform.eulerAngles.y;
+		openDoorSpeedMultiplier = enemyType.doorSpeedMultiplier;
 	}
 
+	/// <summary>The owner runs the AI: DoAIInterval every AIIntervalTime, position and yaw sent as they change; the stun wears off.</summary>
 	public virtual void Update()
 	{
-		throw new NotImplementedException();
+		if (stunNormalizedTimer > 0f)
+			stunNormalizedTimer -= Time.deltaTime / enemyType.stunTimeMultiplier;
+		if (isEnemyDead || !IsOwner) return;
+		if (updateDestinationInterval >= 0f)
+		{
+			updateDestinationInterval -= Time.deltaTime;
+		}
+		else
+		{
+			updateDestinationInterval = AIIntervalTime;
+			DoAIInterval();
+		}
+		if (Vector3.Distance(serverPosition, transform.position) > updatePositionThreshold)
+			SyncPositionToClients();
+		float yaw = transform.eulerAngles.y;
+		if (Mathf.Abs(Mathf.DeltaAngle(previousYRotation, yaw)) > RotationSendDegrees)
+			previousYRotation = targetYRotation = yaw;
+	}
+
+	public virtual void DoAIInterval()
+	{
+		if (moveTowardsDestination && agent != null && NavMesh.CalculatePath(transform.position, destination, agent.areaMask, path1))
+			agent.SetPath(path1);
+	}
+
+	public virtual void DetectNoise(Vector3 noisePosition, float noiseLoudness, int timesPlayedInOneSpot = 0, int noiseID = 0)
+	{
 	}
 
 	public virtual void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
 	{
-		throw new NotImplementedException();
+		if (!isEnemyDead) enemyHP -= force;
 	}
 
+	/// <summary>Destroy removes the enemy; otherwise one that can die dies and stops moving.</summary>
 	public virtual void KillEnemy(bool destroy = false)
 	{
-		throw new NotImplementedException();
+		if (destroy)
+		{
+			if (IsServer && IsSpawned) NetworkObject.Despawn(true);
+			return;
+		}
+		if (!enemyType.canDie) return;
+		isEnemyDead = true;
+		if (agent != null) agent.enabled = false;
 	}
 
 	public void KillEnemyOnOwnerClient(bool overrideDestroy = false)
 	{
-		throw new NotImplementedException();
+		if (IsOwner) KillEnemy(overrideDestroy || enemyType.destroyOnDeath);
+	}
+
+	public void SetEnemyStunned(bool setToStunned, float setToStunTime = 1f, PlayerControllerB setStunnedByPlayer = null)
+	{
+		if (isEnemyDead || !enemyType.canBeStunned) return;
+		stunNormalizedTimer = setToStunned ? setToStunTime : 0f;
+		stunnedByPlayer = setToStunned ? setStunnedByPlayer : null;
 	}
 
 	public virtual void CancelSpecialAnimationWithPlayer()
 	{
-		throw new NotImplementedException();
+		if (inSpecialAnimationWithPlayer != null)
+		{
+			inSpecialAnimationWithPlayer.inSpecialInteractAnimation = false;
+			inSpecialAnimationWithPlayer.inAnimationWithEnemy = null;
+			inSpecialAnimationWithPlayer = null;
+		}
+		inSpecialAnimation = false;
 	}
 
+	/// <summary>In range, not behind a wall, and inside the view cone or within the proximity awareness.</summary>
 	public bool CheckLineOfSightForPosition(Vector3 objectPosition, float width = 45f, int range = 60, float proximityAwareness = -1f, Transform overrideEye = null)
 	{
-		throw new NotImplementedException();
+		Transform from = overrideEye != null ? overrideEye : eye;
+		float distance = Vector3.Distance(from.position, objectPosition);
+		if (distance >= range
+			|| Physics.Linecast(from.position, objectPosition, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
+			return false;
+		return Vector3.Angle(from.forward, objectPosition - from.position) < width || distance < proximityAwareness;
 	}
 
 	public bool PlayerIsTargetable(PlayerControllerB playerScript, bool cannotBeInShip = false, bool overrideInsideFactoryCheck = false, bool checkInVehicle = false)
 	{
-		throw new NotImplementedException();
+		if (playerScript == null || !playerScript.isPlayerControlled || playerScript.isPlayerDead || playerScript.inAnimationWithEnemy != null
+			|| cannotBeInShip && playerScript.isInHangarShipRoom || checkInVehicle && playerScript.inVehicleAnimation)
+			return false;
+		return overrideInsideFactoryCheck || playerScript.isInsideFactory != isOutside;
 	}
 
 	public void SyncPositionToClients()
 	{
-		throw new NotImplementedException();
+		serverPosition = transform.position;
+	}
+
+	public void ChangeOwnershipOfEnemy(ulong newOwnerClientId)
+	{
+		if (!StartOfRound.Instance.ClientPlayerList.TryGetValue(newOwnerClientId, out int slot)) return;
+		if (IsServer) NetworkObject.ChangeOwnership(newOwnerClientId);
+		ChangeEnemyOwnerClientRpc(slot);
 	}
 
 	[ClientRpc]
 	public void ChangeEnemyOwnerClientRpc(int playerVal)
 	{
-		throw new NotImplementedException();
+		currentOwnershipOnThisClient = playerVal;
+	}
+
+	public override void OnNetworkDespawn()
+	{
+		if (RoundManager.Instance != null) RoundManager.Instance.SpawnedEnemies.Remove(this);
+		base.OnNetworkDespawn();
 	}
 }
 
@@ -145,6 +229,11 @@ public class EnemyAICollisionDetect : MonoBehaviour
 public class EnemyVent : MonoBehaviour
 {
 	public EnemyType enemyType;
+	public int enemyTypeIndex;
+	public bool occupied;
+	public float spawnTime;
+	/// <summary>Where an enemy stands as it comes out.</summary>
+	public Transform floorNode;
 }
 
 public interface IHittable

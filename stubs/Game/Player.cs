@@ -1,5 +1,6 @@
 // Stand-in for the game's player controller (GameNetcodeStuff.PlayerControllerB): the fields the plug-in reads and the methods it calls or patches.
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 using Unity.Netcode;
 
@@ -14,6 +15,7 @@ namespace GameNetcodeStuff
 		public bool isPlayerDead;
 		public int health;
 		public bool isInsideFactory;
+		public bool isInHangarShipRoom;
 		public bool isCrouching;
 		public bool isSprinting;
 		public bool isClimbingLadder;
@@ -41,6 +43,55 @@ namespace GameNetcodeStuff
 		private float cameraUp;
 		private float oldCameraUp;
 		private float previousYRot;
+
+		/// <summary>Stand-in: how high the camera stands above the feet, in metres.</summary>
+		public const float EyeHeight = 1.6f;
+		const float WalkSpeed = 4f;
+		const float SprintSpeed = 6.5f;
+		const float CrouchSpeed = 1.5f;
+		// Seconds between two footsteps while moving.
+		const float StepSeconds = 0.45f;
+		const float SprintStepSeconds = 0.3f;
+
+		readonly Queue<Vector3> _walk = new Queue<Vector3>();
+		float _stepTimer;
+
+		/// <summary>Stand-in host API: walk through these points in turn, at the speed isSprinting and isCrouching give.</summary>
+		public void WalkTo(params Vector3[] points)
+		{
+			foreach (Vector3 point in points) _walk.Enqueue(point);
+		}
+
+		public bool IsWalking => _walk.Count > 0;
+
+		/// <summary>A walking player turns to its way, moves and steps on its interval.</summary>
+		private void Update()
+		{
+			if (_walk.Count == 0 || !isPlayerControlled || isPlayerDead || inSpecialInteractAnimation || disableMoveInput)
+			{
+				return;
+			}
+			Vector3 target = _walk.Peek();
+			Vector3 way = target - transform.position;
+			float stride = (isCrouching ? CrouchSpeed : isSprinting ? SprintSpeed : WalkSpeed) * Time.deltaTime;
+			if (way.x * way.x + way.z * way.z > 1e-6f) transform.rotation = Quaternion.LookRotation(new Vector3(way.x, 0f, way.z));
+			if (way.magnitude <= stride)
+			{
+				transform.position = target;
+				_walk.Dequeue();
+			}
+			else
+			{
+				transform.position += way.normalized * stride;
+			}
+			_stepTimer += Time.deltaTime;
+			float interval = isSprinting ? SprintStepSeconds : StepSeconds;
+			if (_stepTimer >= interval)
+			{
+				_stepTimer -= interval;
+				PlayFootstepSound();
+			}
+		}
 
 		public bool HasLineOfSightToPosition(Vector3 pos, float width = 45f, int range = 60, float proximityAwareness = -1f, int layerMask = -1)
 		{
@@ -81,9 +132,11 @@ namespace GameNetcodeStuff
 			isPlayerControlled = false;
 		}
 
+		/// <summary>The owner's step is a noise the enemies in range hear.</summary>
 		public void PlayFootstepSound()
 		{
-			throw new NotImplementedException();
+			if (IsOwner && RoundManager.Instance != null)
+				RoundManager.Instance.PlayAudibleNoise(transform.position, isSprinting ? 18f : 12f, isCrouching ? 0.25f : 0.5f);
 		}
 
 		public void PlayHitGroundAudio(bool hitHard)
