@@ -39,8 +39,7 @@ namespace BrataVex
             int wanted = config.Enabled.Value
                 ? Type05WakeRules.BodiesFor(band, config.BodiesLowRisk.Value, config.BodiesMediumRisk.Value, config.BodiesHighRisk.Value)
                 : 0;
-            StartOfRound start = StartOfRound.Instance;
-            var spots = new Type05BodySpots(round.insideAINodes, _height, 0.5f * _diameter, start != null ? start.randomMapSeed : 0);
+            var spots = new Type05BodySpots(round.insideAINodes, _height, 0.5f * _diameter, StartOfRound.Instance.randomMapSeed);
             var rooms = new List<int>(wanted);
             var line = new StringBuilder();
             Positions.Clear();

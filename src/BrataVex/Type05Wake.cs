@@ -80,7 +80,7 @@ namespace BrataVex
         public static void OnRollEmerged(RoundManager round, EnemyVent vent)
         {
             vent.occupied = false;
-            Transform floor = vent.floorNode != null ? vent.floorNode : vent.transform;
+            Transform floor = vent.floorNode;
             Type05SpawnDecision decision = Decide(Type05SpawnSource.Roll, floor.position);
             Plugin.Log.LogInfo(FormattableString.Invariant(
                 $"[Type05] wake roll emerged vent {vent.name} at {Now:F3}: {decision.Outcome}, body {decision.Body}"));
@@ -140,7 +140,7 @@ namespace BrataVex
 
         public static bool TryTake(out Type05SpawnDecision decision)
         {
-            decision = _pending;
+            decision = HasPending ? _pending : default;
             if (!HasPending)
             {
                 return false;
@@ -191,8 +191,7 @@ namespace BrataVex
         public static void OnLanded()
         {
             Type05Config config = Plugin.ModConfig;
-            StartOfRound start = StartOfRound.Instance;
-            var random = new System.Random((start != null ? start.randomMapSeed : 0) + 5);
+            var random = new System.Random(StartOfRound.Instance.randomMapSeed + 5);
             double delay = Type05WakeRules.WakeDelaySeconds(config.WakeDelayMinMinutes.Value,
                 config.WakeDelayMaxMinutes.Value, random.NextDouble());
             _wakeAt = Now + delay;

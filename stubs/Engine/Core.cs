@@ -56,30 +56,26 @@ namespace UnityEngine
 		public static bool operator !=(Object a, Object b) => !(a == b);
 		public static implicit operator bool(Object o) => Alive(o);
 
-		public static void Destroy(Object obj) => DestroyImmediate(obj);
+		/// <summary>At the end of the frame (EngineLoop.Step), as in Unity.</summary>
+		public static void Destroy(Object obj) => EngineLoop.Defer(obj, 0f);
 
-		public static void Destroy(Object obj, float t)
-		{
-			if (t <= 0f) { Destroy(obj); return; }
-			throw new NotImplementedException();
-		}
+		public static void Destroy(Object obj, float t) => EngineLoop.Defer(obj, t);
 
 		public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
 
 		public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
 		{
 			if (!Alive(obj)) return;
+			EngineLoop.Destroying(obj);
 			switch (obj)
 			{
 				case GameObject go:
-					go.SendOnDestroy();
 					go.transform.SetParent(null, true);
 					go.MarkDestroyed();
 					break;
 				case Transform _:
 					throw new InvalidOperationException("Destroying the transform component is not allowed.");
 				case Component c:
-					if (c is MonoBehaviour mb) mb.SendOnDestroy();
 					c.gameObject.RemoveComponent(c);
 					c.MarkDestroyed();
 					break;
@@ -176,6 +172,7 @@ namespace UnityEngine
 				t.SetParent(parent, false);
 				if (worldPositionStays) t.SetPositionAndRotation(p, r);
 			}
+			EngineLoop.Refresh(cloneRoot);
 			return (T)map[original];
 		}
 
@@ -289,13 +286,6 @@ namespace UnityEngine
 		/// <summary>For the asset loader: this hierarchy is an asset, so its scripts get no messages until instantiated.</summary>
 		internal void MarkAsAsset() => _scene = default;
 
-		internal void SendOnDestroy()
-		{
-			foreach (var c in _components.ToArray())
-				if (c is MonoBehaviour mb) mb.SendOnDestroy();
-			var t = transform;
-			for (int i = t.childCount - 1; i >= 0; i--) t.GetChild(i).gameObject.SendOnDestroy();
-		}
 		public int layer { get; set; }
 		public string tag { get => _tag; set => _tag = value; }
 		public bool activeSelf => _activeSelf;
@@ -310,7 +300,12 @@ namespace UnityEngine
 			}
 		}
 
-		public void SetActive(bool value) => _activeSelf = value;
+		public void SetActive(bool value)
+		{
+			if (_activeSelf == value) return;
+			_activeSelf = value;
+			EngineLoop.Refresh(this);
+		}
 
 		public bool CompareTag(string tag) => _tag == tag;
 
@@ -326,6 +321,7 @@ namespace UnityEngine
 		{
 			c.Attach(this);
 			_components.Add(c);
+			EngineLoop.Attached(c);
 		}
 
 		internal void RemoveComponent(Component c) => _components.Remove(c);
@@ -347,8 +343,7 @@ namespace UnityEngine
 				if (GetComponent(require.m_Type0) == null) AddComponent(require.m_Type0);
 			var c = (Component)Activator.CreateInstance(componentType, true);
 			AttachComponent(c);
-			// As in Unity, a script added to an active object in a scene wakes at once.
-			if (c is MonoBehaviour mb && activeInHierarchy && scene.IsValid()) mb.SendAwake();
+			if (c is MonoBehaviour mb) EngineLoop.Refresh(mb);
 			return c;
 		}
 
@@ -491,40 +486,24 @@ namespace UnityEngine
 
 	public class Behaviour : Component
 	{
-		public bool enabled { get; set; } = true;
+		bool _enabled = true;
+
+		public bool enabled
+		{
+			get => _enabled;
+			set
+			{
+				if (_enabled == value) return;
+				_enabled = value;
+				if (this is MonoBehaviour mb) EngineLoop.Refresh(mb);
+			}
+		}
+
 		public bool isActiveAndEnabled => enabled && gameObject != null && gameObject.activeInHierarchy;
 	}
 
 	public class MonoBehaviour : Behaviour
 	{
-		bool _awoken;
-
-		internal void SendAwake()
-		{
-			_awoken = true;
-			Send("Awake");
-		}
-
-		// OnDestroy only reaches a script that woke.
-		internal void SendOnDestroy()
-		{
-			if (!_awoken) return;
-			_awoken = false;
-			Send("OnDestroy");
-		}
-
-		// Unity's messages: the script's parameterless method of that name, whatever its access.
-		void Send(string message)
-		{
-			for (Type t = GetType(); t != typeof(MonoBehaviour); t = t.BaseType)
-			{
-				var m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-				if (m == null) continue;
-				try { m.Invoke(this, null); }
-				catch (TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
-				return;
-			}
-		}
 	}
 
 	[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
