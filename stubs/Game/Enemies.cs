@@ -44,6 +44,8 @@ public class EnemyAI : NetworkBehaviour
 
 	// The owner sends its yaw again once it has turned this far.
 	const float RotationSendDegrees = 6f;
+	// The facility lies below this height; the ground above it.
+	const float InsideCeiling = -80f;
 
 	public virtual void Awake()
 	{
@@ -57,6 +59,7 @@ public class EnemyAI : NetworkBehaviour
 		foreach (GameObject node in FindObjectsOfType<GameObject>())
 			if (node.CompareTag("AINode")) nodes.Add(node);
 		allAINodes = nodes.ToArray();
+		isOutside = enemyType.isOutsideEnemy;
 		serverPosition = transform.position;
 		previousYRotation = targetYRotation = transform.eulerAngles.y;
 		openDoorSpeedMultiplier = enemyType.doorSpeedMultiplier;
@@ -135,12 +138,15 @@ public class EnemyAI : NetworkBehaviour
 		inSpecialAnimation = false;
 	}
 
-	/// <summary>In range, not behind a wall, and inside the view cone or within the proximity awareness.</summary>
+	/// <summary>
+	/// In range, not behind a wall, and inside the view cone or within the proximity awareness. An enemy
+	/// inside sees nothing above the facility's ceiling height (y -80).
+	/// </summary>
 	public bool CheckLineOfSightForPosition(Vector3 objectPosition, float width = 45f, int range = 60, float proximityAwareness = -1f, Transform overrideEye = null)
 	{
 		Transform from = overrideEye != null ? overrideEye : eye;
 		float distance = Vector3.Distance(from.position, objectPosition);
-		if (distance >= range
+		if (!isOutside && objectPosition.y > InsideCeiling || distance >= range
 			|| Physics.Linecast(from.position, objectPosition, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
 			return false;
 		return Vector3.Angle(from.forward, objectPosition - from.position) < width || distance < proximityAwareness;

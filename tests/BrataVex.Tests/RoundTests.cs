@@ -30,6 +30,8 @@ public sealed class RoundTests : IDisposable, ILogListener
     private const int CollidersLayer = 11;
     private const int PlayerLayer = 3;
     private const float Frame = 0.05f;
+    // The facility lies deep below the ground, as the game's do.
+    private const float Floor = -200f;
 
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "bratavex-round-" + Guid.NewGuid().ToString("N"));
     private readonly List<string> _log = new List<string>();
@@ -59,12 +61,12 @@ public sealed class RoundTests : IDisposable, ILogListener
 
         for (int i = 0; i < 3; i++)
         {
-            Room(new Vector3(10f * i, 0f, 0f), doorEast: i < 2);
-            Node(new Vector3(10f * i - 2f, 0f, 2f));
-            Node(new Vector3(10f * i + 2f, 0f, -2f));
+            Room(new Vector3(10f * i, Floor, 0f), doorEast: i < 2);
+            Node(new Vector3(10f * i - 2f, Floor, 2f));
+            Node(new Vector3(10f * i + 2f, Floor, -2f));
         }
         GameObject vent = Root("Vent");
-        vent.transform.position = new Vector3(-3f, 0f, -3f);
+        vent.transform.position = new Vector3(-3f, Floor, -3f);
         _vent = vent.AddComponent<EnemyVent>();
         _vent.floorNode = vent.transform;
 
@@ -75,7 +77,7 @@ public sealed class RoundTests : IDisposable, ILogListener
         DawnLib.AddInsideEnemies(level, new SpawnWeightContext(NamespacedKey.From("lethal_company", "vow"), "56 Vow", 0,
             "facility", new[] { NamespacedKey.From("lethal_company", "facility") }));
         _round.currentLevel = level;
-        _start.SpawnPlayer(0, new Vector3(20f, 0f, 3f));
+        _start.SpawnPlayer(0, new Vector3(20f, Floor, 3f));
     }
 
     public void Dispose()
@@ -123,7 +125,7 @@ public sealed class RoundTests : IDisposable, ILogListener
         // Body 0 stands back to a wall: its back is a wall, its front open.
         Vector3 chest = first + Vector3.up;
         Vector3 forward = Quaternion.Euler(0f, yaw, 0f) * Vector3.forward;
-        Assert.True(Physics.Raycast(chest, -forward, out RaycastHit wall, 1f, _start.collidersAndRoomMask, QueryTriggerInteraction.Ignore));
+        Assert.True(Physics.Raycast(chest, -forward, 1f, _start.collidersAndRoomMask, QueryTriggerInteraction.Ignore));
         Assert.False(Physics.Raycast(chest, forward, 1f, _start.collidersAndRoomMask, QueryTriggerInteraction.Ignore));
         Assert.Equal(3, Type05Wake.Rules.BodyCount);
 
@@ -198,7 +200,8 @@ public sealed class RoundTests : IDisposable, ILogListener
 
         body.GetComponentInChildren<Type05BodyHit>().Hit(1, Vector3.forward, player, true);
 
-        Assert.Contains(Object.FindObjectsOfType<GameObject>(), g => g.name == "Spark(Clone)");
+        GameObject shown = Object.FindObjectsOfType<GameObject>().Single(g => g.name == "Spark(Clone)");
+        _scene.Add(shown);
         Assert.Contains(_log, l => l.Contains("[Type05] body impact body 0") && l.Contains("sender 0")
             && l.Contains("admitted false, reason before-first-wake"));
     }
