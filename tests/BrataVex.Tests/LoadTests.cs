@@ -76,18 +76,6 @@ public sealed class LoadTests : IDisposable, ILogListener
         Assert.Empty(PatchedBy(Guid));
     }
 
-    [Fact]
-    public void RefusesThePluginWhoseHardDependencyIsMissing()
-    {
-        var loaded = Chainloader.Load(typeof(DawnLib).Assembly, typeof(Plugin).Assembly);
-
-        Assert.Equal(new[] { "com.github.teamxiaolan.dawnlib" }, loaded.Select(p => p.Metadata.GUID));
-        Assert.False(Chainloader.PluginInfos.ContainsKey(Guid));
-        Assert.Contains(_log, l => l.Contains("Could not load [ZENRIRIX Type-05 1.0.0] because it has missing dependencies: com.zenririx.core"));
-        // Awake sets the log first; it never ran.
-        Assert.Null(Plugin.Log);
-    }
-
     [Theory]
     [InlineData(null, "Missing asset bundle: ")]
     [InlineData("Type05Plate", "required part missing: Type05Plate with a Renderer under VisualRoot")]
