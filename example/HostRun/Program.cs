@@ -1,13 +1,18 @@
 // The host's part: loads the stand-in plug-ins and BrataVex.dll through the stand-in chainloader, as
-// BepInEx would from its plugins folder, prints every log line and then what the load registered.
+// BepInEx would from its plugins folder, prints what the load registered, then plays one round on a small
+// facility with a player walking, and prints every log line as it comes.
 using System;
 using System.IO;
 using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
+using BrataVex;
+using BrataVex.World;
 using Dawn;
+using GameNetcodeStuff;
 using HarmonyLib;
+using UnityEngine;
 
 namespace HostRun
 {
@@ -26,25 +31,80 @@ namespace HostRun
         private static int Main()
         {
             Logger.Listeners.Add(new ConsoleListener());
-            string plugins = AppContext.BaseDirectory;
-            Paths.ConfigPath = Path.Combine(plugins, "BepInEx", "config");
+            Facility.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "BepInEx", "config"));
+            if (!PrintLoad()) return 1;
+            bool woke = PlayRound();
+            Facility.UnloadPlugins();
+            return woke ? 0 : 1;
+        }
 
-            Chainloader.Load(
-                Path.Combine(plugins, "DawnLib.dll"),
-                Path.Combine(plugins, "ZENRIRIXCore.dll"),
-                Path.Combine(plugins, "BrataVex.dll"));
-            return PrintLoad() ? 0 : 1;
+        /// <summary>
+        /// One round: the ship lands with a short wake delay; a player goes in, strikes a dormant body with a
+        /// shovel and goes back to the ship; a vent's roll wakes a body and the robot patrols the empty facility;
+        /// then the player comes in again and walks the far room, making noise. The ship leaves at the end.
+        /// </summary>
+        private static bool PlayRound()
+        {
+            Console.WriteLine();
+            Console.WriteLine("== round ==");
+            Plugin.ModConfig.WakeDelayMinMinutes.Value = 0.1f;
+            Plugin.ModConfig.WakeDelayMaxMinutes.Value = 0.15f;
+            Plugin.ModConfig.DebugLogging.Value = true;
+            using var facility = new Facility(players: Facility.Ship);
+            facility.Round.ventRollInterval = 20f;
+            facility.Round.ventSpawnDelay = 3f;
+            facility.Land();
+
+            PlayerControllerB player = facility.Player(0);
+            Type05Body.TryGet(0, out Type05Body body);
+            facility.Enter(player, body.transform.position + body.transform.forward * 1.2f);
+            player.transform.rotation = Quaternion.LookRotation(-body.transform.forward);
+            Console.WriteLine($"host: player 0 swings a shovel at body 0, {facility.Swing(player)} hit");
+            facility.Exit(player);
+
+            bool woke = facility.Run(30f, () => facility.Robot is { } mind && mind.State.Phase != Type05Phase.Dormant
+                                                && mind.State.Phase != Type05Phase.Waking);
+            Console.WriteLine($"host: robot {(woke ? "awake" : "not awake")} at {Time.time:F1} s");
+            if (!woke) return false;
+            Watch(facility, 30f);
+
+            facility.Enter(player, new Vector3(23f, Facility.Floor, -3f));
+            Console.WriteLine("host: player 0 comes in and walks the east room");
+            for (float t = 0f; t < 40f; t += 10f)
+            {
+                if (!player.IsWalking) player.WalkTo(new Vector3(23f, Facility.Floor, 3f), new Vector3(17f, Facility.Floor, 3f), new Vector3(23f, Facility.Floor, -3f));
+                Watch(facility, 10f);
+            }
+            facility.Leave();
+            return true;
+        }
+
+        /// <summary>Runs the round, printing the robot's place, its state and its Animator every 2.5 s.</summary>
+        private static void Watch(Facility facility, float seconds)
+        {
+            for (float t = 0f; t < seconds; t += 2.5f)
+            {
+                facility.Run(2.5f);
+                Type05AI robot = facility.Robot;
+                if (robot == null) return;
+                Type05State state = robot.State;
+                string clip = Type05ClipPlan.StateName((Type05Clip)state.Clip);
+                AnimatorStateInfo pose = robot.creatureAnimator.GetCurrentAnimatorStateInfo(0);
+                Console.WriteLine($"host: at {Time.time:F1} s robot at {robot.transform.position}, phase {state.Phase}, clip {clip} " +
+                                  $"from {state.ClipStartTime:F2}, walk phase {state.WalkPhase:F2}; animator plays " +
+                                  $"{(pose.shortNameHash == Animator.StringToHash(clip) ? clip : "another clip")} at {pose.normalizedTime * pose.length:F2} s");
+            }
         }
 
         /// <summary>What the load left behind; false when the plug-in defined nothing.</summary>
         private static bool PrintLoad()
         {
             Console.WriteLine();
-            foreach (PluginInfo info in Chainloader.PluginInfos.Values)
+            foreach (BepInEx.PluginInfo info in Chainloader.PluginInfos.Values)
             {
                 Console.WriteLine($"plugin {info.Metadata.GUID} {info.Metadata.Version}: {info.Instance.GetType().FullName}");
             }
-            if (Chainloader.PluginInfos.TryGetValue(PluginGuid, out PluginInfo plugin))
+            if (Chainloader.PluginInfos.TryGetValue(PluginGuid, out BepInEx.PluginInfo plugin))
             {
                 Console.WriteLine($"config file: {plugin.Instance.Config.ConfigFilePath}");
             }
