@@ -88,11 +88,13 @@ namespace HostRun
                 Type05AI robot = facility.Robot;
                 if (robot == null) return;
                 Type05State state = robot.State;
-                string clip = Type05ClipPlan.StateName((Type05Clip)state.Clip);
                 AnimatorStateInfo pose = robot.creatureAnimator.GetCurrentAnimatorStateInfo(0);
-                Console.WriteLine($"host: at {Time.time:F1} s robot at {robot.transform.position}, phase {state.Phase}, clip {clip} " +
-                                  $"from {state.ClipStartTime:F2}, walk phase {state.WalkPhase:F2}; animator plays " +
-                                  $"{(pose.shortNameHash == Animator.StringToHash(clip) ? clip : "another clip")} at {pose.normalizedTime * pose.length:F2} s");
+                string shown = Enum.GetValues<Type05Clip>().Select(Type05ClipPlan.StateName)
+                    .FirstOrDefault(name => Animator.StringToHash(name) == pose.shortNameHash) ?? "nothing";
+                Console.WriteLine($"host: at {Time.time:F1} s robot at {robot.transform.position}, phase {state.Phase}, " +
+                                  $"clip {Type05ClipPlan.StateName((Type05Clip)state.Clip)} from {state.ClipStartTime:F2}, " +
+                                  $"walk phase {Type05WalkPhase.Predict(state.WalkPhase, state.WalkAnchorTime, state.WalkRate, Time.timeAsDouble, true):F2} " +
+                                  $"(anchor {state.WalkPhase:F2} at {state.WalkAnchorTime:F2}, {state.WalkRate:F2}/s); animator plays {shown} at {pose.normalizedTime * pose.length:F2} s");
             }
         }
 

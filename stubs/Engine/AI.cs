@@ -203,13 +203,20 @@ namespace UnityEngine.AI
 			return across.magnitude <= AgentRadius;
 		}
 
-		// Walkable all the way, checked every half cell.
+		// Walkable all the way: checked every half cell, and where the line crosses a floor's edge and
+		// halfway between two such crossings, so no corner of the floors is cut.
 		static bool Clear(Vector3 a, Vector3 b, List<Carve> carves)
 		{
 			Vector3 d = b - a;
 			int steps = Mathf.CeilToInt(new Vector2(d.x, d.z).magnitude / (Cell * 0.5f));
-			for (int i = 1; i <= steps; i++)
-				if (!Walkable(a + d * (i / (float)steps), carves, out _)) return false;
+			var at = new List<float> { 0f };
+			for (int i = 1; i <= steps; i++) at.Add(i / (float)steps);
+			foreach (var f in _floors)
+				foreach (var (from, along, edge) in new[] { (a.x, d.x, f.min.x), (a.x, d.x, f.max.x), (a.z, d.z, f.min.z), (a.z, d.z, f.max.z) })
+					if (along != 0f && (edge - from) / along is float t && t > 0f && t < 1f) at.Add(t);
+			at.Sort();
+			for (int i = 1; i < at.Count; i++)
+				if (!Walkable(a + d * at[i], carves, out _) || !Walkable(a + d * ((at[i - 1] + at[i]) * 0.5f), carves, out _)) return false;
 			return true;
 		}
 

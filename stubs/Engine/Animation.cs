@@ -122,7 +122,10 @@ namespace UnityEngine
 			return (int)~crc;
 		}
 
-		public void SetBool(string name, bool value) => throw new NotImplementedException();
+		// Parameters are kept; the stand-in has no state machine for them to drive.
+		readonly Dictionary<int, bool> _bools = new Dictionary<int, bool>();
+
+		public void SetBool(string name, bool value) => _bools[StringToHash(name)] = value;
 
 		// One layer. A Play or CrossFade takes effect at the next Update, as in Unity. Kept in one
 		// readonly holder so an Instantiate copy starts without the original's playback.
