@@ -151,12 +151,18 @@ namespace HostRun
             return struck;
         }
 
-        /// <summary>The ship takes off; once it is away the level's objects go early, as the game unloads them.</summary>
+        /// <summary>
+        /// The ship takes off; once it is away the level's objects go early, as the game unloads them, and the
+        /// round ends in orbit: the dead are revived while the ship still counts as leaving, then it is back.
+        /// </summary>
         public void Leave()
         {
             Start.ShipLeave();
             Run(1f);
             Round.UnloadSceneObjectsEarly();
+            Start.ReviveDeadPlayers();
+            Start.shipIsLeaving = false;
+            Start.inShipPhase = true;
         }
 
         /// <summary>The scene goes: level, players and session objects.</summary>
@@ -238,7 +244,7 @@ namespace HostRun
             lamp.transform.SetParent(room.transform, false);
             lamp.transform.localPosition = new Vector3(0f, 2.8f, 0f);
             Light light = lamp.AddComponent<Light>();
-            light.intensity = 5f;
+            light.intensity = 100f;
             light.range = 12f;
             Round.allPoweredLights.Add(light);
             // The agent's centre keeps half a metre from the walls; the doorway joins the floors.
