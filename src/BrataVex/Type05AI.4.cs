@@ -480,6 +480,7 @@ namespace BrataVex
         {
             switch (State.SensePhase)
             {
+                case Type05SensePhase.None:
                 case Type05SensePhase.FreshStop: return SenseNext.FreshStop;
                 case Type05SensePhase.Hunting: return SenseNext.Hunt;
                 default: return SenseNext.Stand;
