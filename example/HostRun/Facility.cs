@@ -15,6 +15,7 @@ using ObnoTec.Shared;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
+using UnityEngine.InputSystem;
 using Object = UnityEngine.Object;
 
 namespace HostRun
@@ -58,12 +59,15 @@ namespace HostRun
             Start.collidersAndRoomMaskAndDefault = Start.collidersAndRoomMask | 1;
             Start.playersMask = 1 << PlayerLayer;
             Round = Root("RoundManager").AddComponent<RoundManager>();
+            // The game's input actions: Interact on E.
+            InputSystem.actions = ScriptableObject.CreateInstance<InputActionAsset>();
+            InputSystem.actions.AddAction("Interact", "<Keyboard>/e");
             // The session starts (StartOfRound.Start) before any level loads.
             EngineLoop.Step(Frame);
 
             for (int i = 0; i < Rooms; i++)
             {
-                Room(new Vector3(10f * i, Floor, 0f), doorEast: i < Rooms - 1);
+                Room(new Vector3(10f * i, Floor, 0f), doorEast: i < Rooms - 1, wallWest: i == 0);
                 Node(new Vector3(10f * i - 2f, Floor, 2f));
                 Node(new Vector3(10f * i + 2f, Floor, -2f));
             }
@@ -220,8 +224,11 @@ namespace HostRun
             node.transform.position = position;
         }
 
-        /// <summary>A 10 m room with 3 m walls and a light; a 2 m doorway with its door in the east wall when asked.</summary>
-        private void Room(Vector3 centre, bool doorEast)
+        /// <summary>
+        /// A 10 m room with 3 m walls and a light; a 2 m doorway with its door in the east wall when asked. A room
+        /// after the first has the previous room's east wall for its west wall.
+        /// </summary>
+        private void Room(Vector3 centre, bool doorEast, bool wallWest)
         {
             GameObject room = Root("Room");
             room.transform.position = centre;
@@ -229,11 +236,12 @@ namespace HostRun
             Box(room, "Floor", new Vector3(0f, -0.1f, 0f), new Vector3(10f, 0.2f, 10f));
             Box(room, "WallNorth", new Vector3(0f, 1.5f, 5f), new Vector3(10f, 3f, 0.2f));
             Box(room, "WallSouth", new Vector3(0f, 1.5f, -5f), new Vector3(10f, 3f, 0.2f));
-            Box(room, "WallWest", new Vector3(-5f, 1.5f, 0f), new Vector3(0.2f, 3f, 10f));
+            if (wallWest) Box(room, "WallWest", new Vector3(-5f, 1.5f, 0f), new Vector3(0.2f, 3f, 10f));
             if (doorEast)
             {
                 Box(room, "WallEastN", new Vector3(5f, 1.5f, 3f), new Vector3(0.2f, 3f, 4f));
                 Box(room, "WallEastS", new Vector3(5f, 1.5f, -3f), new Vector3(0.2f, 3f, 4f));
+                Box(room, "WallEastTop", new Vector3(5f, 2.7f, 0f), new Vector3(0.2f, 0.6f, 2f));
                 Door(room, centre + new Vector3(5f, 0f, 0f));
             }
             else
@@ -269,6 +277,7 @@ namespace HostRun
             hinge.transform.SetParent(root.transform, false);
             hinge.transform.localPosition = new Vector3(-1f, 0f, 0f);
             Animator animator = hinge.AddComponent<Animator>();
+            animator.runtimeAnimatorController = DoorSwing();
             var leaf = new GameObject("DoorMesh") { layer = CollidersLayer };
             leaf.transform.SetParent(hinge.transform, false);
             leaf.transform.localPosition = new Vector3(1f, 1.2f, 0f);
@@ -294,6 +303,24 @@ namespace HostRun
             door.doorTrigger = trigger;
             network.Spawn();
             Doors.Add(door);
+        }
+
+        /// <summary>The door's controller: its bool "open" swings the hinge a quarter turn in half a second, and back.</summary>
+        private static RuntimeAnimatorController DoorSwing()
+        {
+            var controller = new RuntimeAnimatorController();
+            controller.AddBoolState("open", false, Swing("DoorClose", 90f, 0f));
+            controller.AddBoolState("open", true, Swing("DoorOpen", 0f, 90f));
+            return controller;
+        }
+
+        private static AnimationClip Swing(string name, float from, float to)
+        {
+            var clip = new AnimationClip { name = name };
+            float a = from * 0.5f * Mathf.Deg2Rad, b = to * 0.5f * Mathf.Deg2Rad;
+            clip.SetCurve("", typeof(Transform), "localRotation.y", AnimationCurve.Linear(0f, Mathf.Sin(a), 0.5f, Mathf.Sin(b)));
+            clip.SetCurve("", typeof(Transform), "localRotation.w", AnimationCurve.Linear(0f, Mathf.Cos(a), 0.5f, Mathf.Cos(b)));
+            return clip;
         }
 
         private static void Box(GameObject room, string name, Vector3 centre, Vector3 size)

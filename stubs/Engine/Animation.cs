@@ -67,13 +67,34 @@ namespace UnityEngine
 		public float length { get; internal set; }
 
 		internal bool Loop;
-		// Transform curves: the path below the Animator, the bound property (m_LocalPosition.x .. m_LocalRotation.w), the curve.
+		// Transform curves: the path below the Animator ("" the Animator's own), the bound property (m_LocalPosition.x .. m_LocalRotation.w), the curve.
 		internal readonly List<(string path, string property, AnimationCurve curve)> Curves = new List<(string, string, AnimationCurve)>();
+
+		/// <summary>A transform curve ("localPosition.x" .. "localRotation.w"); the clip lasts to its last key.</summary>
+		public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve)
+		{
+			Curves.Add((relativePath, "m_L" + propertyName.Substring(1), curve));
+			length = Mathf.Max(length, curve.keys[curve.keys.Length - 1].time);
+		}
 	}
 
 	public class RuntimeAnimatorController : Object
 	{
 		public AnimationClip[] animationClips { get; internal set; } = new AnimationClip[0];
+
+		// The state machine only as far as a bool parameter's transitions enter a state; the state for
+		// false is where the machine rests at first (its clip played out).
+		internal readonly Dictionary<(int parameter, bool value), AnimationClip> BoolStates = new Dictionary<(int, bool), AnimationClip>();
+		internal AnimationClip Entry;
+
+		/// <summary>Stand-in host API: setting the bool <paramref name="parameter"/> to <paramref name="value"/> plays <paramref name="clip"/>'s state.</summary>
+		public void AddBoolState(string parameter, bool value, AnimationClip clip)
+		{
+			BoolStates[(Animator.StringToHash(parameter), value)] = clip;
+			if (!value) Entry ??= clip;
+			var clips = new List<AnimationClip>(animationClips) { clip };
+			animationClips = clips.ToArray();
+		}
 	}
 
 	public sealed class Avatar : Object
@@ -122,10 +143,17 @@ namespace UnityEngine
 			return (int)~crc;
 		}
 
-		// Parameters are kept; the stand-in has no state machine for them to drive.
+		// Parameters are kept; a change enters the state the controller gives it, if any.
 		readonly Dictionary<int, bool> _bools = new Dictionary<int, bool>();
 
-		public void SetBool(string name, bool value) => _bools[StringToHash(name)] = value;
+		public void SetBool(string name, bool value)
+		{
+			int hash = StringToHash(name);
+			_bools.TryGetValue(hash, out bool was);
+			_bools[hash] = value;
+			if (was != value && runtimeAnimatorController != null && runtimeAnimatorController.BoolStates.TryGetValue((hash, value), out var clip))
+				PlayInFixedTime(StringToHash(clip.name), 0, 0f);
+		}
 
 		// One layer. A Play or CrossFade takes effect at the next Update, as in Unity. Kept in one
 		// readonly holder so an Instantiate copy starts without the original's playback.
@@ -169,6 +197,7 @@ namespace UnityEngine
 					p.Current = new Playing { Clip = clip, Time = time };
 				}
 			}
+			if (p.Current == null && runtimeAnimatorController.Entry is AnimationClip rest) p.Current = new Playing { Clip = rest, Time = rest.length };
 			if (p.Current == null) return;
 			float step = deltaTime * speed;
 			p.Current.Time += step;
@@ -199,7 +228,7 @@ namespace UnityEngine
 				p.Bound.Clear();
 				foreach (var clip in runtimeAnimatorController.animationClips)
 					foreach (var curve in clip.Curves)
-						if (!p.Bound.ContainsKey(curve.path) && transform.Find(curve.path) is Transform t)
+						if (!p.Bound.ContainsKey(curve.path) && (curve.path.Length == 0 ? transform : transform.Find(curve.path)) is Transform t)
 							p.Bound[curve.path] = (t, t.localPosition, t.localRotation);
 			}
 			float weight = p.From != null ? p.Faded / p.Fade : 1f;
@@ -239,7 +268,7 @@ namespace UnityEngine
 				}
 			}
 			posed = position;
-			turned = rotation;
+			turned = Quaternion.Normalize(rotation);
 		}
 
 		// A looping clip wraps, another holds its last frame.

@@ -51,11 +51,26 @@ namespace UnityEngine.InputSystem
 			if (throwIfNotFound) throw new ArgumentException("No action '" + actionNameOrId + "'.", nameof(actionNameOrId));
 			return null;
 		}
+
+		/// <summary>Stand-in host API: an action bound to one control path such as "&lt;Keyboard&gt;/e".</summary>
+		public InputAction AddAction(string name, string binding)
+		{
+			var action = new InputAction(name);
+			action._bindings.Add(new InputBinding { path = binding });
+			_actions.Add(action);
+			return action;
+		}
 	}
 
 	public static class InputActionRebindingExtensions
 	{
-		public static string GetBindingDisplayString(this InputAction action, int bindingIndex) => throw new NotImplementedException();
+		/// <summary>The bound control's name as shown to the player: "&lt;Keyboard&gt;/e" shows "E".</summary>
+		public static string GetBindingDisplayString(this InputAction action, int bindingIndex)
+		{
+			string path = action._bindings[bindingIndex].effectivePath ?? "";
+			string control = path.Substring(path.LastIndexOf('/') + 1);
+			return control.Length == 0 ? "" : char.ToUpperInvariant(control[0]) + control.Substring(1);
+		}
 	}
 
 	public static class InputSystem

@@ -8,7 +8,6 @@ using HostRun;
 using UnityEngine;
 using UnityEngine.AI;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace BrataVex.Tests;
 
@@ -18,12 +17,10 @@ public sealed class DoorsJobTests : IDisposable, ILogListener
 {
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "bratavex-doors-" + Guid.NewGuid().ToString("N"));
     private readonly List<string> _log = new List<string>();
-    private readonly ITestOutputHelper _out;
     private Facility _facility;
 
-    public DoorsJobTests(ITestOutputHelper output)
+    public DoorsJobTests()
     {
-        _out = output;
         Directory.CreateDirectory(_dir);
         BepInEx.Logging.Logger.Listeners.Add(this);
         Facility.LoadPlugins(Path.Combine(_dir, "config"));
@@ -34,7 +31,6 @@ public sealed class DoorsJobTests : IDisposable, ILogListener
 
     public void Dispose()
     {
-        foreach (var l in _log) _out.WriteLine(l);
         _facility?.Dispose();
         Facility.UnloadPlugins();
         BepInEx.Logging.Logger.Listeners.Remove(this);
@@ -46,7 +42,8 @@ public sealed class DoorsJobTests : IDisposable, ILogListener
     [Fact]
     public void ALockedDoorOnTheRouteIsCutAndTheRobotGoesThrough()
     {
-        _facility = new Facility(players: Facility.Ship);
+        // The player waits in a corner of the middle room, past the door, in earshot.
+        _facility = new Facility(players: new Vector3(14f, Facility.Floor, 4f));
         DoorLock door = _facility.Doors[0];
         door.isLocked = true;
         door.GetComponent<NavMeshObstacle>().enabled = true;
@@ -61,16 +58,71 @@ public sealed class DoorsJobTests : IDisposable, ILogListener
         Assert.True(_facility.Run(15f, () => _facility.Robot != null));
         Type05AI robot = _facility.Robot;
 
-        _facility.Run(8f);
+        Assert.True(_facility.Run(30f, () => robot.State.Phase == Type05Phase.Welding));
+        _facility.Run(1f);
+        // It stands before the door, faces it and cuts with the torch.
+        Assert.InRange(door.transform.position.x - robot.transform.position.x, 0.5f, 1.5f);
+        Assert.True(robot.transform.forward.x > 0.95f);
+        Assert.Contains(robot.GetComponentsInChildren<AudioSource>(), a => a.isPlaying && a.clip.name.Contains("torch_cut"));
+        Assert.True(door.isLocked);
+
+        Assert.True(_facility.Run(30f, () => robot.transform.position.x > 6f));
+        Assert.False(door.isLocked);
+        Assert.True(Type05WeldHold.Of(door).DoorOpened);
+        Assert.Contains(_log, l => l.Contains("door-op done") && l.Contains("mode=Cut cause=LockedRoute") && l.Contains("committed=true"));
+    }
+
+    [Fact]
+    public void APlayerSeenLeavingThroughADoorIsSealedInAndPressesBreakTheWeld()
+    {
+        Plugin.ModConfig.WeldIntegrity.Value = 50;
+        _facility = new Facility(players: Facility.Ship);
+        DoorLock door = _facility.Doors[1];
+        Type05WeldHold hold = Type05WeldHold.Of(door);
+        _facility.Round.ventSpawnDelay = 1f;
+        _facility.Land();
+        Assert.True(_facility.Run(15f, () => _facility.Robot is { } r && r.State.Phase == Type05Phase.Walking));
+        Type05AI robot = _facility.Robot;
+        var player = _facility.Player(0);
+        // Seen in the first room, the player opens its door and goes on into the middle room.
+        _facility.Enter(player, new Vector3(2f, Facility.Floor, -3f));
+        _facility.Run(10f, () => robot.State.SensePhase != Type05SensePhase.None);
+        _facility.Doors[0].doorTrigger.Interact(player.transform);
+        player.WalkTo(new Vector3(4f, Facility.Floor, 0f), new Vector3(6f, Facility.Floor, 0f), new Vector3(8f, Facility.Floor, 3f));
+
+        // The middle room's way on is welded shut behind the player, and the robot waits on it.
+        Assert.True(_facility.Run(60f, () => hold.AppliedStatus == Type05DoorStatus.Welded));
+        Assert.True(Shut(hold));
+        Assert.Contains(_log, l => l.Contains("door-trap") && l.Contains("action=wait reason=sealed"));
+        Assert.Equal(NavMeshPathStatus.PathPartial, Across());
+
+        // From the far room the player tries the door: refused. Then presses the weld twice.
+        player.TeleportPlayer(new Vector3(16f, Facility.Floor, 0.5f));
+        player.transform.rotation = Quaternion.LookRotation(-Vector3.right);
+        door.doorTrigger.Interact(player.transform);
+        _facility.Run(0.5f);
+        Assert.True(Shut(hold));
+        InteractTrigger weld = door.GetComponentsInChildren<InteractTrigger>().Single(t => t != door.doorTrigger);
+        Assert.Equal("Break weld : [E] (2 left)", weld.hoverTip);
+        weld.Interact(player.transform);
+        _facility.Run(0.5f);
+        Assert.Equal(25, hold.AppliedIntegrity);
+        Assert.True(Shut(hold));
+        weld.Interact(player.transform);
+        _facility.Run(1f);
+
+        Assert.Equal(Type05DoorStatus.None, hold.AppliedStatus);
+        Assert.True(hold.DoorOpened && hold.Picture.boolValue);
+        Assert.Equal(NavMeshPathStatus.PathComplete, Across());
+    }
+
+    private static bool Shut(Type05WeldHold hold) => !hold.DoorOpened && !hold.Picture.boolValue && !hold.LeafMoving;
+
+    /// <summary>The way from the middle room to the far one.</summary>
+    private static NavMeshPathStatus Across()
+    {
         var path = new NavMeshPath();
-        NavMesh.CalculatePath(robot.transform.position, new Vector3(8f, Facility.Floor, 2f), -1, path);
-        var corners = new Vector3[16];
-        int n = path.GetCornersNonAlloc(corners);
-        var g = Type05DoorMap.Find(door.NetworkObjectId);
-        _out.WriteLine($"DBG status {path.status} end {corners[n-1]} group {g?.Centre} normal {g?.RoomNormal} geo {g?.HasGeometry} spawned {g?.Spawned} locked {g?.Locked} route {Type05DoorMap.RouteDoor(corners[n-1], 0)?.Id} op {robot.State.Phase}");
-        bool ok = _facility.Run(60f, () => robot.transform.position.x > 6f);
-        NavMesh.CalculatePath(robot.transform.position, new Vector3(8f, Facility.Floor, 0f), -1, path);
-        _out.WriteLine($"DBG2 {path.status} {robot.State.Phase} {robot.transform.position} {door.isLocked} {door.GetComponent<NavMeshObstacle>().enabled} {robot.agent.hasPath}");
-        Assert.True(ok);
+        NavMesh.CalculatePath(new Vector3(13f, Facility.Floor, 0f), new Vector3(17f, Facility.Floor, 0f), NavMesh.AllAreas, path);
+        return path.status;
     }
 }
