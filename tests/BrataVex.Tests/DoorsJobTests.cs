@@ -84,14 +84,17 @@ public sealed class DoorsJobTests : IDisposable, ILogListener
         Assert.True(_facility.Run(15f, () => _facility.Robot is { } r && r.State.Phase == Type05Phase.Walking));
         Type05AI robot = _facility.Robot;
         var player = _facility.Player(0);
-        // Seen in the first room, the player opens its door and goes on into the middle room.
+        // Seen in the first room, the player opens its door and goes on into the middle room, whose
+        // way on stands open.
         _facility.Enter(player, new Vector3(2f, Facility.Floor, -3f));
+        door.doorTrigger.Interact(player.transform);
         _facility.Run(10f, () => robot.State.SensePhase != Type05SensePhase.None);
         _facility.Doors[0].doorTrigger.Interact(player.transform);
         player.WalkTo(new Vector3(4f, Facility.Floor, 0f), new Vector3(6f, Facility.Floor, 0f), new Vector3(8f, Facility.Floor, 3f));
 
-        // The middle room's way on is welded shut behind the player, and the robot waits on it.
+        // The middle room's way on is closed, welded shut once its leaf has swung to, and the robot waits on it.
         Assert.True(_facility.Run(60f, () => hold.AppliedStatus == Type05DoorStatus.Welded));
+        Assert.Contains(_log, l => l.Contains("door-settle") && l.Contains("outcome=settled"));
         Assert.True(Shut(hold));
         Assert.Contains(_log, l => l.Contains("door-trap") && l.Contains("action=wait reason=sealed"));
         Assert.Equal(NavMeshPathStatus.PathPartial, Across());
