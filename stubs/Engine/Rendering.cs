@@ -99,12 +99,12 @@ namespace UnityEngine
 			}
 		}
 
-		/// <summary>The loaded shader with this name, or null.</summary>
+		/// <summary>The loaded shader with this name, or one of Unity's always-included shaders, or null.</summary>
 		public static Shader Find(string name)
 		{
 			foreach (var s in FindAll<Shader>())
 				if (s.name == name) return s;
-			return null;
+			return name == "UI/Default" ? new Shader { name = name } : null;
 		}
 	}
 

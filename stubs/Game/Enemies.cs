@@ -227,9 +227,16 @@ public enum NavSizeLimit
 	NoLimit,
 }
 
-public class EnemyAICollisionDetect : MonoBehaviour
+public class EnemyAICollisionDetect : MonoBehaviour, IHittable
 {
 	public EnemyAI mainScript;
+
+	// The game's HitEnemyOnLocalClient reaches HitEnemy on every peer; here the one process is all of them.
+	public bool Hit(int force, Vector3 hitDirection, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
+	{
+		mainScript.HitEnemy(force, playerWhoHit, playHitSFX, hitID);
+		return true;
+	}
 }
 
 public class EnemyVent : MonoBehaviour
