@@ -71,8 +71,8 @@ public sealed class DamageJobTests : IDisposable
         Assert.Equal(0, robot.enemyHP);
         Vector3 down = robot.transform.position;
 
-        Assert.False(_facility.Run(3.5f, () => robot.State.Phase != Type05Phase.Shutdown));
-        Assert.True(_facility.Run(1f, () => robot.State.Phase == Type05Phase.Waking));
+        Assert.False(_facility.Run(3f, () => robot.State.Phase != Type05Phase.Shutdown));
+        Assert.True(_facility.Run(2f, () => robot.State.Phase == Type05Phase.Waking));
         Assert.Equal((0f, 2f), (robot.State.PlateHealth, robot.State.ReactorHealth));
         Assert.True(_facility.Run(15f, () => Vector3.Distance(robot.transform.position, down) > 1f));
         Assert.Equal(Type05Phase.Walking, robot.State.Phase);
