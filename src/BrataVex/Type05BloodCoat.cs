@@ -75,7 +75,6 @@ internal sealed class Type05BloodCoat
 		Paint(Type05BloodRules.CoatStrength(_fadeFrom, Shown, _fadeStart, now));
 	}
 
-	/// <summary>A plate texture at the level; the caller frees it with Type05BloodAssets.Release.</summary>
 	/// <summary>The plate's own composite at this level, or null at level 0; release is what its owner frees.</summary>
 	public RenderTexture AcquirePlate(byte level, out Texture release)
 	{
