@@ -1,0 +1,86 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx.Logging;
+using GameNetcodeStuff;
+using HostRun;
+using UnityEngine;
+using Xunit;
+
+namespace BrataVex.Tests;
+
+/// <summary>The catch on the example's facility: the robot wakes before the host's player and catches them.</summary>
+[Collection("Load")]
+public sealed class CatchJobTests : IDisposable, ILogListener
+{
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "bratavex-catch-" + Guid.NewGuid().ToString("N"));
+    private readonly List<string> _log = new List<string>();
+    private readonly Facility _facility;
+
+    public CatchJobTests()
+    {
+        Directory.CreateDirectory(_dir);
+        BepInEx.Logging.Logger.Listeners.Add(this);
+        Facility.LoadPlugins(Path.Combine(_dir, "config"));
+        _facility = new Facility();
+    }
+
+    public void Dispose()
+    {
+        _facility.Dispose();
+        Facility.UnloadPlugins();
+        BepInEx.Logging.Logger.Listeners.Remove(this);
+        Directory.Delete(_dir, true);
+    }
+
+    public void LogEvent(object sender, LogEventArgs eventArgs) => _log.Add(eventArgs.ToString());
+
+    [Fact]
+    public void TheRobotThrowsTheHostsPlayerHeldAtItsHandThenHuntsThem()
+    {
+        Plugin.ModConfig.DoorSealing.Value = false;
+        Plugin.ModConfig.ThrowSlowSeconds.Value = 0.3f;
+        _facility.Round.RefreshEnemiesList();
+        Type05Bodies.TryGetPose(2, out Vector3 pose, out float yaw);
+        Vector3 front = Quaternion.Euler(0f, yaw, 0f) * Vector3.forward;
+        PlayerControllerB player = _facility.Player(0);
+        player.transform.position = pose + front * 2.5f;
+        _facility.Round.SpawnEnemyGameObject(pose, 0f, -1, Plugin.Type05EnemyType);
+        Type05AI robot = _facility.Robot;
+        Transform socket = robot.transform.Find("VisualRoot").GetComponentsInChildren<Transform>().First(t => t.name == "Socket_Grab_R");
+
+        // The player faces the robot (a throw, not a slap) until its hand closes.
+        Assert.True(_facility.Run(20f, () =>
+        {
+            Vector3 way = robot.transform.position - player.transform.position;
+            player.transform.rotation = Quaternion.LookRotation(new Vector3(way.x, 0f, way.z));
+            return robot.State.CatchStage == Type05CatchStage.Held;
+        }));
+        _facility.Run(0.2f);
+        Assert.Same(robot, player.inAnimationWithEnemy);
+        Assert.True(player.disableMoveInput && player.disableLookInput);
+        Assert.Equal(Type05VictimHold.HeldRoot(socket.position, PlayerControllerB.EyeHeight, pose.y), player.transform.position);
+
+        Assert.True(_facility.Run(5f, () => _log.Any(l => l.Contains("catch end"))));
+        // In this order, each after the one before.
+        string[] expected =
+        {
+            "catch start robot 7 serial 1 slot 0 actual 0 action Throw", "catch hold robot 7 serial 1", "victim hold robot 7 serial 1",
+            "catch effect robot 7 serial 1 effect Launch", "victim launch robot 7 serial 1", "victim release robot 7 serial 1 reason landed",
+            "victim hit robot 7 serial 1 damage 30 slow 0.30 health 70 dead 0", "catch status robot 7 serial 1 status Landed accepted true",
+            "hunt begin robot 7", "source catch", "catch end robot 7 serial 1 reason recovered",
+        };
+        int at = 0;
+        foreach (string line in expected)
+        {
+            at = _log.FindIndex(at, l => l.Contains(line));
+            Assert.True(at >= 0, line);
+        }
+        Assert.Equal(70, player.health);
+        Assert.Null(player.inAnimationWithEnemy);
+        // Let go, and free once the throw's slow has worn off.
+        Assert.False(player.disableMoveInput || player.disableLookInput);
+        Assert.True(Vector3.Distance(player.transform.position, pose) > 3f);
+    }
+}
