@@ -6,6 +6,7 @@ using BepInEx.Logging;
 using GameNetcodeStuff;
 using HostRun;
 using UnityEngine;
+using UnityEngine.Rendering;
 using Xunit;
 
 namespace BrataVex.Tests;
@@ -46,6 +47,10 @@ public sealed class CatchJobTests : IDisposable, ILogListener
         Vector3 front = Quaternion.Euler(0f, yaw, 0f) * Vector3.forward;
         PlayerControllerB player = _facility.Player(0);
         player.transform.position = pose + front * 2.5f;
+        player.thisPlayerModelArms = new GameObject("Arms").AddComponent<SkinnedMeshRenderer>();
+        player.thisPlayerModel = new GameObject("Body").AddComponent<SkinnedMeshRenderer>();
+        player.thisPlayerModelArms.transform.SetParent(player.transform, false);
+        player.thisPlayerModel.transform.SetParent(player.transform, false);
         _facility.Round.SpawnEnemyGameObject(pose, 0f, -1, Plugin.Type05EnemyType);
         Type05AI robot = _facility.Robot;
         Transform socket = robot.transform.Find("VisualRoot").GetComponentsInChildren<Transform>().First(t => t.name == "Socket_Grab_R");
@@ -61,6 +66,10 @@ public sealed class CatchJobTests : IDisposable, ILogListener
         Assert.Same(robot, player.inAnimationWithEnemy);
         Assert.True(player.disableMoveInput && player.disableLookInput);
         Assert.Equal(Type05VictimHold.HeldRoot(socket.position, PlayerControllerB.EyeHeight, pose.y), player.transform.position);
+        Vector3 toRobot = robot.transform.position - player.transform.position;
+        Assert.Equal(Type05CatchRules.DirectionYaw(toRobot.x, toRobot.z), player.transform.eulerAngles.y, 0.5f);
+        Assert.False(player.thisPlayerModelArms.enabled);
+        Assert.Equal(ShadowCastingMode.ShadowsOnly, player.thisPlayerModel.shadowCastingMode);
 
         Assert.True(_facility.Run(5f, () => _log.Any(l => l.Contains("catch end"))));
         // In this order, each after the one before.
@@ -79,6 +88,8 @@ public sealed class CatchJobTests : IDisposable, ILogListener
         }
         Assert.Equal(70, player.health);
         Assert.Null(player.inAnimationWithEnemy);
+        Assert.True(player.thisPlayerModelArms.enabled);
+        Assert.Equal(ShadowCastingMode.On, player.thisPlayerModel.shadowCastingMode);
         // Let go, and free once the throw's slow has worn off.
         Assert.False(player.disableMoveInput || player.disableLookInput);
         Assert.True(Vector3.Distance(player.transform.position, pose) > 3f);
