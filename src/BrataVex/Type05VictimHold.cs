@@ -272,8 +272,9 @@ internal sealed class Type05VictimHold : MonoBehaviour
             _player.transform.position = next;
             return;
         }
-        // Set down on the floor under the last free point.
-        if (Physics.Raycast(from, Vector3.down, out RaycastHit floor, FloorSearch, capsule.Mask, QueryTriggerInteraction.Ignore))
+        // Set down on the floor under the last free point. The capsule stands a skin above its
+        // root, so the root may already be in the floor: the ray starts from the free head.
+        if (Physics.Raycast(from + Vector3.up * _headHeight, Vector3.down, out RaycastHit floor, FloorSearch, capsule.Mask, QueryTriggerInteraction.Ignore))
         {
             from = floor.point;
         }

@@ -93,5 +93,6 @@ public sealed class CatchJobTests : IDisposable, ILogListener
         // Let go, and free once the throw's slow has worn off.
         Assert.False(player.disableMoveInput || player.disableLookInput);
         Assert.True(Vector3.Distance(player.transform.position, pose) > 3f);
+        Assert.Equal(pose.y, player.transform.position.y, 3);
     }
 }
