@@ -35,7 +35,7 @@ public sealed class CatchJobTests : IDisposable, ILogListener
         Directory.Delete(_dir, true);
     }
 
-    public void LogEvent(object sender, LogEventArgs eventArgs) => _log.Add(eventArgs.ToString());
+    void ILogListener.LogEvent(object sender, LogEventArgs eventArgs) => _log.Add(eventArgs.ToString());
 
     [Fact]
     public void TheRobotThrowsTheHostsPlayerHeldAtItsHandThenHuntsThem()
