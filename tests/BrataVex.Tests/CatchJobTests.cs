@@ -92,6 +92,7 @@ public sealed class CatchJobTests : IDisposable, ILogListener
         Assert.Equal(ShadowCastingMode.On, player.thisPlayerModel.shadowCastingMode);
         // Let go, and free once the throw's slow has worn off.
         Assert.False(player.disableMoveInput || player.disableLookInput);
+        // Thrown clear, and set down on the floor.
         Assert.True(Vector3.Distance(player.transform.position, pose) > 3f);
         Assert.Equal(pose.y, player.transform.position.y, 3);
     }
