@@ -134,7 +134,9 @@ internal sealed class Type05SenseMind
 		for (int i = 0; i < _slots.Length; i++)
 		{
 			ref Slot s = ref _slots[i];
-			s.Rated = s.Read && (s.Sample.EyeLineClear || s.Sample.CentreLineClear) && s.Sample.Distance <= Settings.SightRange;
+			// Outside the eye's view only the chased player, whom the robot follows all around, is rated.
+			s.Rated = s.Read && (s.Sample.EyeLineClear || s.Sample.CentreLineClear) && s.Sample.Distance <= Settings.SightRange
+				&& (i == ChasedSlot || s.Sample.GazeAngle <= Type05SightObservation.ViewHalfAngle);
 			s.Rate = s.Rated ? RiseRate(in s.Sample) : -FallPerSecond;
 			s.Gauge = Math.Clamp(s.Gauge + s.Rate * (float)_tickSeconds, 0f, 1f);
 			// Only a slot read this tick has fresh feet to act on; the chased one is the hunt's.

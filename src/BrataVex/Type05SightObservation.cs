@@ -5,12 +5,9 @@ namespace BrataVex;
 internal static class Type05SightObservation
 {
 	/// <summary>Half the eye's field of view, in degrees.</summary>
-	private const float ViewHalfAngle = 60f;
+	public const float ViewHalfAngle = 60f;
 
-	/// <summary>
-	/// Fills distance and angles. False for a non-finite reading, or a centre outside the eye's
-	/// view unless the player is the one chased, whom the robot follows all around.
-	/// </summary>
+	/// <summary>Fills distance and angles. False for a non-finite reading only; the view is judged on the gauge.</summary>
 	public static bool TryView(Type05Point eye, float eyeForwardX, float eyeForwardY, float eyeForwardZ, float bodyForwardX, float bodyForwardY, float bodyForwardZ, Type05Point centre, bool chased, out Type05SightSample sample)
 	{
 		sample = default(Type05SightSample);
@@ -21,11 +18,7 @@ internal static class Type05SightObservation
 		sample.Distance = Type05Point.Distance(eye, centre);
 		sample.GazeAngle = (float)(Math.Acos(cos) * 180.0 / Math.PI);
 		sample.BodyAngle = Type05Point.PlanarAngle(bodyForwardX, bodyForwardZ, dx, dz);
-		if (!float.IsFinite(sample.Distance) || !float.IsFinite(sample.GazeAngle) || !float.IsFinite(sample.BodyAngle))
-		{
-			return false;
-		}
-		return chased || sample.GazeAngle <= ViewHalfAngle;
+		return float.IsFinite(sample.Distance) && float.IsFinite(sample.GazeAngle) && float.IsFinite(sample.BodyAngle);
 	}
 
 	/// <summary>A hidden player has neither line clear.</summary>

@@ -26,16 +26,26 @@ public class SensesRulesTests
 	}
 
 	[Fact]
-	public void TryView_SeesInsideTheEyeConeOnlyUnlessChased()
+	public void TryView_FailsOnlyOnANonFiniteReadingAndTheGaugeRatesOutOfViewOnlyTheChased()
 	{
 		var eye = new Type05Point(0f, 2f, 0f);
 		var behind = new Type05Point(0f, 2f, -5f);
 		Assert.True(Type05SightObservation.TryView(eye, 0f, 0f, 1f, 0f, 0f, 1f, new Type05Point(1f, 2f, 5f), false, out var ahead));
 		Assert.Equal(5.1f, ahead.Distance, 2);
-		Assert.False(Type05SightObservation.TryView(eye, 0f, 0f, 1f, 0f, 0f, 1f, behind, false, out _));
-		Assert.True(Type05SightObservation.TryView(eye, 0f, 0f, 1f, 0f, 0f, 1f, behind, true, out var chased));
-		Assert.Equal(180f, chased.BodyAngle, 2);
+		Assert.True(Type05SightObservation.TryView(eye, 0f, 0f, 1f, 0f, 0f, 1f, behind, false, out var back));
+		Assert.Equal((180f, 180f), (back.GazeAngle, back.BodyAngle));
 		Assert.False(Type05SightObservation.TryView(eye, 0f, 0f, 0f, 0f, 0f, 1f, behind, true, out _));
+
+		var mind = Mind();
+		back.EyeLineClear = true;
+		foreach (int chased in new[] { -1, 0 })
+		{
+			mind.ChasedSlot = chased;
+			Assert.True(mind.BeginTick(chased + 1));
+			mind.Observe(0, back, new Type05Point(0f, 0f, -5f), 5f);
+			mind.EndTick(out _, out _);
+			Assert.Equal(chased == 0, mind.Gauge(0).Rated);
+		}
 	}
 
 	private static Type05SenseMind Mind(int slots = 1)
