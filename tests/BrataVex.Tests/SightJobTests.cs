@@ -1,0 +1,31 @@
+using System.Linq;
+using UnityEngine;
+using UnityEngine.Rendering.HighDefinition;
+using Xunit;
+
+namespace BrataVex.Tests;
+
+[Collection("Load")]
+public sealed class SightJobTests : JobRound
+{
+    [Fact]
+    public void APlayerInViewInLightIsGlimpsedVerifiedByTheScanLightAndActedOnAndInTheDarkTheLampComesOn()
+    {
+        EnterAhead(4f);
+
+        Assert.True(RunUntil(3f, "sense glimpse robot", "slot 0"));
+        Assert.True(RunUntil(3f, "sense verify start robot", "client 0"));
+        Assert.True(RunUntil(2f, "scan sample robot", "mode verify"));
+        // The movie's frames reach the light's cookie as the clip plays.
+        HDAdditionalLightData scan = Robot.GetComponentsInChildren<HDAdditionalLightData>().Single(l => l.cookie != null);
+        Assert.True(scan.GetComponent<Light>().enabled);
+        Assert.IsType<RenderTexture>(scan.cookie);
+        Assert.Contains(Log, l => l.Contains("scan sample robot") && l.Contains("error 0.000000 cookie updates 1"));
+        Assert.True(RunUntil(5f, "sense outcome robot", "slot 0 Verifying"));
+        Assert.Contains(Log, l => l.Contains("sense outcome robot") && (l.Contains(": Hunt at") || l.Contains(": Search at")));
+
+        Facility.Breaker.isPowerOn = false;
+        Assert.True(Facility.Run(1f, () => Robot.State.HeadLampOn));
+        Assert.False(Facility.Run(2f, () => !Robot.State.HeadLampOn));
+    }
+}
