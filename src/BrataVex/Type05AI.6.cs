@@ -240,7 +240,7 @@ namespace BrataVex {
                 FormattableString.Invariant($"[Type05] hunt speed robot {NetworkObjectId} at {ruleNow:F3} ")
                 + FormattableString.Invariant($"slot {_hunt.Slot} {what}: aim dot {_hunt.AimDot:F3}, ")
                 + FormattableString.Invariant($"away {Flag(_hunt.AimsAway)}, hunt speed {Plugin.ModConfig.HuntSpeed.Value:F3} m/s, ")
-                + FormattableString.Invariant($"factor {factor:F2}, requested {speed:F3} m/s, ")
+                + FormattableString.Invariant($"factor {factor:F2}, burst x{_hunt.ActiveBurstFactor(ruleNow):F2}, requested {speed:F3} m/s, ")
                 + FormattableString.Invariant($"actual {Planar(agent.velocity):F2} m/s, ")
                 + FormattableString.Invariant($"on NavMesh {Flag(agent.isOnNavMesh)}, on link {Flag(agent.isOnOffMeshLink)}"));
         }

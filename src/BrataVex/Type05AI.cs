@@ -328,6 +328,7 @@ public sealed partial class Type05AI : EnemyAI
 	private bool _huntSpeedLogged;
 	private bool _huntSpeedAway;
 	private float _huntSpeedFactor;
+	private float _huntSpeedBurst;
 	private double _huntSpeedChangedAt;
 	private bool _huntSpeedSettlePending;
 

@@ -707,8 +707,10 @@ public sealed partial class Type05AI : EnemyAI
 
         // The first call after ResetHuntLines always logs. A change at 12.0 s is logged as settled
         // on the first step at or after 13.0 s with no further change.
-        if (!_huntSpeedLogged || _hunt.AimsAway != _huntSpeedAway || factor != _huntSpeedFactor)
+        var burst = _hunt.ActiveBurstFactor(ruleNow);
+        if (!_huntSpeedLogged || _hunt.AimsAway != _huntSpeedAway || factor != _huntSpeedFactor || burst != _huntSpeedBurst)
         {
+            _huntSpeedBurst = burst;
             _huntSpeedLogged = true;
             _huntSpeedAway = _hunt.AimsAway;
             _huntSpeedFactor = factor;

@@ -33,7 +33,6 @@ public abstract class JobRound : IDisposable, ILogListener
 
     public void Dispose()
     {
-        File.WriteAllLines("/tmp/js/" + GetType().Name + ".log", Log);
         Facility.Dispose();
         Facility.UnloadPlugins();
         BepInEx.Logging.Logger.Listeners.Remove(this);
