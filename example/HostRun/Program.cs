@@ -41,7 +41,8 @@ namespace HostRun
         /// <summary>
         /// One round: the ship lands with a short wake delay; a player goes in, strikes a dormant body with a
         /// shovel and goes back to the ship; a vent's roll wakes a body and the robot patrols the empty facility;
-        /// then the player comes in again and walks the far room, making noise. The ship leaves at the end.
+        /// then the player comes in again and walks the far room, making noise and speaking; the breaker goes off
+        /// (the robot's head lamp comes on) and the ship leaves.
         /// </summary>
         private static bool PlayRound()
         {
@@ -69,12 +70,18 @@ namespace HostRun
             Watch(facility, 30f);
 
             facility.Enter(player, new Vector3(23f, Facility.Floor, -3f));
-            Console.WriteLine("host: player 0 comes in and walks the east room");
+            Console.WriteLine("host: player 0 comes in and walks the east room, speaking");
+            var comms = facility.Start.gameObject.AddComponent<Dissonance.DissonanceComms>();
+            (comms.LocalPlayerName, facility.Start.voiceChatModule) = ("player 0", comms);
+            comms.FindPlayer("player 0").IsSpeaking = true;
             for (float t = 0f; t < 40f; t += 10f)
             {
                 if (!player.IsWalking) player.WalkTo(new Vector3(23f, Facility.Floor, 3f), new Vector3(17f, Facility.Floor, 3f), new Vector3(23f, Facility.Floor, -3f));
                 Watch(facility, 10f);
             }
+            Console.WriteLine("host: the breaker goes off");
+            facility.Breaker.isPowerOn = false;
+            Watch(facility, 5f);
             facility.Leave();
             return true;
         }
