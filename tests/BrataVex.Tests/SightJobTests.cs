@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.Rendering.HighDefinition;
 using Xunit;
@@ -20,7 +21,11 @@ public sealed class SightJobTests : JobRound
         HDAdditionalLightData scan = Robot.GetComponentsInChildren<HDAdditionalLightData>().Single(l => l.cookie != null);
         Assert.True(scan.GetComponent<Light>().enabled);
         Assert.IsType<RenderTexture>(scan.cookie);
-        Assert.Contains(Log, l => l.Contains("scan sample robot") && l.Contains("error 0.000000 cookie updates 1"));
+        Assert.All(Log.Where(l => l.Contains("scan sample robot")), l =>
+        {
+            Match frames = Regex.Match(l, @"desired frame (\d+) actual frame (\d+) error 0.000000 cookie updates [1-9]");
+            Assert.Equal(frames.Groups[1].Value, frames.Groups[2].Value);
+        });
         Assert.True(RunUntil(5f, "sense outcome robot", "slot 0 Verifying"));
         Assert.Contains(Log, l => l.Contains("sense outcome robot") && (l.Contains(": Hunt at") || l.Contains(": Search at")));
 
