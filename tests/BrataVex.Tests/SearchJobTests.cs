@@ -18,19 +18,25 @@ public sealed class SearchJobTests : JobRound
         var table = new GameObject("Table") { layer = Facility.CollidersLayer };
         table.transform.position = under + Vector3.up * 0.95f;
         table.AddComponent<BoxCollider>().size = new Vector3(1.6f, 0.1f, 1.6f);
-        Facility.Enter(Player, under);
-        Player.isCrouching = true;
+        try
+        {
+            Facility.Enter(Player, under);
+            Player.isCrouching = true;
 
-        Assert.True(RunUntil(15f, "hunt begin robot", "client 0"));
-        Assert.True(RunUntil(10f, "catch low robot", "state start"));
+            Assert.True(RunUntil(15f, "hunt begin robot", "client 0"));
+            Assert.True(RunUntil(10f, "catch low robot", "state start"));
 
-        Facility.Exit(Player);
-        Assert.True(RunUntil(10f, "search begin robot"));
-        Assert.True(RunUntil(15f, "search inspect robot", "lidar requested true allowed true"));
-        Assert.True(RunUntil(5f, "scan begin robot", "mode search"));
-        Assert.True(RunUntil(20f, "search clear robot"));
-        Assert.True(RunUntil(20f, "search end robot", "next work"));
-        Assert.True(Facility.Run(10f, () => Robot.State.Phase == Type05Phase.Walking));
-        Object.DestroyImmediate(table);
+            Facility.Exit(Player);
+            Assert.True(RunUntil(10f, "search begin robot", "after a hunt true"));
+            Assert.True(RunUntil(15f, "search inspect robot", "lidar requested true allowed true"));
+            Assert.True(RunUntil(5f, "scan begin robot", "mode search"));
+            Assert.True(RunUntil(20f, "search clear robot"));
+            Assert.True(RunUntil(20f, "search end robot", "next work"));
+            Assert.True(Facility.Run(10f, () => Robot.State.Phase == Type05Phase.Walking));
+        }
+        finally
+        {
+            Object.DestroyImmediate(table);
+        }
     }
 }
