@@ -84,8 +84,8 @@ public sealed class DoorsJobTests : IDisposable, ILogListener
         Assert.True(_facility.Run(15f, () => _facility.Robot is { } r && r.State.Phase == Type05Phase.Walking));
         Type05AI robot = _facility.Robot;
         var player = _facility.Player(0);
-        // Seen in the first room, the player opens its door and goes on into the middle room, whose
-        // way on stands open.
+        // The middle room's way on stands open. Seen in the first room, the player opens that room's door
+        // and goes on into the middle room.
         _facility.Enter(player, new Vector3(2f, Facility.Floor, -3f));
         door.doorTrigger.Interact(player.transform);
         _facility.Run(10f, () => robot.State.SensePhase != Type05SensePhase.None);
