@@ -68,6 +68,16 @@ namespace HostRun
             if (!woke) return false;
             Watch(facility, 30f);
 
+            // Beside another dormant body the mind moves into it; the body it leaves rests and chatters.
+            Type05Bodies.TryGetPose(facility.Robot.State.BodyIndex, out Vector3 mind, out _);
+            Type05Body near = Enumerable.Range(0, 3).Select(i => Type05Body.TryGet(i, out Type05Body b) ? b : null)
+                .Where(b => b != null && b.transform.position != mind).OrderBy(b => Vector3.Distance(b.transform.position, new Vector3(20f, Facility.Floor, 0f))).First();
+            facility.Enter(player, near.transform.position + near.transform.forward * 1.2f);
+            Console.WriteLine($"host: player 0 stands by body {near.Index} a moment");
+            facility.Run(1f);
+            facility.Exit(player);
+            Watch(facility, 10f);
+
             facility.Enter(player, new Vector3(23f, Facility.Floor, -3f));
             Console.WriteLine("host: player 0 comes in and walks the east room");
             for (float t = 0f; t < 40f; t += 10f)
