@@ -41,6 +41,7 @@ namespace HostRun
         /// <summary>
         /// One round: the ship lands with a short wake delay; a player goes in, strikes a dormant body with a
         /// shovel and goes back to the ship; a vent's roll wakes a body and the robot patrols the empty facility;
+        /// the player stands a moment by another body, drawing the mind over, and the body left chatters;
         /// then the player comes in again and walks the far room, making noise. The ship leaves at the end.
         /// </summary>
         private static bool PlayRound()
