@@ -41,6 +41,7 @@ namespace HostRun
         /// <summary>
         /// One round: the ship lands with a short wake delay; a player goes in, strikes a dormant body with a
         /// shovel and goes back to the ship; a vent's roll wakes a body and the robot patrols the empty facility;
+        /// the player stands a moment by another body, drawing the mind over, and the body left chatters;
         /// then the player comes in again and walks the far room, making noise and speaking; the breaker goes off
         /// (the robot's head lamp comes on) and the ship leaves.
         /// </summary>
@@ -68,6 +69,16 @@ namespace HostRun
             Console.WriteLine($"host: robot {(woke ? "awake" : "not awake")} at {Time.time:F1} s");
             if (!woke) return false;
             Watch(facility, 30f);
+
+            // Beside another dormant body the mind moves into it; the body it leaves rests and chatters.
+            Type05Bodies.TryGetPose(facility.Robot.State.BodyIndex, out Vector3 mind, out _);
+            Type05Body near = Enumerable.Range(0, 3).Select(i => Type05Body.TryGet(i, out Type05Body b) ? b : null)
+                .Where(b => b != null && b.transform.position != mind).OrderBy(b => Vector3.Distance(b.transform.position, new Vector3(20f, Facility.Floor, 0f))).First();
+            facility.Enter(player, near.transform.position + near.transform.forward * 1.2f);
+            Console.WriteLine($"host: player 0 stands by body {near.Index} a moment");
+            facility.Run(1f);
+            facility.Exit(player);
+            Watch(facility, 10f);
 
             facility.Enter(player, new Vector3(23f, Facility.Floor, -3f));
             Console.WriteLine("host: player 0 comes in and walks the east room, speaking");
