@@ -1,11 +1,10 @@
 using System;
-using System.Collections.Generic;
 
 namespace BrataVex;
 
 /// <summary>
 /// The robot's temper from its reactor damage, and what it keeps about players: encounters and
-/// attacks per slot, the recognition of a player met before, and where chased players escaped.
+/// attacks per slot, the recognition of a player met before, and where a chased player was last seen.
 /// </summary>
 internal sealed class Type05Personality
 {
@@ -63,7 +62,6 @@ internal sealed class Type05Personality
 
 	private double _watchAt;
 
-	private readonly Dictionary<int, int> _escapes = new Dictionary<int, int>();
 
 	public double RecognizedUntil { get; private set; }
 
@@ -97,12 +95,6 @@ internal sealed class Type05Personality
 	{
 		float clamped = Math.Clamp(seconds, Type05HuntTuning.MinPersonalityListenSeconds, Type05HuntTuning.MaxPersonalityListenSeconds);
 		return clamped * Type05Sight.Lerp(1f, AngryListenShare, temper);
-	}
-
-	/// <summary>The number of escapes learned into a search area.</summary>
-	public int Escapes(int area)
-	{
-		return _escapes.TryGetValue(area, out int count) ? count : 0;
 	}
 
 	/// <summary>Keeps the last place a chased player was seen, for LearnEscape.</summary>
@@ -171,8 +163,8 @@ internal sealed class Type05Personality
 	}
 
 	/// <summary>
-	/// After a chase, the area where the player was last watched counts one more escape. False
-	/// when nothing was watched within the fresh time or no area lies near.
+	/// After a chase, true when the player was watched within the fresh time and a search area lies
+	/// near where they were last seen.
 	/// </summary>
 	public bool LearnEscape(IType05SearchWorld world, double now)
 	{
@@ -181,13 +173,7 @@ internal sealed class Type05Personality
 			return false;
 		}
 		_watching = false;
-		int area = world.NearestArea(_watchFeet, EscapeAreaRadius, EscapeAreaRise);
-		if (area < 0)
-		{
-			return false;
-		}
-		_escapes[area] = Escapes(area) + 1;
-		return true;
+		return world.NearestArea(_watchFeet, EscapeAreaRadius, EscapeAreaRise) >= 0;
 	}
 
 	public void EndRecognition()
@@ -220,7 +206,6 @@ internal sealed class Type05Personality
 	{
 		ClearAction();
 		Array.Clear(_people, 0, _people.Length);
-		_escapes.Clear();
 		_cueAt = double.NegativeInfinity;
 	}
 

@@ -63,22 +63,6 @@ namespace BepInEx.Configuration
             $"# Acceptable value range: From {TomlConverter.Write(MinValue)} to {TomlConverter.Write(MaxValue)}";
     }
 
-    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-    {
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
-        {
-            AcceptableValues = acceptableValues;
-        }
-
-        public T[] AcceptableValues { get; }
-
-        public override object Clamp(object value) =>
-            AcceptableValues.Any(v => v.Equals((T)value)) ? value : AcceptableValues[0];
-
-        public override string ToDescriptionString() =>
-            "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(v => TomlConverter.Write(v)));
-    }
-
     public class ConfigDescription
     {
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
@@ -200,7 +184,6 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public IEnumerable<ConfigDefinition> Keys => _entries.Keys;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));

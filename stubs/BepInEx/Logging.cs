@@ -13,9 +13,7 @@ namespace BepInEx.Logging
         Warning = 4,
         Message = 8,
         Info = 16,
-        Debug = 32,
-        All = Fatal | Error | Warning | Message | Info | Debug
-    }
+        Debug = 32    }
 
     public class LogEventArgs : EventArgs
     {
@@ -69,12 +67,9 @@ namespace BepInEx.Logging
             LogEvent?.Invoke(this, args);
             Logger.Write(this, args);
         }
-
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }

@@ -389,12 +389,6 @@ namespace UnityEngine.AI
 			return _bound;
 		}
 
-		public bool SetDestination(Vector3 target)
-		{
-			var path = new NavMeshPath();
-			return isOnNavMesh && NavMesh.CalculatePath(_position, target, areaMask, path) && SetPath(path);
-		}
-
 		public bool SetPath(NavMeshPath path)
 		{
 			if (path.status == NavMeshPathStatus.PathInvalid || path._corners.Length == 0 || !isOnNavMesh) return false;

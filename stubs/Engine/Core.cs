@@ -10,13 +10,6 @@ namespace UnityEngine
 	public enum HideFlags
 	{
 		None = 0,
-		HideInHierarchy = 1,
-		HideInInspector = 2,
-		DontSaveInEditor = 4,
-		NotEditable = 8,
-		DontSaveInBuild = 16,
-		DontUnloadUnusedAsset = 32,
-		DontSave = 52,
 		HideAndDontSave = 61,
 	}
 
@@ -124,10 +117,6 @@ namespace UnityEngine
 				if (o is T t) list.Add(t);
 			return list.ToArray();
 		}
-
-		public static T Instantiate<T>(T original) where T : Object => Clone(original, null, true, null);
-
-		public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
 
 		public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
 			Clone(original, parent, worldPositionStays, null);
@@ -247,8 +236,6 @@ namespace UnityEngine
 	public class ScriptableObject : Object
 	{
 		public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
-
-		public static ScriptableObject CreateInstance(Type type) => (ScriptableObject)Activator.CreateInstance(type);
 	}
 
 	public sealed class GameObject : Object
@@ -257,8 +244,6 @@ namespace UnityEngine
 		bool _activeSelf = true;
 		string _tag = "Untagged";
 		Scene _scene;
-
-		public GameObject() : this("New Game Object") { }
 
 		public GameObject(string name)
 		{
@@ -270,7 +255,6 @@ namespace UnityEngine
 		internal IReadOnlyList<Component> Components => _components;
 
 		public Transform transform => (Transform)_components[0];
-		public GameObject gameObject => this;
 
 		/// <summary>The root's scene: a loaded asset's hierarchy has none.</summary>
 		public Scene scene
@@ -349,14 +333,9 @@ namespace UnityEngine
 
 		public T GetComponent<T>() => transform.GetComponent<T>();
 		public Component GetComponent(Type type) => transform.GetComponent(type);
-		public bool TryGetComponent<T>(out T component) => transform.TryGetComponent(out component);
 		public T[] GetComponents<T>() => transform.GetComponents<T>();
-		public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>();
 		public T GetComponentInChildren<T>(bool includeInactive) => transform.GetComponentInChildren<T>(includeInactive);
-		public T[] GetComponentsInChildren<T>() => transform.GetComponentsInChildren<T>();
 		public T[] GetComponentsInChildren<T>(bool includeInactive) => transform.GetComponentsInChildren<T>(includeInactive);
-		public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
-		public T GetComponentInParent<T>(bool includeInactive) => transform.GetComponentInParent<T>(includeInactive);
 
 		/// <summary>Unity's primitive: a mesh with the primitive's bounds (no vertices), a renderer and the matching collider.</summary>
 		public static GameObject CreatePrimitive(PrimitiveType type)
@@ -405,7 +384,6 @@ namespace UnityEngine
 		public GameObject gameObject => _gameObject;
 		public Transform transform => _gameObject?.transform;
 		public override string name { get => _gameObject != null ? _gameObject.name : base.name; set { if (_gameObject != null) _gameObject.name = value; else base.name = value; } }
-		public string tag { get => _gameObject.tag; set => _gameObject.tag = value; }
 
 		public bool CompareTag(string tag) => _gameObject.CompareTag(tag);
 
@@ -536,10 +514,8 @@ namespace UnityEngine.SceneManagement
 
 namespace UnityEngine.Serialization
 {
-	[AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
+	// Only so the namespace a source imports exists.
 	public sealed class FormerlySerializedAsAttribute : Attribute
 	{
-		public FormerlySerializedAsAttribute(string oldName) { this.oldName = oldName; }
-		public string oldName { get; }
 	}
 }

@@ -9,19 +9,11 @@ namespace UnityEngine.InputSystem
 	public enum InputActionChange
 	{
 		ActionEnabled = 0,
-		ActionDisabled = 1,
-		ActionMapEnabled = 2,
-		ActionMapDisabled = 3,
-		ActionStarted = 4,
-		ActionPerformed = 5,
-		ActionCanceled = 6,
-		BoundControlsAboutToChange = 7,
 		BoundControlsChanged = 8,
 	}
 
 	public struct InputBinding
 	{
-		public string name { get; set; }
 		public string path { get; set; }
 		public string overridePath { get; set; }
 		public bool isComposite { get; set; }

@@ -222,7 +222,6 @@ namespace UnityEngine
 	public enum LogType
 	{
 		Error = 0,
-		Assert = 1,
 		Warning = 2,
 		Log = 3,
 		Exception = 4,
@@ -245,10 +244,6 @@ namespace UnityEngine
 
 	public static class Debug
 	{
-		public static void Log(object message) => Application.Write(message?.ToString() ?? "Null", "", LogType.Log);
-		public static void LogWarning(object message) => Application.Write(message?.ToString() ?? "Null", "", LogType.Warning);
-		public static void LogError(object message) => Application.Write(message?.ToString() ?? "Null", "", LogType.Error);
-		public static void LogException(Exception exception) => LogException(exception, null);
 
 		public static void LogException(Exception exception, Object context) =>
 			Application.Write(exception.GetType().Name + ": " + exception.Message, exception.StackTrace ?? "", LogType.Exception);

@@ -14,23 +14,18 @@ namespace UnityEngine
 	public enum CollisionDetectionMode
 	{
 		Discrete = 0,
-		Continuous = 1,
 		ContinuousDynamic = 2,
-		ContinuousSpeculative = 3,
 	}
 
 	public enum RigidbodyInterpolation
 	{
 		None = 0,
 		Interpolate = 1,
-		Extrapolate = 2,
 	}
 
 	public struct LayerMask
 	{
 		int _mask;
-
-		public static implicit operator int(LayerMask mask) => mask._mask;
 		public static implicit operator LayerMask(int intVal) => new LayerMask { _mask = intVal };
 
 		// Unity's built-in layers and the game's layers the plug-in names (numbers from its fallbacks).
@@ -66,7 +61,6 @@ namespace UnityEngine
 		public Vector3 normal { get; set; }
 		public float distance { get; set; }
 		public Collider collider => _collider;
-		public Transform transform => _collider != null ? _collider.transform : null;
 	}
 
 	public class Collider : Component

@@ -139,8 +139,6 @@ namespace UnityEngine
 		/// <summary>True when the material's shader declares the property.</summary>
 		public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
 		public bool HasProperty(int nameID) => shader != null && shader.Properties.Values.ContainsKey(nameID);
-
-		public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
 		public Color GetColor(int nameID) => _props.Get<Color>(nameID);
 		public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
 		public void SetColor(int nameID, Color value) => _props.Values[nameID] = value;
@@ -161,14 +159,9 @@ namespace UnityEngine
 			if (other != null)
 				foreach (var kv in other._props.Values) _props.Values[kv.Key] = kv.Value;
 		}
-
-		public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
 		public void SetColor(int nameID, Color value) => _props.Values[nameID] = value;
-		public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
 		public Color GetColor(int nameID) => _props.Get<Color>(nameID);
-		public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
 		public void SetFloat(int nameID, float value) => _props.Values[nameID] = value;
-		public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
 		public void SetTexture(int nameID, Texture value) => _props.Values[nameID] = value;
 	}
 
@@ -183,8 +176,6 @@ namespace UnityEngine
 	{
 		Repeat = 0,
 		Clamp = 1,
-		Mirror = 2,
-		MirrorOnce = 3,
 	}
 
 	public class Texture : Object
@@ -201,10 +192,6 @@ namespace UnityEngine
 	public enum RenderTextureFormat
 	{
 		ARGB32 = 0,
-		Depth = 1,
-		ARGBHalf = 2,
-		Default = 7,
-		R8 = 16,
 	}
 
 	public class RenderTexture : Texture
@@ -220,8 +207,6 @@ namespace UnityEngine
 		public int depth { get; set; }
 		public RenderTextureFormat format { get; set; }
 		public bool useMipMap { get; set; }
-		/// <summary>True between Create and Release.</summary>
-		public bool IsCreated() => _created;
 		public int updateCount { get; private set; }
 
 		bool _created;
@@ -234,15 +219,12 @@ namespace UnityEngine
 	public enum LightType
 	{
 		Spot = 0,
-		Directional = 1,
 		Point = 2,
-		Area = 3,
 	}
 
 	public enum LightShadows
 	{
 		None = 0,
-		Hard = 1,
 		Soft = 2,
 	}
 
@@ -275,7 +257,6 @@ namespace UnityEngine
 	{
 		Local = 0,
 		World = 1,
-		Custom = 2,
 	}
 
 	public enum ParticleSystemStopBehavior
@@ -287,12 +268,7 @@ namespace UnityEngine
 	public enum ParticleSystemShapeType
 	{
 		Sphere = 0,
-		Hemisphere = 2,
 		Cone = 4,
-		Box = 5,
-		Mesh = 6,
-		Circle = 10,
-		Edge = 12,
 	}
 
 	public enum ParticleSystemCollisionType
@@ -304,13 +280,11 @@ namespace UnityEngine
 	public enum ParticleSystemCollisionMode
 	{
 		Collision3D = 0,
-		Collision2D = 1,
 	}
 
 	public enum ParticleSystemCollisionQuality
 	{
 		High = 0,
-		Medium = 1,
 		Low = 2,
 	}
 
@@ -318,17 +292,12 @@ namespace UnityEngine
 	{
 		Billboard = 0,
 		Stretch = 1,
-		HorizontalBillboard = 2,
-		VerticalBillboard = 3,
-		Mesh = 4,
-		None = 5,
 	}
 
 	public enum ParticleSystemCurveMode
 	{
 		Constant = 0,
 		Curve = 1,
-		TwoCurves = 2,
 		TwoConstants = 3,
 	}
 
@@ -360,8 +329,6 @@ namespace UnityEngine
 		public ShapeModule shape => new ShapeModule { s = _shape };
 		public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule { s = _size };
 		public CollisionModule collision => new CollisionModule { s = _collision };
-
-		public bool isPlaying => _playing;
 		public bool isEmitting => _emitting;
 
 		public void Play() => Play(true);
@@ -372,8 +339,6 @@ namespace UnityEngine
 			_emitting = true;
 			if (withChildren) foreach (var c in ChildSystems()) c.Play(false);
 		}
-
-		public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
 
 		public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
 		{
@@ -428,7 +393,6 @@ namespace UnityEngine
 			public ParticleSystemCurveMode mode { get; set; }
 			public float constantMin { get; set; }
 			public float constantMax { get; set; }
-			public float constant { get => constantMax; set => constantMax = value; }
 			public float curveMultiplier { get; set; }
 			public AnimationCurve curve { get; set; }
 
@@ -497,7 +461,6 @@ namespace UnityEngine.Rendering
 	{
 		Off = 0,
 		On = 1,
-		TwoSided = 2,
 		ShadowsOnly = 3,
 	}
 }
@@ -508,16 +471,11 @@ namespace UnityEngine.Rendering.HighDefinition
 	{
 		Cone = 0,
 		Pyramid = 1,
-		Box = 2,
 	}
 
 	public enum LightUnit
 	{
 		Lumen = 0,
-		Candela = 1,
-		Lux = 2,
-		Nits = 3,
-		Ev100 = 4,
 	}
 
 	/// <summary>HDRP's per-light settings; the setters store, as the light reads them when rendering.</summary>
@@ -540,7 +498,6 @@ namespace UnityEngine.Rendering.HighDefinition
 		public bool shadowsEnabled { get; private set; }
 
 		public void SetIntensity(float intensity, LightUnit unit) { this.intensity = intensity; lightUnit = unit; }
-		public void SetIntensity(float intensity) => this.intensity = intensity;
 		public void SetRange(float range) => this.range = range;
 		public void SetColor(Color color, float colorTemperature = -1f) { this.color = color; this.colorTemperature = colorTemperature; }
 		public void SetSpotAngle(float angle, float innerSpotPercent = 0f) { spotAngle = angle; this.innerSpotPercent = innerSpotPercent; }

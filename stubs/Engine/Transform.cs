@@ -17,8 +17,6 @@ namespace UnityEngine
 		public int childCount => _children.Count;
 		public Transform GetChild(int index) => _children[index];
 
-		public void SetParent(Transform parent) => SetParent(parent, true);
-
 		public void SetParent(Transform parent, bool worldPositionStays)
 		{
 			if (parent == _parent) return;

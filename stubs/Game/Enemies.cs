@@ -120,13 +120,6 @@ public class EnemyAI : NetworkBehaviour
 		if (IsOwner) KillEnemy(overrideDestroy || enemyType.destroyOnDeath);
 	}
 
-	public void SetEnemyStunned(bool setToStunned, float setToStunTime = 1f, PlayerControllerB setStunnedByPlayer = null)
-	{
-		if (isEnemyDead || !enemyType.canBeStunned) return;
-		stunNormalizedTimer = setToStunned ? setToStunTime : 0f;
-		stunnedByPlayer = setToStunned ? setStunnedByPlayer : null;
-	}
-
 	public virtual void CancelSpecialAnimationWithPlayer()
 	{
 		if (inSpecialAnimationWithPlayer != null)
@@ -163,13 +156,6 @@ public class EnemyAI : NetworkBehaviour
 	public void SyncPositionToClients()
 	{
 		serverPosition = transform.position;
-	}
-
-	public void ChangeOwnershipOfEnemy(ulong newOwnerClientId)
-	{
-		if (!StartOfRound.Instance.ClientPlayerList.TryGetValue(newOwnerClientId, out int slot)) return;
-		if (IsServer) NetworkObject.ChangeOwnership(newOwnerClientId);
-		ChangeEnemyOwnerClientRpc(slot);
 	}
 
 	[ClientRpc]

@@ -261,7 +261,7 @@ public class DoorRulesTests
             picture.triggerAnimator = null;
             var hold = Type05WeldHold.Of(door);
             var robot = new GameObject("Robot").AddComponent<Type05AI>();
-            robot.transform.SetParent(level.transform);
+            robot.transform.SetParent(level.transform, true);
             hold.SetSealOwner(robot);
             bool Shut() => !hold.DoorOpened && !picture.boolValue;
 
@@ -303,7 +303,7 @@ public class DoorRulesTests
     private static Tile Tile(GameObject level, string name, float z)
     {
         var tile = new GameObject(name).AddComponent<Tile>();
-        tile.transform.SetParent(level.transform);
+        tile.transform.SetParent(level.transform, true);
         var floor = tile.gameObject.AddComponent<BoxCollider>();
         floor.center = new Vector3(0f, -0.05f, z);
         floor.size = new Vector3(10f, 0.1f, 10f);
@@ -317,7 +317,7 @@ public class DoorRulesTests
     private static DoorLock Door(Transform parent, string name, Vector3 position, float yaw, float hinge)
     {
         var root = new GameObject(name);
-        root.transform.SetParent(parent);
+        root.transform.SetParent(parent, true);
         root.transform.SetPositionAndRotation(position, Quaternion.Euler(0f, yaw, 0f));
         var pivot = new GameObject("Hinge");
         pivot.transform.SetParent(root.transform, false);

@@ -44,7 +44,7 @@ public class HearingPatchesTests : IDisposable
         _player = Spawned<PlayerControllerB>("Player", new Vector3(4f, 0f, 2f));
         _player.isPlayerControlled = true;
         StartOfRound.Instance = new GameObject("Round").AddComponent<StartOfRound>();
-        StartOfRound.Instance.transform.SetParent(_level.transform);
+        StartOfRound.Instance.transform.SetParent(_level.transform, true);
         StartOfRound.Instance.allPlayerScripts = new[] { _player };
 
         // The robot's spawn is not run: the patches read only the mind, its network state, its
@@ -89,10 +89,10 @@ public class HearingPatchesTests : IDisposable
     public void DroppedItemIsHeardWhereItLandsInItsParent()
     {
         var shelf = new GameObject("Shelf");
-        shelf.transform.SetParent(_level.transform);
+        shelf.transform.SetParent(_level.transform, true);
         shelf.transform.position = new Vector3(10f, 1f, 0f);
         var item = Held<GrabbableObject>("Item");
-        item.transform.SetParent(shelf.transform);
+        item.transform.SetParent(shelf.transform, true);
         item.itemProperties = ScriptableObject.CreateInstance<Item>();
         item.itemProperties.dropSFX = new AudioClip();
         item.targetFloorPosition = new Vector3(0f, 0f, 3f);
@@ -148,7 +148,7 @@ public class HearingPatchesTests : IDisposable
     private T Spawned<T>(string name, Vector3 position) where T : NetworkBehaviour
     {
         var go = new GameObject(name);
-        go.transform.SetParent(_level.transform);
+        go.transform.SetParent(_level.transform, true);
         go.transform.position = position;
         go.AddComponent<NetworkObject>().Spawn();
         return go.AddComponent<T>();

@@ -39,7 +39,7 @@ public sealed class PresentationJobTests : IDisposable
         Light lamp = robot.GetComponentsInChildren<Light>(true).Single(l => l.name == "Type05HeadLamp");
         Renderer mesh = robot.GetComponentsInChildren<Renderer>(true).Single(r => r.name == "Type05Mesh");
         int eyes = Array.FindIndex(mesh.sharedMaterials, m => m.name == "Type05Head_Default");
-        Color glow = mesh.sharedMaterials[eyes].GetColor("_EmissiveColor");
+        Color glow = mesh.sharedMaterials[eyes].GetColor(Shader.PropertyToID("_EmissiveColor"));
         // Waking, the lamp not yet on: the eyes glow dim.
         Assert.Equal((glow * Type05LampRule.EmissiveDim) with { a = glow.a }, Emissive(mesh, eyes));
 
@@ -61,6 +61,6 @@ public sealed class PresentationJobTests : IDisposable
     {
         var block = new MaterialPropertyBlock();
         renderer.GetPropertyBlock(block, material);
-        return block.GetColor("_EmissiveColor");
+        return block.GetColor(Shader.PropertyToID("_EmissiveColor"));
     }
 }

@@ -154,8 +154,6 @@ namespace Unity.Netcode
 		public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>(true);
 		public NetworkManager NetworkManager => NetworkObject != null ? NetworkObject.NetworkManager : NetworkManager.Singleton;
 		public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
-		public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
-		public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
 		public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
 		public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
 		public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;

@@ -24,7 +24,6 @@ namespace Unity.Netcode
 		}
 
 		public bool IsReader => _implementation.IsReader;
-		public bool IsWriter => _implementation.IsWriter;
 
 		public void SerializeValue<T>(ref T value) where T : unmanaged => _implementation.SerializeValue(ref value);
 	}

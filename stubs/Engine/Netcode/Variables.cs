@@ -7,13 +7,11 @@ namespace Unity.Netcode
 	public enum NetworkVariableReadPermission
 	{
 		Everyone,
-		Owner,
 	}
 
 	public enum NetworkVariableWritePermission
 	{
 		Server,
-		Owner,
 	}
 
 	public class NetworkVariable<T>
@@ -126,8 +124,6 @@ namespace Unity.Netcode
 			_networkObjectId = networkObject.NetworkObjectId;
 		}
 
-		public ulong NetworkObjectId => _networkObjectId;
-
 		public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null)
 		{
 			networkObject = Resolve(this, networkManager);
@@ -146,7 +142,6 @@ namespace Unity.Netcode
 		public override int GetHashCode() => _networkObjectId.GetHashCode();
 
 		public static implicit operator NetworkObjectReference(NetworkObject networkObject) => new NetworkObjectReference(networkObject);
-		public static implicit operator NetworkObject(NetworkObjectReference reference) => Resolve(reference, null);
 	}
 
 	public struct NetworkBehaviourReference : IEquatable<NetworkBehaviourReference>
