@@ -8,16 +8,12 @@ namespace BrataVex
     {
         private const string Folder = "Assets/ZENRIRIX/Type05/Animations/Victim/";
 
-        /// <summary>The pose while held.</summary>
-        public static AnimationClip Held { get; private set; }
-
         /// <summary>By Type05CatchAction; None has no clip.</summary>
         public static AnimationClip[] Actions { get; } = new AnimationClip[(int)Type05CatchAction.Execute + 1];
 
         /// <summary>A missing clip is logged and stays null.</summary>
         public static void Load(AssetBundle bundle)
         {
-            Held = Clip(bundle, "Held");
             for (var action = Type05CatchAction.Throw; action <= Type05CatchAction.Execute; action++)
             {
                 Actions[(int)action] = Clip(bundle, action.ToString());

@@ -8,12 +8,11 @@ namespace BepInEx.Logging
     public enum LogLevel
     {
         None = 0,
-        Fatal = 1,
         Error = 2,
         Warning = 4,
         Message = 8,
-        Info = 16,
-        Debug = 32    }
+        Info = 16
+    }
 
     public class LogEventArgs : EventArgs
     {

@@ -59,8 +59,6 @@ namespace UnityEngine
 			_endsAt = Time.timeAsDouble + (length - time) / Mathf.Abs(pitch);
 			Played.Add(new AudioPlay(clip, volume, pitch, transform.position, Time.timeAsDouble, time));
 		}
-		public void PlayOneShot(AudioClip clip, float volumeScale) =>
-			Played.Add(new AudioPlay(clip, volume * volumeScale, pitch, transform.position, Time.timeAsDouble, 0f));
 		public void Stop() => _playing = false;
 	}
 }

@@ -222,7 +222,6 @@ namespace UnityEngine
 	public enum LogType
 	{
 		Error = 0,
-		Warning = 2,
 		Log = 3,
 		Exception = 4,
 	}

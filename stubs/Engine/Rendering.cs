@@ -159,6 +159,7 @@ namespace UnityEngine
 			if (other != null)
 				foreach (var kv in other._props.Values) _props.Values[kv.Key] = kv.Value;
 		}
+
 		public void SetColor(int nameID, Color value) => _props.Values[nameID] = value;
 		public Color GetColor(int nameID) => _props.Get<Color>(nameID);
 		public void SetFloat(int nameID, float value) => _props.Values[nameID] = value;
@@ -209,10 +210,8 @@ namespace UnityEngine
 		public bool useMipMap { get; set; }
 		public int updateCount { get; private set; }
 
-		bool _created;
-
-		public bool Create() { _created = true; return true; }
-		public void Release() => _created = false;
+		public bool Create() => true;
+		public void Release() { }
 		public void IncrementUpdateCount() => updateCount++;
 	}
 
@@ -321,7 +320,6 @@ namespace UnityEngine
 		}
 
 		readonly Store _main = new Store(), _emission = new Store(), _shape = new Store(), _size = new Store(), _collision = new Store();
-		bool _playing;
 		bool _emitting;
 
 		public MainModule main => new MainModule { s = _main };
@@ -335,7 +333,6 @@ namespace UnityEngine
 
 		public void Play(bool withChildren)
 		{
-			_playing = true;
 			_emitting = true;
 			if (withChildren) foreach (var c in ChildSystems()) c.Play(false);
 		}
@@ -343,8 +340,6 @@ namespace UnityEngine
 		public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
 		{
 			_emitting = false;
-			// Particles already emitted live on until cleared; the stand-in has none, so both behaviours stop play.
-			_playing = false;
 			if (withChildren) foreach (var c in ChildSystems()) c.Stop(false, stopBehavior);
 		}
 

@@ -34,7 +34,6 @@ public class EnemyAI : NetworkBehaviour
 	public PlayerControllerB inSpecialAnimationWithPlayer;
 	public float stunNormalizedTimer;
 	public int stunnedIndefinitely;
-	public PlayerControllerB stunnedByPlayer;
 
 	// Private in the game; the plug-in reaches them by name.
 	private float targetYRotation;

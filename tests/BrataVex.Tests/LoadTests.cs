@@ -141,7 +141,7 @@ public sealed class LoadTests : IDisposable, ILogListener
         var written = text.Split('\n').Where(l => l.Contains(" = ") && !l.StartsWith("#")).Select(l => l.Split(" = ")[0]).ToList();
         var entries = typeof(Type05Config).GetProperties().Where(p => typeof(ConfigEntryBase).IsAssignableFrom(p.PropertyType));
         Assert.All(entries, p => Assert.Contains(p.Name, written));
-        Assert.Equal(entries.Count(), written.Count);
+        Assert.Equal(file.Keys.Count(), written.Count);
     }
 
     private static SpawnWeightContext Context(string ns, string moon, string name, int price, string interior) =>

@@ -14,8 +14,6 @@ namespace Unity.Netcode
 		public static NetworkManager Singleton { get; private set; }
 
 		public bool IsServer { get; private set; }
-		public bool IsHost { get; private set; }
-		public bool IsClient { get; private set; }
 		public bool IsListening { get; private set; }
 		public bool ShutdownInProgress { get; private set; }
 		public ulong LocalClientId { get; private set; }
@@ -36,7 +34,7 @@ namespace Unity.Netcode
 		{
 			if (IsListening) return false;
 			Singleton = this;
-			IsServer = IsHost = IsClient = IsListening = true;
+			IsServer = IsListening = true;
 			LocalClientId = ServerClientId;
 			_connectedClients[ServerClientId] = new NetworkClient { ClientId = ServerClientId };
 			return true;

@@ -4,7 +4,6 @@ namespace Unity.Netcode
 	public interface IReaderWriter
 	{
 		bool IsReader { get; }
-		bool IsWriter { get; }
 
 		void SerializeValue<T>(ref T value) where T : unmanaged;
 	}
