@@ -243,7 +243,6 @@ namespace UnityEngine
 
 	public static class Debug
 	{
-
 		public static void LogException(Exception exception, Object context) =>
 			Application.Write(exception.GetType().Name + ": " + exception.Message, exception.StackTrace ?? "", LogType.Exception);
 	}
