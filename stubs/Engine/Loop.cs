@@ -32,10 +32,11 @@ namespace UnityEngine
 		internal static readonly List<Collider> Colliders = new List<Collider>();
 		internal static readonly List<NavMeshAgent> Agents = new List<NavMeshAgent>();
 		internal static readonly List<NavMeshObstacle> Obstacles = new List<NavMeshObstacle>();
+		static readonly List<Rigidbody> _bodies = new List<Rigidbody>();
 		static readonly List<Animator> _animators = new List<Animator>();
 
 		/// <summary>
-		/// One frame of deltaTime seconds (scaled by Time.timeScale): trigger enter/exit, Start then Update,
+		/// One frame of deltaTime seconds (scaled by Time.timeScale): non-kinematic Rigidbody motion, trigger enter/exit, Start then Update,
 		/// NavMeshAgent movement, Animator.Update, LateUpdate, then the destroys that fall due.
 		/// </summary>
 		public static void Step(float deltaTime)
@@ -49,7 +50,10 @@ namespace UnityEngine
 			Agents.RemoveAll(a => a.IsDestroyed);
 			Obstacles.RemoveAll(o => o.IsDestroyed);
 			_animators.RemoveAll(a => a.IsDestroyed);
+			_bodies.RemoveAll(b => b.IsDestroyed);
 
+			foreach (var body in _bodies.ToArray())
+				if (!body.isKinematic && body.gameObject.activeInHierarchy && InScene(body.gameObject)) Guard(() => Move(body, dt), body);
 			Triggers();
 			var scripts = _order.ToArray();
 			foreach (var s in scripts)
@@ -76,6 +80,35 @@ namespace UnityEngine
 				}
 		}
 
+		// Falls under gravity and spins; on meeting a solid collider along the step it stops against it and rests.
+		static void Move(Rigidbody body, float dt)
+		{
+			if (body.useGravity) body.velocity += Physics.gravity * dt;
+			Vector3 step = body.velocity * dt;
+			Transform t = body.transform;
+			var own = body.GetComponentInChildren<Collider>();
+			if (own != null && step.sqrMagnitude > 0f)
+			{
+				Bounds bounds = own.bounds;
+				Vector3 dir = step.normalized;
+				// From the centre, the box reaches this far along the motion.
+				float half = Mathf.Abs(dir.x) * bounds.extents.x + Mathf.Abs(dir.y) * bounds.extents.y + Mathf.Abs(dir.z) * bounds.extents.z;
+				var hits = new RaycastHit[16];
+				int count = Physics.RaycastNonAlloc(bounds.center, dir, hits, half + step.magnitude, ~own.excludeLayers, QueryTriggerInteraction.Ignore);
+				float stop = float.PositiveInfinity;
+				for (int i = 0; i < count; i++)
+					if (hits[i].collider.GetComponentInParent<Rigidbody>() != body) stop = Mathf.Min(stop, hits[i].distance);
+				if (stop < float.PositiveInfinity)
+				{
+					t.position += dir * Mathf.Max(0f, stop - half);
+					body.velocity = body.angularVelocity = Vector3.zero;
+					return;
+				}
+			}
+			t.position += step;
+			t.rotation = Quaternion.AngleAxis(body.angularVelocity.magnitude * dt * Mathf.Rad2Deg, body.angularVelocity) * t.rotation;
+		}
+
 		static bool Live(Behaviour b) => !b.IsDestroyed && b.enabled && b.gameObject.activeInHierarchy && InScene(b.gameObject);
 
 		/// <summary>In a scene: not part of a prefab asset loaded from a bundle (those get no messages and are not hit).</summary>
@@ -94,6 +127,7 @@ namespace UnityEngine
 				case NavMeshAgent agent: Agents.Add(agent); break;
 				case NavMeshObstacle obstacle: Obstacles.Add(obstacle); break;
 				case Animator animator: _animators.Add(animator); break;
+				case Rigidbody body: _bodies.Add(body); break;
 			}
 		}
 

@@ -277,6 +277,9 @@ namespace UnityEngine
 	{
 		public const int DefaultRaycastLayers = -5;
 
+		/// <summary>What non-kinematic Rigidbodies with useGravity fall by.</summary>
+		public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+
 		/// <summary>What QueryTriggerInteraction.UseGlobal means; true as Unity's default.</summary>
 		public static bool queriesHitTriggers { get; set; } = true;
 

@@ -1,4 +1,5 @@
 // Stand-in for the game's items and scan nodes: GrabbableObject, Item and the item kinds the plug-in listens to, ScanNodeProperties.
+using System.Collections.Generic;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -40,10 +41,24 @@ public class ShotgunItem : GrabbableObject
 {
 	public int shellsLoaded;
 
-	// A shot spends a loaded shell.
+	const float Range = 15f;
+
+	// A shot spends a loaded shell and hits what is along the holder's view (the gun's own forward when no
+	// player aims it) up to the first solid thing; closer hits strike harder.
 	public void ShootGun()
 	{
 		if (shellsLoaded > 0) shellsLoaded--;
+		Transform from = playerHeldBy != null && playerHeldBy.gameplayCamera != null ? playerHeldBy.gameplayCamera.transform : transform;
+		var hits = new RaycastHit[16];
+		int count = Physics.RaycastNonAlloc(from.position, from.forward, hits, Range, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Collide);
+		System.Array.Sort(hits, 0, count, Comparer<RaycastHit>.Create((a, b) => a.distance.CompareTo(b.distance)));
+		for (int i = 0; i < count; i++)
+		{
+			Collider c = hits[i].collider;
+			if (playerHeldBy != null && c.GetComponentInParent<PlayerControllerB>() == playerHeldBy) continue;
+			if (c.TryGetComponent(out IHittable hittable)) hittable.Hit(hits[i].distance < 4f ? 5 : hits[i].distance < 10f ? 3 : 1, from.forward, playerHeldBy, true);
+			else if (!c.isTrigger) break;
+		}
 	}
 }
 

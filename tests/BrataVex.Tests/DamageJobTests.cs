@@ -9,7 +9,7 @@ using Xunit;
 
 namespace BrataVex.Tests;
 
-/// <summary>A player's shovel against the woken robot on the example's facility, with one body so no other takes the mind.</summary>
+/// <summary>A player's shotgun and shovel against the woken robot on the example's facility, with one body so no other takes the mind.</summary>
 [Collection("Load")]
 public sealed class DamageJobTests : IDisposable
 {
@@ -47,25 +47,35 @@ public sealed class DamageJobTests : IDisposable
         PlayerControllerB player = _facility.Player(0);
         Transform core = PrefabPrep.FindChildRecursive(robot.transform, "core");
 
-        // Each swing from 1.2 m in front, aimed at the core: a chest hit.
-        void Swing()
+        // Each hit from 1.2 m in front, aimed at the core: a chest hit. The first is a shotgun shot.
+        void Aim()
         {
             _facility.Enter(player, robot.transform.position + robot.transform.forward * 1.2f);
             Transform view = player.gameplayCamera.transform;
             view.rotation = Quaternion.LookRotation(core.position - view.position);
+        }
+        void Swing()
+        {
+            Aim();
             Assert.Equal(1, _facility.Swing(player));
             _facility.Run(0.5f);
         }
 
-        Swing();
+        Aim();
+        ShotgunItem gun = new GameObject("Shotgun").AddComponent<ShotgunItem>();
+        gun.playerHeldBy = player;
+        gun.ShootGun();
+        _facility.Run(0.5f);
         Assert.Equal((0f, 2f), (robot.State.PlateHealth, robot.State.ReactorHealth));
         Assert.Equal(Type05Phase.Hurt, robot.State.Phase);
         Assert.Equal(Animator.StringToHash(Type05ClipPlan.StateName((Type05Clip)robot.State.Clip)),
             robot.creatureAnimator.GetCurrentAnimatorStateInfo(0).shortNameHash);
-        Assert.Contains(UnityEngine.Object.FindObjectsOfType<Rigidbody>(), body => body.name == "Type05LoosePlate");
+        Rigidbody plate = Assert.Single(UnityEngine.Object.FindObjectsOfType<Rigidbody>(), body => body.name == "Type05LoosePlate");
 
         Swing();
         Assert.Equal((0f, 1f), (robot.State.PlateHealth, robot.State.ReactorHealth));
+        // The loose plate has dropped and lies on the floor.
+        Assert.Equal(robot.transform.position.y, plate.GetComponent<Collider>().bounds.min.y, 2);
         Swing();
         Assert.Equal(Type05Phase.Shutdown, robot.State.Phase);
         Assert.Equal(0, robot.enemyHP);
