@@ -26,6 +26,7 @@ namespace UnityEngine
 	public struct LayerMask
 	{
 		int _mask;
+		public static implicit operator int(LayerMask mask) => mask._mask;
 		public static implicit operator LayerMask(int intVal) => new LayerMask { _mask = intVal };
 
 		// Unity's built-in layers and the game's layers the plug-in names (numbers from its fallbacks).
