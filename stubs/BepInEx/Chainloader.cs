@@ -46,7 +46,7 @@ namespace BepInEx.Bootstrap
                 }
                 Log.LogInfo($"Loading {name}");
                 // Listed before it wakes, so the plug-in finds its own info during Awake.
-                var info = new PluginInfo { Metadata = metadata, TypeName = type.FullName, Location = type.Assembly.Location };
+                var info = new PluginInfo { Metadata = metadata };
                 PluginInfos[metadata.GUID] = info;
                 try
                 {

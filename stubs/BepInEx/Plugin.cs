@@ -15,7 +15,7 @@ namespace BepInEx
             string guid = metadata?.GUID ?? GetType().FullName;
             // The chainloader lists the plug-in before creating it; a plug-in made any other way gets its own info.
             Info = Bootstrap.Chainloader.PluginInfos.TryGetValue(guid, out var listed) && listed.Instance == null ? listed
-                : new PluginInfo { Metadata = metadata, TypeName = GetType().FullName, Location = GetType().Assembly.Location };
+                : new PluginInfo { Metadata = metadata };
             Info.Instance = this;
             Logger = new ManualLogSource(metadata?.Name ?? guid);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, guid + ".cfg"), false);
@@ -64,8 +64,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public string TypeName { get; internal set; }
-        public string Location { get; internal set; }
     }
 
     public static class Paths
