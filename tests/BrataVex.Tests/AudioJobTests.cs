@@ -1,6 +1,4 @@
-using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using HarmonyLib;
 using HostRun;
@@ -11,29 +9,22 @@ namespace BrataVex.Tests;
 
 /// <summary>The woken robot heard in the example's round: its cues on its sources, its footsteps as game noise.</summary>
 [Collection("Load")]
-public sealed class AudioJobTests : IDisposable
+public sealed class AudioJobTests : FacilityRound
 {
     private static readonly List<(Vector3 At, float Range, float Loudness, double Time)> Noises = new();
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "bratavex-audio-" + Guid.NewGuid().ToString("N"));
     private readonly Harmony _harmony = new Harmony("bratavex.tests.audio");
-    private readonly Facility _facility;
 
     public AudioJobTests()
     {
-        Directory.CreateDirectory(_dir);
-        Facility.LoadPlugins(Path.Combine(_dir, "config"));
-        _facility = new Facility(players: Facility.Ship);
         Noises.Clear();
         _harmony.Patch(AccessTools.Method(typeof(RoundManager), nameof(RoundManager.PlayAudibleNoise)),
             postfix: new HarmonyMethod(typeof(AudioJobTests), nameof(Heard)));
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
         _harmony.UnpatchAll(_harmony.Id);
-        _facility.Dispose();
-        Facility.UnloadPlugins();
-        Directory.Delete(_dir, true);
+        base.Dispose();
     }
 
     private static void Heard(Vector3 noisePosition, float noiseRange, float noiseLoudness) =>
@@ -42,14 +33,12 @@ public sealed class AudioJobTests : IDisposable
     [Fact]
     public void TheWakeAndEachFootstepSoundAtTheListenerAndEachStepIsGameNoiseOnTheWalkClipsBeat()
     {
-        _facility.Land();
+        Facility.Land();
         // The listener (player 0's camera) stands in the next room, within the cues' reach.
-        _facility.Enter(_facility.Player(0), new Vector3(6f, Facility.Floor, -4f));
-        Type05Bodies.TryGetPose(2, out Vector3 pose, out _);
-        _facility.Round.SpawnEnemyGameObject(pose, 0f, -1, Plugin.Type05EnemyType);
-        Type05AI robot = _facility.Robot;
-        Assert.True(_facility.Run(20f, () => robot.State.Phase == Type05Phase.Walking));
-        _facility.Run(2f);
+        Facility.Enter(Player, new Vector3(6f, Facility.Floor, -4f));
+        Type05AI robot = Spawn(2);
+        Assert.True(Facility.Run(20f, () => robot.State.Phase == Type05Phase.Walking));
+        Facility.Run(2f);
 
         AudioPlay[] played = robot.GetComponentsInChildren<AudioSource>(true).Where(s => s.name == "Type05Cues")
             .SelectMany(s => s.Played).OrderBy(p => p.At).ToArray();

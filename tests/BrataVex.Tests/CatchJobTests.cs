@@ -1,10 +1,6 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using BepInEx.Logging;
 using GameNetcodeStuff;
-using HostRun;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Xunit;
@@ -13,56 +9,36 @@ namespace BrataVex.Tests;
 
 /// <summary>The catch on the example's facility: the robot wakes before the host's player and catches them.</summary>
 [Collection("Load")]
-public sealed class CatchJobTests : IDisposable, ILogListener
+public sealed class CatchJobTests : FacilityRound
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "bratavex-catch-" + Guid.NewGuid().ToString("N"));
-    private readonly List<string> _log = new List<string>();
-    private readonly Facility _facility;
-
-    public CatchJobTests()
-    {
-        Directory.CreateDirectory(_dir);
-        BepInEx.Logging.Logger.Listeners.Add(this);
-        Facility.LoadPlugins(Path.Combine(_dir, "config"));
-        _facility = new Facility();
-    }
-
-    public void Dispose()
-    {
-        _facility.Dispose();
-        Facility.UnloadPlugins();
-        BepInEx.Logging.Logger.Listeners.Remove(this);
-        Directory.Delete(_dir, true);
-    }
-
-    void ILogListener.LogEvent(object sender, LogEventArgs eventArgs) => _log.Add(eventArgs.ToString());
+    public CatchJobTests() : base(Array.Empty<Vector3>()) { }
 
     [Fact]
     public void TheRobotThrowsTheHostsPlayerHeldAtItsHandThenHuntsThem()
     {
         Plugin.ModConfig.DoorSealing.Value = false;
         Plugin.ModConfig.ThrowSlowSeconds.Value = 0.3f;
-        _facility.Round.RefreshEnemiesList();
+        Facility.Round.RefreshEnemiesList();
         Type05Bodies.TryGetPose(2, out Vector3 pose, out float yaw);
         Vector3 front = Quaternion.Euler(0f, yaw, 0f) * Vector3.forward;
-        PlayerControllerB player = _facility.Player(0);
+        PlayerControllerB player = Player;
         player.transform.position = pose + front * 2.5f;
         player.thisPlayerModelArms = new GameObject("Arms").AddComponent<SkinnedMeshRenderer>();
         player.thisPlayerModel = new GameObject("Body").AddComponent<SkinnedMeshRenderer>();
         player.thisPlayerModelArms.transform.SetParent(player.transform, false);
         player.thisPlayerModel.transform.SetParent(player.transform, false);
-        _facility.Round.SpawnEnemyGameObject(pose, 0f, -1, Plugin.Type05EnemyType);
-        Type05AI robot = _facility.Robot;
+        Facility.Round.SpawnEnemyGameObject(pose, 0f, -1, Plugin.Type05EnemyType);
+        Type05AI robot = Facility.Robot;
         Transform socket = robot.transform.Find("VisualRoot").GetComponentsInChildren<Transform>().First(t => t.name == "Socket_Grab_R");
 
         // The player faces the robot (a throw, not a slap) until its hand closes.
-        Assert.True(_facility.Run(20f, () =>
+        Assert.True(Facility.Run(20f, () =>
         {
             Vector3 way = robot.transform.position - player.transform.position;
             player.transform.rotation = Quaternion.LookRotation(new Vector3(way.x, 0f, way.z));
             return robot.State.CatchStage == Type05CatchStage.Held;
         }));
-        _facility.Run(0.2f);
+        Facility.Run(0.2f);
         Assert.Same(robot, player.inAnimationWithEnemy);
         Assert.True(player.disableMoveInput && player.disableLookInput);
         Assert.Equal(Type05VictimHold.HeldRoot(socket.position, PlayerControllerB.EyeHeight, pose.y), player.transform.position);
@@ -71,7 +47,7 @@ public sealed class CatchJobTests : IDisposable, ILogListener
         Assert.False(player.thisPlayerModelArms.enabled);
         Assert.Equal(ShadowCastingMode.ShadowsOnly, player.thisPlayerModel.shadowCastingMode);
 
-        Assert.True(_facility.Run(5f, () => _log.Any(l => l.Contains("catch end"))));
+        Assert.True(RunUntil(5f, "catch end"));
         // In this order, each after the one before.
         string[] expected =
         {
@@ -83,7 +59,7 @@ public sealed class CatchJobTests : IDisposable, ILogListener
         int at = 0;
         foreach (string line in expected)
         {
-            at = _log.FindIndex(at, l => l.Contains(line));
+            at = Log.FindIndex(at, l => l.Contains(line));
             Assert.True(at >= 0, line);
         }
         Assert.Equal(70, player.health);

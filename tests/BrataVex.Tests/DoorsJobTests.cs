@@ -1,8 +1,4 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using BepInEx.Logging;
 using BrataVex.World;
 using HostRun;
 using UnityEngine;
@@ -13,106 +9,85 @@ namespace BrataVex.Tests;
 
 /// <summary>The robot's door work in the example's facility round, with the plug-in loaded.</summary>
 [Collection("Load")]
-public sealed class DoorsJobTests : IDisposable, ILogListener
+public sealed class DoorsJobTests : FacilityRound
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "bratavex-doors-" + Guid.NewGuid().ToString("N"));
-    private readonly List<string> _log = new List<string>();
-    private Facility _facility;
-
-    public DoorsJobTests()
+    // Each test builds the facility with its own players.
+    public DoorsJobTests() : base(null)
     {
-        Directory.CreateDirectory(_dir);
-        BepInEx.Logging.Logger.Listeners.Add(this);
-        Facility.LoadPlugins(Path.Combine(_dir, "config"));
-        Plugin.ModConfig.WakeDelayMinMinutes.Value = 0.05f;
-        Plugin.ModConfig.WakeDelayMaxMinutes.Value = 0.05f;
         Plugin.ModConfig.DoorWorkSeconds.Value = Type05DoorTuning.WorkSecondsMin;
     }
-
-    public void Dispose()
-    {
-        _facility?.Dispose();
-        Facility.UnloadPlugins();
-        BepInEx.Logging.Logger.Listeners.Remove(this);
-        Directory.Delete(_dir, true);
-    }
-
-    public void LogEvent(object sender, LogEventArgs eventArgs) => _log.Add($"{Time.time:F2} {eventArgs}");
 
     [Fact]
     public void ALockedDoorOnTheRouteIsCutAndTheRobotGoesThrough()
     {
         // The player waits in a corner of the middle room, past the door, in earshot.
-        _facility = new Facility(players: new Vector3(14f, Facility.Floor, 4f));
-        DoorLock door = _facility.Doors[0];
+        Facility = new Facility(players: new Vector3(14f, Facility.Floor, 4f));
+        DoorLock door = Facility.Doors[0];
         door.isLocked = true;
         door.GetComponent<NavMeshObstacle>().enabled = true;
-        _facility.Round.ventSpawnDelay = 1f;
-        _facility.Land();
+        LandSoon();
         // The robot wakes in the first room; every stop lies past the locked door, in line with it.
-        foreach (GameObject node in _facility.Round.insideAINodes)
+        foreach (GameObject node in Facility.Round.insideAINodes)
         {
             if (node.transform.position.x < 5f) node.tag = "Untagged";
             else node.transform.position = Vector3.Scale(node.transform.position, new Vector3(1f, 1f, 0f));
         }
-        Assert.True(_facility.Run(15f, () => _facility.Robot != null));
-        Type05AI robot = _facility.Robot;
+        Assert.True(Facility.Run(15f, () => Facility.Robot != null));
+        Type05AI robot = Facility.Robot;
 
-        Assert.True(_facility.Run(30f, () => robot.State.Phase == Type05Phase.Welding));
-        _facility.Run(1f);
+        Assert.True(Facility.Run(30f, () => robot.State.Phase == Type05Phase.Welding));
+        Facility.Run(1f);
         // It stands before the door, faces it and cuts with the torch.
         Assert.InRange(door.transform.position.x - robot.transform.position.x, 0.5f, 1.5f);
         Assert.True(robot.transform.forward.x > 0.95f);
         Assert.Contains(robot.GetComponentsInChildren<AudioSource>(), a => a.isPlaying && a.clip.name.Contains("torch_cut"));
         Assert.True(door.isLocked);
 
-        Assert.True(_facility.Run(30f, () => robot.transform.position.x > 6f));
+        Assert.True(Facility.Run(30f, () => robot.transform.position.x > 6f));
         Assert.False(door.isLocked);
         Assert.True(Type05WeldHold.Of(door).DoorOpened);
-        Assert.Contains(_log, l => l.Contains("door-op done") && l.Contains("mode=Cut cause=LockedRoute") && l.Contains("committed=true"));
+        Assert.Contains(Log, l => l.Contains("door-op done") && l.Contains("mode=Cut cause=LockedRoute") && l.Contains("committed=true"));
     }
 
     [Fact]
     public void APlayerSeenLeavingThroughADoorIsSealedInAndPressesBreakTheWeld()
     {
         Plugin.ModConfig.WeldIntegrity.Value = 50;
-        _facility = new Facility(players: Facility.Ship);
-        DoorLock door = _facility.Doors[1];
+        Facility = new Facility(players: Facility.Ship);
+        DoorLock door = Facility.Doors[1];
         Type05WeldHold hold = Type05WeldHold.Of(door);
-        _facility.Round.ventSpawnDelay = 1f;
-        _facility.Land();
-        Assert.True(_facility.Run(15f, () => _facility.Robot is { } r && r.State.Phase == Type05Phase.Walking));
-        Type05AI robot = _facility.Robot;
-        var player = _facility.Player(0);
+        WakeAndWalk();
+        Type05AI robot = Robot;
+        var player = Player;
         // The middle room's way on stands open. Seen in the first room, the player opens that room's door
         // and goes on into the middle room.
-        _facility.Enter(player, new Vector3(2f, Facility.Floor, -3f));
+        Facility.Enter(player, new Vector3(2f, Facility.Floor, -3f));
         door.doorTrigger.Interact(player.transform);
-        _facility.Run(10f, () => robot.State.SensePhase != Type05SensePhase.None);
-        _facility.Doors[0].doorTrigger.Interact(player.transform);
+        Facility.Run(10f, () => robot.State.SensePhase != Type05SensePhase.None);
+        Facility.Doors[0].doorTrigger.Interact(player.transform);
         player.WalkTo(new Vector3(4f, Facility.Floor, 0f), new Vector3(6f, Facility.Floor, 0f), new Vector3(8f, Facility.Floor, 3f));
 
         // The middle room's way on is closed, welded shut once its leaf has swung to, and the robot waits on it.
-        Assert.True(_facility.Run(60f, () => hold.AppliedStatus == Type05DoorStatus.Welded));
-        Assert.Contains(_log, l => l.Contains("door-settle") && l.Contains("outcome=settled"));
+        Assert.True(Facility.Run(60f, () => hold.AppliedStatus == Type05DoorStatus.Welded));
+        Assert.Contains(Log, l => l.Contains("door-settle") && l.Contains("outcome=settled"));
         Assert.True(Shut(hold));
-        Assert.Contains(_log, l => l.Contains("door-trap") && l.Contains("action=wait reason=sealed"));
+        Assert.Contains(Log, l => l.Contains("door-trap") && l.Contains("action=wait reason=sealed"));
         Assert.Equal(NavMeshPathStatus.PathPartial, Across());
 
         // From the far room the player tries the door: refused. Then presses the weld twice.
         player.TeleportPlayer(new Vector3(16f, Facility.Floor, 0.5f));
         player.transform.rotation = Quaternion.LookRotation(-Vector3.right);
         door.doorTrigger.Interact(player.transform);
-        _facility.Run(0.5f);
+        Facility.Run(0.5f);
         Assert.True(Shut(hold));
         InteractTrigger weld = door.GetComponentsInChildren<InteractTrigger>().Single(t => t != door.doorTrigger);
         Assert.Equal("Break weld : [E] (2 left)", weld.hoverTip);
         weld.Interact(player.transform);
-        _facility.Run(0.5f);
+        Facility.Run(0.5f);
         Assert.Equal(25, hold.AppliedIntegrity);
         Assert.True(Shut(hold));
         weld.Interact(player.transform);
-        _facility.Run(1f);
+        Facility.Run(1f);
 
         Assert.Equal(Type05DoorStatus.None, hold.AppliedStatus);
         Assert.True(hold.DoorOpened && hold.Picture.boolValue);

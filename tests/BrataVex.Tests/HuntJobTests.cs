@@ -6,8 +6,10 @@ using Xunit;
 namespace BrataVex.Tests;
 
 [Collection("Load")]
-public sealed class HuntJobTests : JobRound
+public sealed class HuntJobTests : FacilityRound
 {
+    public HuntJobTests() => WakeAndWalk();
+
     [Fact]
     public void ASeenPlayerIsHuntedWithABurstAndWhenOutOfSightFollowedByMomentumAndSound()
     {

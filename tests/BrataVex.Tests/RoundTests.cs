@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using BepInEx.Logging;
 using BrataVex.World;
 using GameNetcodeStuff;
-using HostRun;
 using Unity.Netcode;
 using UnityEngine;
 using Xunit;
@@ -18,46 +15,28 @@ namespace BrataVex.Tests;
 /// three rooms in a row joined by doors, AI nodes, a vent and one player.
 /// </summary>
 [Collection("Load")]
-public sealed class RoundTests : IDisposable, ILogListener
+public sealed class RoundTests : FacilityRound
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "bratavex-round-" + Guid.NewGuid().ToString("N"));
-    private readonly List<string> _log = new List<string>();
+    public RoundTests() : base(Array.Empty<Vector3>()) { }
+
     private readonly List<GameObject> _scene = new List<GameObject>();
-    private readonly Facility _facility;
-    private readonly RoundManager _round;
-    private readonly StartOfRound _start;
-    private readonly EnemyVent _vent;
 
-    public RoundTests()
-    {
-        Directory.CreateDirectory(_dir);
-        BepInEx.Logging.Logger.Listeners.Add(this);
-        Facility.LoadPlugins(Path.Combine(_dir, "config"));
-        _facility = new Facility();
-        (_round, _start, _vent) = (_facility.Round, _facility.Start, _facility.Vent);
-    }
-
-    public void Dispose()
+    public override void Dispose()
     {
         foreach (GameObject root in _scene)
         {
             Object.DestroyImmediate(root);
         }
-        _facility.Dispose();
-        Facility.UnloadPlugins();
-        BepInEx.Logging.Logger.Listeners.Remove(this);
-        Directory.Delete(_dir, true);
+        base.Dispose();
     }
-
-    public void LogEvent(object sender, LogEventArgs eventArgs) => _log.Add(eventArgs.ToString());
 
     [Fact]
     public void BodiesArePlacedOneToARoomAndGoWithTheUnload()
     {
-        _round.RefreshEnemiesList();
+        Facility.Round.RefreshEnemiesList();
 
         // A B moon takes the medium count, 3.
-        Assert.Contains(_log, l => l.Contains("[Type05] bodies placed 3 of 3 (risk 'B' Medium"));
+        Assert.Contains(Log, l => l.Contains("[Type05] bodies placed 3 of 3 (risk 'B' Medium"));
         var bodies = Enumerable.Range(0, 3).Select(i => Type05Body.TryGet(i, out Type05Body body) ? body : null).ToList();
         Assert.All(bodies, Assert.NotNull);
         Assert.Equal(3, bodies.Select(b => Type05LevelFacts.TileOf(b.transform.position + Vector3.up)).Distinct().Count());
@@ -66,35 +45,31 @@ public sealed class RoundTests : IDisposable, ILogListener
         // Body 0 stands back to a wall: its back is a wall, its front open.
         Vector3 chest = first + Vector3.up;
         Vector3 forward = Quaternion.Euler(0f, yaw, 0f) * Vector3.forward;
-        Assert.True(Physics.Raycast(chest, -forward, 1f, _start.collidersAndRoomMask, QueryTriggerInteraction.Ignore));
-        Assert.False(Physics.Raycast(chest, forward, 1f, _start.collidersAndRoomMask, QueryTriggerInteraction.Ignore));
+        Assert.True(Physics.Raycast(chest, -forward, 1f, Facility.Start.collidersAndRoomMask, QueryTriggerInteraction.Ignore));
+        Assert.False(Physics.Raycast(chest, forward, 1f, Facility.Start.collidersAndRoomMask, QueryTriggerInteraction.Ignore));
         Assert.Equal(3, Type05Wake.Rules.BodyCount);
 
-        _round.UnloadSceneObjectsEarly();
+        Facility.Round.UnloadSceneObjectsEarly();
 
         Assert.False(Type05Body.TryGet(0, out _));
         Assert.False(Type05Bodies.TryGetPose(0, out _, out _));
         Assert.False(Type05Wake.RoundActive);
-        Assert.Contains(_log, l => l.Contains("[Type05] round reset (unload): server true, session false, robots despawned 0, bodies despawned 3"));
+        Assert.Contains(Log, l => l.Contains("[Type05] round reset (unload): server true, session false, robots despawned 0, bodies despawned 3"));
     }
 
     [Fact]
     public void AVentRollBeforeTheDelayHoldsTheNearestBodyUntilTheDelayWakesIt()
     {
-        Plugin.ModConfig.WakeDelayMinMinutes.Value = 0.05f;
-        Plugin.ModConfig.WakeDelayMaxMinutes.Value = 0.05f;
-        _round.ventSpawnDelay = 1f;
-        _round.RefreshEnemiesList();
-        _start.OnShipLandedMiscEvents();
+        LandSoon();
 
         Run(1.5f);
 
         Type05AI mind = Type05Wake.Mind;
         Assert.NotNull(mind);
-        Assert.Contains(_log, l => l.Contains("[Type05] wake roll emerged vent Vent") && l.Contains("Hold"));
-        Assert.False(_vent.occupied);
+        Assert.Contains(Log, l => l.Contains("[Type05] wake roll emerged vent Vent") && l.Contains("Hold"));
+        Assert.False(Facility.Vent.occupied);
         int body = mind.State.BodyIndex;
-        Assert.Equal(Enumerable.Range(0, 3).OrderBy(i => Distance(i, _vent.transform.position)).First(), body);
+        Assert.Equal(Enumerable.Range(0, 3).OrderBy(i => Distance(i, Facility.Vent.transform.position)).First(), body);
         Type05Bodies.TryGetPose(body, out Vector3 pose, out _);
         Assert.Equal(pose, mind.transform.position);
         Assert.Equal(Type05Phase.Dormant, mind.State.Phase);
@@ -104,17 +79,17 @@ public sealed class RoundTests : IDisposable, ILogListener
         Run(2f);
 
         Assert.Equal(Type05Phase.Waking, mind.State.Phase);
-        Assert.Contains(_log, l => l.Contains("the delay is over; body " + body + " wakes"));
+        Assert.Contains(Log, l => l.Contains("the delay is over; body " + body + " wakes"));
     }
 
     [Fact]
     public void AForcedSpawnWakesTheNearestBodyAtOnceAndASecondIsCancelled()
     {
-        _round.RefreshEnemiesList();
+        Facility.Round.RefreshEnemiesList();
         Type05Bodies.TryGetPose(2, out Vector3 pose, out _);
 
-        NetworkObjectReference first = _round.SpawnEnemyGameObject(pose + Vector3.right, 0f, -1, Plugin.Type05EnemyType);
-        NetworkObjectReference second = _round.SpawnEnemyGameObject(pose, 0f, -1, Plugin.Type05EnemyType);
+        NetworkObjectReference first = Facility.Round.SpawnEnemyGameObject(pose + Vector3.right, 0f, -1, Plugin.Type05EnemyType);
+        NetworkObjectReference second = Facility.Round.SpawnEnemyGameObject(pose, 0f, -1, Plugin.Type05EnemyType);
 
         Assert.True(first.TryGet(out NetworkObject robot));
         Type05AI mind = robot.GetComponent<Type05AI>();
@@ -122,23 +97,23 @@ public sealed class RoundTests : IDisposable, ILogListener
         Assert.Equal((2, Type05Phase.Waking), (mind.State.BodyIndex, mind.State.Phase));
         Assert.Equal(pose, mind.transform.position);
         Assert.False(second.TryGet(out _));
-        Assert.Single(_round.SpawnedEnemies);
+        Assert.Single(Facility.Round.SpawnedEnemies);
     }
 
     [Fact]
     public void AShovelOnABodyShowsTheSparkAndTheImpactIsRefusedBeforeTheFirstWake()
     {
-        _round.RefreshEnemiesList();
-        PlayerControllerB player = _start.allPlayerScripts[0];
+        Facility.Round.RefreshEnemiesList();
+        PlayerControllerB player = Facility.Start.allPlayerScripts[0];
         Type05Body.TryGet(0, out Type05Body body);
         player.transform.SetPositionAndRotation(body.transform.position + body.transform.forward * 1.5f,
             Quaternion.LookRotation(-body.transform.forward));
 
-        Assert.Equal(1, _facility.Swing(player));
+        Assert.Equal(1, Facility.Swing(player));
 
         GameObject shown = Object.FindObjectsOfType<GameObject>().Single(g => g.name == "Spark(Clone)");
         _scene.Add(shown);
-        Assert.Contains(_log, l => l.Contains("[Type05] body impact body 0") && l.Contains("sender 0")
+        Assert.Contains(Log, l => l.Contains("[Type05] body impact body 0") && l.Contains("sender 0")
             && l.Contains("admitted false, reason before-first-wake"));
     }
 
@@ -148,5 +123,5 @@ public sealed class RoundTests : IDisposable, ILogListener
         return Vector3.Distance(pose, point);
     }
 
-    private void Run(float seconds) => _facility.Run(seconds);
+    private void Run(float seconds) => Facility.Run(seconds);
 }

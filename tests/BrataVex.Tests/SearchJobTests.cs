@@ -5,8 +5,10 @@ using Xunit;
 namespace BrataVex.Tests;
 
 [Collection("Load")]
-public sealed class SearchJobTests : JobRound
+public sealed class SearchJobTests : FacilityRound
 {
+    public SearchJobTests() => WakeAndWalk();
+
     [Fact]
     public void ACrouchedPlayerUnderCoverDrawsALowGrabAndOnceGoneTheSearchInspectsScansClearsAndThePatrolGoesOn()
     {

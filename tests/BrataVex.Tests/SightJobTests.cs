@@ -7,8 +7,10 @@ using Xunit;
 namespace BrataVex.Tests;
 
 [Collection("Load")]
-public sealed class SightJobTests : JobRound
+public sealed class SightJobTests : FacilityRound
 {
+    public SightJobTests() => WakeAndWalk();
+
     [Fact]
     public void APlayerInViewInLightIsGlimpsedVerifiedByTheScanLightAndActedOnAndInTheDarkTheLampComesOn()
     {
