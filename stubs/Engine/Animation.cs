@@ -67,6 +67,8 @@ namespace UnityEngine
 		public float length { get; internal set; }
 
 		internal bool Loop;
+		// The tag of the state that plays this clip ("" untagged).
+		internal string Tag = "";
 		// Transform curves: the path below the Animator ("" the Animator's own), the bound property (m_LocalPosition.x .. m_LocalRotation.w), the curve.
 		internal readonly List<(string path, string property, AnimationCurve curve)> Curves = new List<(string, string, AnimationCurve)>();
 
@@ -87,10 +89,11 @@ namespace UnityEngine
 		internal readonly Dictionary<(int parameter, bool value), AnimationClip> BoolStates = new Dictionary<(int, bool), AnimationClip>();
 		internal AnimationClip Entry;
 
-		/// <summary>Stand-in host API: setting the bool <paramref name="parameter"/> to <paramref name="value"/> plays <paramref name="clip"/>'s state.</summary>
-		public void AddBoolState(string parameter, bool value, AnimationClip clip)
+		/// <summary>Stand-in host API: setting the bool <paramref name="parameter"/> to <paramref name="value"/> plays <paramref name="clip"/>'s state, tagged <paramref name="tag"/>.</summary>
+		public void AddBoolState(string parameter, bool value, AnimationClip clip, string tag = "")
 		{
 			BoolStates[(Animator.StringToHash(parameter), value)] = clip;
+			clip.Tag = tag;
 			if (!value) Entry ??= clip;
 			var clips = new List<AnimationClip>(animationClips) { clip };
 			animationClips = clips.ToArray();
@@ -287,6 +290,7 @@ namespace UnityEngine
 			var clip = playing.Clip;
 			return new AnimatorStateInfo
 			{
+				_tagHash = StringToHash(clip.Tag),
 				shortNameHash = StringToHash(clip.name),
 				fullPathHash = StringToHash("Base Layer." + clip.name),
 				normalizedTime = clip.length > 0f ? playing.Time / clip.length : 0f,

@@ -66,7 +66,8 @@ namespace UnityEngine.Video
 		public bool waitForFirstFrame { get; set; } = true;
 		public bool skipOnDrop { get; set; } = true;
 		public bool sendFrameReadyEvents { get; set; }
-		public bool canSetTime => true;
+		// The clip's decoder seeks once prepared.
+		public bool canSetTime => _prepared;
 
 		bool _prepared, _playing;
 		double _time, _external;

@@ -65,9 +65,10 @@ namespace GameNetcodeStuff
 
 		public bool IsWalking => _walk.Count > 0;
 
-		/// <summary>A walking player turns to its way, moves and steps on its interval.</summary>
+		/// <summary>The body shows the sprint; a walking player turns to its way, moves and steps on its interval.</summary>
 		private void Update()
 		{
+			if (playerBodyAnimator != null) playerBodyAnimator.SetBool("Sprinting", isSprinting);
 			if (_walk.Count == 0 || !isPlayerControlled || isPlayerDead || inSpecialInteractAnimation || disableMoveInput)
 			{
 				return;

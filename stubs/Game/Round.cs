@@ -167,7 +167,11 @@ public class StartOfRound : NetworkBehaviour
 		var body = new GameObject("Player" + slot) { layer = layer };
 		body.transform.position = position;
 		body.AddComponent<NetworkObject>();
-		body.AddComponent<Animator>();
+		// The body's gait: its sprint state carries the "Sprinting" tag the other peers read.
+		var gait = new RuntimeAnimatorController();
+		gait.AddBoolState("Sprinting", false, new AnimationClip { name = "Walk" });
+		gait.AddBoolState("Sprinting", true, new AnimationClip { name = "Sprint" }, "Sprinting");
+		body.AddComponent<Animator>().runtimeAnimatorController = gait;
 		CharacterController controller = body.AddComponent<CharacterController>();
 		controller.center = Vector3.up * (0.5f * controller.height);
 		var eye = new GameObject("PlayerEye");
