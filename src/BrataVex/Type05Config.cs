@@ -100,7 +100,7 @@ namespace BrataVex
                 SearchSeconds = Bind(Pacing, "SearchSeconds", Type05HuntTuning.DefaultSearchSeconds, "Seconds a search lasts.",
                     Type05HuntTuning.MinSearchSeconds, Type05HuntTuning.MaxSearchSeconds);
                 DirectorEnabled = Bind(Pacing, "DirectorEnabled", true, "Steer the robot toward players between hunts.");
-                DirectorStrength = Bind(Pacing, "DirectorStrength", 2, "Director pressure, 1 light to 3 heavy.", 1, 3);
+                DirectorStrength = Bind(Pacing, "DirectorStrength", 3, "Director pressure, 1 light to 5 relentless.", 1, 5);
                 DirectorIntervalSeconds = Bind(Pacing, "DirectorIntervalSeconds", 45f, "Seconds between director hints.", 10f, 300f);
                 DirectorRadius = Bind(Pacing, "DirectorRadius", 15f, "Radius of a hinted zone around a player, m.", 5f, 40f);
                 DirectorReliefSeconds = Bind(Pacing, "DirectorReliefSeconds", 20f, "Rest after a long pursuit, s.", 0f, 120f);
