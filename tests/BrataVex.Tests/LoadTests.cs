@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
@@ -151,21 +150,9 @@ public sealed class LoadTests : IDisposable, ILogListener
         .Where(m => Harmony.GetPatchInfo(m).Owners.Contains(owner))
         .Select(m => m.DeclaringType.Name + "." + m.Name).ToList();
 
-    /// <summary>Undoes a load: hosts first (their destroy unpatches), then the plug-ins and the registries.</summary>
     private static void Reset()
     {
-        foreach (PluginHost host in Object.FindObjectsOfType<PluginHost>())
-        {
-            Object.DestroyImmediate(host.gameObject);
-        }
-        foreach (BepInEx.PluginInfo info in Chainloader.PluginInfos.Values)
-        {
-            Object.DestroyImmediate(info.Instance.gameObject);
-        }
-        Chainloader.PluginInfos.Clear();
-        DawnLib.Enemies.Clear();
-        DawnLib.NetworkPrefabs.Clear();
+        HostRun.Facility.UnloadPlugins();
         Plugin.Log = null;
-        typeof(RoundResetPatches).GetField("_installed", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
     }
 }
