@@ -12,13 +12,13 @@ namespace BrataVex
     {
         /// <summary>
         /// The node names what the robot does, as an enemy (node type 1); a wreck is a plain point
-        /// of interest (0), and a robot not yet woken shows no node.
+        /// of interest (0), and a robot not yet woken reads as the dormant body it stands in.
         /// </summary>
         public static Type05ScanNodeStatus ForRobot(Type05Phase phase, Type05SensePhase sense)
         {
             string text = phase switch
             {
-                Type05Phase.Dormant => string.Empty,
+                Type05Phase.Dormant => "Dormant",
                 Type05Phase.Dying or Type05Phase.Dead => "Destroyed",
                 Type05Phase.Shutdown => "Shut down",
                 Type05Phase.Waking => "Waking",
@@ -34,7 +34,7 @@ namespace BrataVex
                 },
             };
             bool wreck = phase == Type05Phase.Dying || phase == Type05Phase.Dead;
-            return new Type05ScanNodeStatus { SubText = text, NodeType = wreck ? 0 : 1, Scannable = phase != Type05Phase.Dormant };
+            return new Type05ScanNodeStatus { SubText = text, NodeType = wreck ? 0 : 1, Scannable = true };
         }
 
         /// <summary>

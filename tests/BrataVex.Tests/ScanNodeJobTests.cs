@@ -12,9 +12,13 @@ public sealed class ScanNodeJobTests : FacilityRound
     [Fact]
     public void TheScanNodeNamesWhatTheRobotDoesAndTheRadarDotFollowsItsFeet()
     {
-        Facility.Land();
-        Type05AI robot = Spawn(2);
+        LandSoon();
+        Assert.True(Facility.Run(2f, () => Robot != null));
+        Type05AI robot = Robot;
         ScanNodeProperties node = robot.GetComponentInChildren<ScanNodeProperties>(true);
+        // Held in its statue until the wake delay is over, it scans as every other statue does.
+        Assert.Equal(("Type-05", "Dormant", 1, 15, true), Scan(node));
+        Assert.True(Facility.Run(5f, () => robot.State.Phase == Type05Phase.Waking));
         Assert.Equal(("Type-05", "Waking", 1, 15, true), Scan(node));
 
         Assert.True(Facility.Run(20f, () => robot.State.Phase == Type05Phase.Walking));
