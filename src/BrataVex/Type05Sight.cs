@@ -4,17 +4,12 @@ namespace BrataVex;
 
 internal static class Type05Sight
 {
-	/// <summary>Share of SightRange a player is still seen at in no light at all.</summary>
-	private const float DarkRangeShare = 0.2f;
-
-	private const float CrouchRangeShare = 0.6f;
-
 	/// <summary>A glimpse only tells the grid cell the player stood in.</summary>
 	private static readonly float GlimpseCell = Type05BodyTuning.Metres(80f);
 
 	/// <summary>
 	/// Seen clearly enough to tell who it is: a clear line to the eyes or the body centre, within
-	/// SightRange shortened by darkness and by crouching.
+	/// SightRange. Light and crouching act on how fast the gauge rises, where a player is noticed.
 	/// </summary>
 	public static bool Visible(in Type05SightSample sample, in Type05SensesSettings settings)
 	{
@@ -22,8 +17,7 @@ internal static class Type05Sight
 		{
 			return false;
 		}
-		float range = settings.SightRange * Lerp(DarkRangeShare, 1f, sample.Lit) * (sample.Crouching ? CrouchRangeShare : 1f);
-		return sample.Distance <= range;
+		return sample.Distance <= settings.SightRange;
 	}
 
 	public static Type05Point GlimpseClue(Type05Point feet)

@@ -7,7 +7,7 @@ internal static class Type05SightObservation
 	/// <summary>Half the eye's field of view, in degrees.</summary>
 	public const float ViewHalfAngle = 60f;
 
-	/// <summary>Fills distance and angles. False for a non-finite reading only; the view is judged on the gauge.</summary>
+	/// <summary>Fills distance and angles. False for a non-finite reading, or a target outside the eye's view that is not the chased one.</summary>
 	public static bool TryView(Type05Point eye, float eyeForwardX, float eyeForwardY, float eyeForwardZ, float bodyForwardX, float bodyForwardY, float bodyForwardZ, Type05Point centre, bool chased, out Type05SightSample sample)
 	{
 		sample = default(Type05SightSample);
@@ -18,7 +18,8 @@ internal static class Type05SightObservation
 		sample.Distance = Type05Point.Distance(eye, centre);
 		sample.GazeAngle = (float)(Math.Acos(cos) * 180.0 / Math.PI);
 		sample.BodyAngle = Type05Point.PlanarAngle(bodyForwardX, bodyForwardZ, dx, dz);
-		return float.IsFinite(sample.Distance) && float.IsFinite(sample.GazeAngle) && float.IsFinite(sample.BodyAngle);
+		return float.IsFinite(sample.Distance) && float.IsFinite(sample.GazeAngle) && float.IsFinite(sample.BodyAngle)
+			&& (chased || sample.GazeAngle <= ViewHalfAngle);
 	}
 
 	/// <summary>A hidden player has neither line clear.</summary>

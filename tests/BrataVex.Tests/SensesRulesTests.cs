@@ -13,26 +13,23 @@ public class SensesRulesTests
 	}
 
 	[Theory]
-	[InlineData(19f, 1f, false, true, true)]
 	[InlineData(21f, 1f, false, true, false)]
-	[InlineData(5f, 0f, false, true, false)]
-	[InlineData(3.9f, 0f, false, true, true)]
-	[InlineData(13f, 1f, true, true, false)]
-	[InlineData(11f, 1f, true, true, true)]
+	[InlineData(13f, 0f, true, true, true)]
 	[InlineData(2f, 1f, false, false, false)]
-	public void Visible_RangeShrinksInTheDarkAndForACrouchAndNeedsALine(float distance, float lit, bool crouching, bool eyeLine, bool expected)
+	public void Visible_NeedsALineWithinSightRangeWhateverTheLight(float distance, float lit, bool crouching, bool eyeLine, bool expected)
 	{
 		Assert.Equal(expected, Type05Sight.Visible(Seen(distance, lit, crouching, eyeLine), Settings));
 	}
 
 	[Fact]
-	public void TryView_FailsOnlyOnANonFiniteReadingAndTheGaugeRatesOutOfViewOnlyTheChased()
+	public void TryView_RefusesANonFiniteReadingAndOutOfViewAllButTheChased()
 	{
 		var eye = new Type05Point(0f, 2f, 0f);
 		var behind = new Type05Point(0f, 2f, -5f);
 		Assert.True(Type05SightObservation.TryView(eye, 0f, 0f, 1f, 0f, 0f, 1f, new Type05Point(1f, 2f, 5f), false, out var ahead));
 		Assert.Equal(5.1f, ahead.Distance, 2);
-		Assert.True(Type05SightObservation.TryView(eye, 0f, 0f, 1f, 0f, 0f, 1f, behind, false, out var back));
+		Assert.False(Type05SightObservation.TryView(eye, 0f, 0f, 1f, 0f, 0f, 1f, behind, false, out _));
+		Assert.True(Type05SightObservation.TryView(eye, 0f, 0f, 1f, 0f, 0f, 1f, behind, true, out var back));
 		Assert.Equal((180f, 180f), (back.GazeAngle, back.BodyAngle));
 		Assert.False(Type05SightObservation.TryView(eye, 0f, 0f, 0f, 0f, 0f, 1f, behind, true, out _));
 

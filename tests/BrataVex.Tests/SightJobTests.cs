@@ -14,7 +14,8 @@ public sealed class SightJobTests : FacilityRound
     [Fact]
     public void APlayerInViewInLightIsGlimpsedVerifiedByTheScanLightAndActedOnAndInTheDarkTheLampComesOn()
     {
-        EnterAhead(4f);
+        // Lit by the room's light and farther than the dark's fifth of SightRange.
+        EnterAhead(8f);
 
         Assert.True(RunUntil(3f, "sense glimpse robot", "slot 0"));
         Assert.True(RunUntil(3f, "sense verify start robot", "client 0"));
@@ -28,8 +29,9 @@ public sealed class SightJobTests : FacilityRound
             Match frames = Regex.Match(l, @"desired frame (\d+) actual frame (\d+) error 0.000000 cookie updates [1-9]");
             Assert.Equal(frames.Groups[1].Value, frames.Groups[2].Value);
         });
-        Assert.True(RunUntil(5f, "sense outcome robot", "slot 0 Verifying"));
-        Assert.Contains(Log, l => l.Contains("sense outcome robot") && (l.Contains(": Hunt at") || l.Contains(": Search at")));
+        Assert.True(RunUntil(5f, "sense verify end robot", "target valid true, visible true: Hunt"));
+        Assert.True(Vector3.Distance(Robot.transform.position, Player.transform.position) > 0.2f * Plugin.ModConfig.Senses.SightRange);
+        Assert.Contains(Log, l => l.Contains("hunt begin robot") && l.Contains("look true"));
 
         Facility.Breaker.isPowerOn = false;
         Assert.True(Facility.Run(1f, () => Robot.State.HeadLampOn));
