@@ -211,8 +211,8 @@ namespace BrataVex
         }
 
         /// <summary>
-        /// Nothing happens without senses or while idle. A verify that is Locked has the scanner
-        /// cue running, so it is stopped. A search ends its action. The hunt handle and pickup
+        /// Nothing happens without senses or while idle. A running verify has the scanner cue
+        /// running, so it is stopped. A search ends its action. The hunt handle and pickup
         /// failure are cleared either way, and the outcome is reported as -1.
         /// </summary>
         private void CancelSense(string reason, double clipNow)
@@ -222,8 +222,7 @@ namespace BrataVex
             {
                 return;
             }
-            if (phase == Type05SensePhase.Verifying
-                && _senses.VerifyPhase(clipNow, false, false, out bool _) == Type05VerifyPhase.Locked)
+            if (phase == Type05SensePhase.Verifying)
             {
                 StopCueGroupHost(Type05CueGroup.Scanner);
             }

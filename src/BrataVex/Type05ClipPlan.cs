@@ -92,12 +92,12 @@ namespace BrataVex
         public static Type05State BeginHurt(Type05State state, double start, Type05Clip clip,
             Type05Clip fromClip, float fromTime)
         {
-            return Begin(state, Type05Phase.Hurt, clip, start, fromClip, fromTime, HurtBlendSeconds);
+            return Begin(EndVerify(state), Type05Phase.Hurt, clip, start, fromClip, fromTime, HurtBlendSeconds);
         }
 
         public static Type05State BeginShutdown(Type05State state, double start, Type05Clip fromClip, float fromTime)
         {
-            return Begin(state, Type05Phase.Shutdown, Type05Clip.Shutdown, start, fromClip, fromTime, BlendSeconds);
+            return Begin(EndVerify(state), Type05Phase.Shutdown, Type05Clip.Shutdown, start, fromClip, fromTime, BlendSeconds);
         }
 
         public static Type05State BeginRebooting(Type05State state, double start, Type05Clip fromClip, float fromTime)
@@ -109,7 +109,7 @@ namespace BrataVex
         public static Type05State BeginDying(Type05State state, double start, Type05Clip clip,
             Type05Clip fromClip, float fromTime)
         {
-            return Begin(state, Type05Phase.Dying, clip, start, fromClip, fromTime, BlendSeconds);
+            return Begin(EndVerify(state), Type05Phase.Dying, clip, start, fromClip, fromTime, BlendSeconds);
         }
 
         /// <summary>The clip and its start are kept, so the corpse holds the fall's last frame.</summary>
@@ -135,6 +135,12 @@ namespace BrataVex
             state.TargetSlot = slot;
             state.VerifyStartTime = verifyStart;
             return state;
+        }
+
+        /// <summary>A hit, shutdown or death cuts a running verify scan short on every peer.</summary>
+        private static Type05State EndVerify(Type05State state)
+        {
+            return state.SensePhase == Type05SensePhase.Verifying ? EndSense(state) : state;
         }
 
         /// <summary>The look and scans belonged to the sense and end with it.</summary>

@@ -1,6 +1,8 @@
+using System.Linq;
 using GameNetcodeStuff;
 using ObnoTec.Shared;
 using UnityEngine;
+using UnityEngine.Rendering.HighDefinition;
 using Xunit;
 
 namespace BrataVex.Tests;
@@ -36,6 +38,13 @@ public sealed class DamageJobTests : FacilityRound
             Facility.Run(0.5f);
         }
 
+        // The player is glimpsed 4 m ahead and scanned; 0.85 s into the scan the shot's hurt ends it.
+        EnterAhead(4f);
+        Assert.True(RunUntil(5f, "sense verify start robot"));
+        Facility.Run(0.85f);
+        Light scan = robot.GetComponentsInChildren<HDAdditionalLightData>().Single(l => l.cookie != null).GetComponent<Light>();
+        AudioSource scanner = robot.GetComponentsInChildren<AudioSource>().Single(s => s.isPlaying && s.clip.name.StartsWith("t5_scan_"));
+        Assert.True(scan.enabled);
         Aim();
         ShotgunItem gun = new GameObject("Shotgun").AddComponent<ShotgunItem>();
         gun.playerHeldBy = player;
@@ -43,6 +52,10 @@ public sealed class DamageJobTests : FacilityRound
         Facility.Run(0.5f);
         Assert.Equal((0f, 2f), (robot.State.PlateHealth, robot.State.ReactorHealth));
         Assert.Equal(Type05Phase.Hurt, robot.State.Phase);
+        Assert.NotEqual(Type05SensePhase.Verifying, robot.State.SensePhase);
+        Assert.False(scan.enabled);
+        Assert.False(scanner.isPlaying);
+        Assert.Contains(Log, l => l.Contains("cue-stop") && l.Contains("group=Scanner"));
         Assert.Equal(Animator.StringToHash(Type05ClipPlan.StateName((Type05Clip)robot.State.Clip)),
             robot.creatureAnimator.GetCurrentAnimatorStateInfo(0).shortNameHash);
         Rigidbody plate = Assert.Single(UnityEngine.Object.FindObjectsOfType<Rigidbody>(), body => body.name == "Type05LoosePlate");

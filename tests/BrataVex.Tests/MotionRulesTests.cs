@@ -46,6 +46,21 @@ namespace BrataVex.Tests
         }
 
         [Fact]
+        public void AHurtShutdownOrDeathEndsAVerifyScanButNoOtherSense()
+        {
+            Type05State verifying = Type05ClipPlan.WithScan(Type05ClipPlan.WithLook(
+                Type05ClipPlan.WithSense(Type05State.Initial, Type05SensePhase.Verifying, 2, 5d), true, 1f, 2f, 3f), 1, 2f);
+            Type05State hurt = Type05ClipPlan.BeginHurt(verifying, 6d, Type05Clip.HitStumbleIdle, Type05Clip.Idle, 0f);
+            Assert.Equal((Type05SensePhase.None, -1, false, (byte)0), (hurt.SensePhase, hurt.TargetSlot, hurt.HasLookTarget, hurt.ScanMovie));
+            Assert.Equal(Type05ScanMode.None, Type05ScanPlan.Mode(in hurt));
+            Assert.Equal(Type05SensePhase.None, Type05ClipPlan.BeginDying(verifying, 6d, Type05Clip.FallStart, Type05Clip.Idle, 0f).SensePhase);
+
+            Type05State hunting = Type05ClipPlan.WithSense(verifying, Type05SensePhase.Hunting, 2, 0d);
+            Type05State shutdown = Type05ClipPlan.BeginShutdown(hunting, 6d, Type05Clip.Idle, 0f);
+            Assert.Equal((Type05SensePhase.Hunting, true), (shutdown.SensePhase, shutdown.HasLookTarget));
+        }
+
+        [Fact]
         public void OnlyAWakingStateFinishesItsWake()
         {
             Type05State dormant = Type05ClipPlan.Dormant(Type05State.Initial, 0d, 3);
