@@ -14,7 +14,7 @@ public sealed class SightJobTests : FacilityRound
     [Fact]
     public void APlayerInViewInLightIsGlimpsedVerifiedByTheScanLightAndActedOnAndInTheDarkTheLampComesOn()
     {
-        // Lit by the room's light and farther than the dark's fifth of SightRange.
+        // Lit by the room's light, 8 m off: beyond a fifth of SightRange.
         EnterAhead(8f);
 
         Assert.True(RunUntil(3f, "sense glimpse robot", "slot 0"));
