@@ -277,8 +277,9 @@ namespace BrataVex
             // The line tests are skipped when the target is already out of sight range.
             if (target.Sample.Distance <= _sensesSettings.SightRange)
             {
-                // The eye test runs only when the head test fails, so head and eyes are never both
-                // true. Range is left unbounded because distance was already gated just above.
+                // head marks the camera's own line test failing (hidden, as in ReadPlayer); the eye test
+                // runs only when it passed, so head and eyes are never both true. Range is left
+                // unbounded because distance was already gated just above.
                 bool head = !CheckLineOfSightForPosition(target.Eyes, SightCallWidth, int.MaxValue, -1f, camera);
                 bool eyes = !head && CheckLineOfSightForPosition(target.Eyes, SightCallWidth, int.MaxValue, -1f, eye);
                 Type05SightObservation.SetLines(ref target.Sample, head, eyes, false);

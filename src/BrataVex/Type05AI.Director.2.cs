@@ -542,7 +542,7 @@ public sealed partial class Type05AI : EnemyAI
             double direction = _random.NextDouble() * 2d * Math.PI;
             // Draws never fall closer than a quarter of the radius to the anchor; for radius 10
             // the minimum is 2.5 m.
-            float distance = radius * (0.25f + LampVolumetricDimmer * (float)_random.NextDouble());
+            float distance = radius * (0.25f + 0.75f * (float)_random.NextDouble());
             Vector3 sample = new(
                 anchor.X + distance * (float)Math.Cos(direction),
                 anchor.Y,

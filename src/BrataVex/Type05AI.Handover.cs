@@ -803,7 +803,7 @@ public sealed partial class Type05AI
         _hearing = new Type05HearingState(round.allPlayerScripts.Length);
         int mask = round.collidersAndRoomMask;
         Plugin.Log.LogInfo(FormattableString.Invariant(
-            $"[Type05] sense hearing start robot {NetworkObjectId} at {RuleNow:F3}: {_hearing.Slots} slots, wall mask {mask} ({LayerNames(mask)}), wall line ends {SettleSeconds:F2} m above the noise"));
+            $"[Type05] sense hearing start robot {NetworkObjectId} at {RuleNow:F3}: {_hearing.Slots} slots, wall mask {mask} ({LayerNames(mask)}), wall line ends {NoiseWallLift:F2} m above the noise"));
         return _hearing;
     }
 
@@ -1167,7 +1167,7 @@ public sealed partial class Type05AI
         Vector3 point = ToVector(_heardNoise.Position);
         Vector3 eye = BodyEye(shown, EyeOffset());
         _heardDistance = Vector3.Distance(new Vector3(shown.X, shown.Y, shown.Z), point);
-        _heardWall = !BodyLineClear(body, eye, point + Vector3.up * SettleSeconds,
+        _heardWall = !BodyLineClear(body, eye, point + Vector3.up * NoiseWallLift,
             StartOfRound.Instance.collidersAndRoomMask);
         return Type05Hearing.CanHear(_heardNoise.Loudness, _heardNoise.Kind, _heardNoise.Extra,
             _heardDistance, _heardWall, _heardSettings);

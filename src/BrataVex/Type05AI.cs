@@ -354,6 +354,7 @@ public sealed partial class Type05AI : EnemyAI
 	private const float FirstWalkWaitSeconds = 2f;
 	private const float SettleSpeed = 0.05f;
 	private const float SettleSeconds = 0.3f;
+	private const float NoiseWallLift = 0.3f;
 	private const float WalkHoldSmoothings = 3f;
 	private const float CornerPassRadius = 0.25f;
 	private const float MinDirectionDistance = 0.1f;

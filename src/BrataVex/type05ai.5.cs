@@ -70,7 +70,7 @@ public sealed partial class Type05AI : EnemyAI
         // The wall is tested from where the spider looks to a point above the noise.
         var wall = Physics.Linecast(
             SightEye.position,
-            point + Vector3.up * SettleSeconds,
+            point + Vector3.up * NoiseWallLift,
             StartOfRound.Instance.collidersAndRoomMask,
             QueryTriggerInteraction.Ignore);
         // Second test repeats the first with the wall result, so a wall can make a noise that was
