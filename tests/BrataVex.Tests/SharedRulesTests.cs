@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using BepInEx.Configuration;
 using ObnoTec.Shared;
+using UnityEngine;
 using Xunit;
 
 namespace BrataVex.Tests;
@@ -78,5 +80,54 @@ public class SharedRulesTests
         Assert.Equal(PluginDestroyAction.HostOwnsShutdown, quitting.OnPluginDestroyed(9));
         quitting.OnHostDestroyed();
         Assert.Equal(new[] { TeardownReason.AfterHostStart }, reasons);
+    }
+
+    [Fact]
+    public void NetcodeScanRunsTheTypesThatLoadedWhenOthersDoNot()
+    {
+        FieldInfo done = typeof(PluginBoot).GetField("_netcodeInitialized", BindingFlags.NonPublic | BindingFlags.Static);
+        object before = done.GetValue(null);
+        done.SetValue(null, false);
+        try
+        {
+            PluginBoot.InitializeNetcodeRpcs(new PartlyLoaded(), null);
+            Assert.Equal(1, RpcTable.Registered);
+        }
+        finally
+        {
+            done.SetValue(null, before);
+        }
+    }
+
+    [Fact]
+    public void ADuplicateScanNodeAboveTheKeptOneLosesOnlyItsComponent()
+    {
+        var root = new GameObject("Robot");
+        var body = new GameObject("Body");
+        body.transform.SetParent(root.transform, false);
+        body.AddComponent<ScanNodeProperties>().creatureScanID = -1;
+        var kept = new GameObject("ScanNode");
+        kept.transform.SetParent(body.transform, false);
+        kept.AddComponent<ScanNodeProperties>();
+        ScanNodeProperties node = ScanNodeRepair.EnsureUnlabelled(root, default, null, out bool created);
+        EngineLoop.Step(0f);
+        Assert.False(created);
+        Assert.True(node && node.gameObject == kept && body);
+        Assert.Same(node, Assert.Single(root.GetComponentsInChildren<ScanNodeProperties>(true)));
+        UnityEngine.Object.DestroyImmediate(root);
+    }
+
+    private sealed class PartlyLoaded : Assembly
+    {
+        public override Type[] GetTypes() => throw new ReflectionTypeLoadException(
+            new[] { typeof(RpcTable), null }, new Exception[] { null, new TypeLoadException("an optional dependency is missing") });
+    }
+
+    private static class RpcTable
+    {
+        public static int Registered;
+
+        [RuntimeInitializeOnLoadMethod]
+        private static void Register() => Registered++;
     }
 }

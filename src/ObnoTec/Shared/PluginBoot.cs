@@ -32,7 +32,18 @@ namespace ObnoTec.Shared
 
             // Set before scanning, so a scan that throws is not retried on a later call.
             _netcodeInitialized = true;
-            Type[] types = assembly.GetTypes();
+            Type[] types;
+            try
+            {
+                types = assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException exception)
+            {
+                // The types that did load are still scanned; the ones that did not are null and
+                // are skipped below.
+                types = exception.Types;
+            }
+
             for (int i = 0; i < types.Length; i++)
             {
                 Type type = types[i];
@@ -45,7 +56,7 @@ namespace ObnoTec.Shared
                 }
                 catch
                 {
-                    // A type whose members cannot be resolved is skipped.
+                    // A type that did not load, or whose members cannot be resolved, is skipped.
                     continue;
                 }
 

@@ -174,7 +174,7 @@ internal static class ScanNodeRepair
         }
     }
 
-    // A node sharing the root's or the kept node's object loses only its component;
+    // A node on the root's object, or on the kept node's object or one above it, loses only its component;
     // a dedicated node object is deactivated, its colliders disabled, and removed.
     private static void Retire(ScanNodeProperties extra, ScanNodeProperties preferred, GameObject root)
     {
@@ -183,10 +183,10 @@ internal static class ScanNodeRepair
             return;
         }
 
-        // Destroying the root's object or the kept node's object would take the keeper with it, so
-        // only the extra component is removed.
+        // Destroying the root's object, the kept node's object or an object above it would take the
+        // keeper with it, so only the extra component is removed.
         if (extra.gameObject == root ||
-            preferred != null && extra.gameObject == preferred.gameObject)
+            preferred != null && preferred.transform.IsChildOf(extra.transform))
         {
             Remove(extra, root);
             return;
